@@ -1,0 +1,7 @@
+namespace BRARETEC.Backup.ArgumentWrappers
+{
+	public class ArgumentWrapper
+	{
+		public object Value { get; set; }
+	}
+}

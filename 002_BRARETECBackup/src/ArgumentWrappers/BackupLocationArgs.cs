@@ -1,0 +1,8 @@
+namespace BRARETEC.Backup.ArgumentWrappers
+{
+	class BackupLocationArgs
+	{
+		public string MainBackupLocation { get; set; }
+		public string BackupLocationSubFolder { get; set; }
+	}
+}
