@@ -34,3 +34,42 @@ namespace teldaLix
     public string Password;
   }
 }
+
+namespace teldaLix
+{
+  public enum ServiceCallResult
+  {
+    Unsupported,
+    Success,
+    ConnectionError,
+    AccessDenied,
+    DatabaseError,
+    NotConnected,
+    NotFound,
+    SettingsError,
+    ServiceError
+  }
+
+  public enum ServiceStatus
+  {
+    Unknown,
+    Stopped,
+    Starting,
+    Stopping,
+    Running
+  }
+
+  public struct Settings
+  {
+    public bool DailyBackupEnabled;
+    public string DailyBackupTime;
+    public bool RegularBackupEnabled;
+    public uint RegularBackupIntervalHours;
+    public string RegularBackupStartingAt;
+    public uint DeleteBackupsOlderThanDays;
+    public uint DeleteCheckDataOlderThanDays;
+    public char BackupDrive;
+    public uint SpaceLimitGB;
+    public bool LimitReached;
+  }
+}
