@@ -140,13 +140,13 @@ namespace Sage.SData.Service
             {
                 //We'll access the service using the basic details
                 string resp = BasicResponse;
-                _oRequest.SendKnownResponseHeader(System.Net.HttpResponseHeader.WwwAuthenticate, resp);
+                ((IProtocolResponse)_oRequest).SendKnownResponseHeader(System.Net.HttpResponseHeader.WwwAuthenticate, resp);
             }
             else
             {
                 DigestManagement.DigestDetails details = DigestManagement.NewDigest(_oRequest, opaque);
                 string resp = String.Format(DigestResponse, domain, details.UnauthorizedNonce, details.Opaque, (reason == AuthenticationValidateResult.Stale) ? "true" : "false");
-                _oRequest.SendKnownResponseHeader(System.Net.HttpResponseHeader.WwwAuthenticate, resp);
+                ((IProtocolResponse)_oRequest).SendKnownResponseHeader(System.Net.HttpResponseHeader.WwwAuthenticate, resp);
             }
 
             _oRequest.SendStatus(System.Net.HttpStatusCode.Unauthorized, message, false);
