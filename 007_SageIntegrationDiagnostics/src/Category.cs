@@ -17,6 +17,26 @@ namespace Sage.Integration.Diagnostics
 
     Install,
 
-    Consumer
+    Consumer,
+
+    System,
+
+    Messages,
+
+    Common,
+
+    MessageQueue,
+
+    Verbose,
+
+    General,
+
+    Issue,
+
+    Debug,
+
+    Exception,
+
+    Warning
   }
 }

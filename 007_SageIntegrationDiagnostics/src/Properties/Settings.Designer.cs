@@ -105,5 +105,115 @@ namespace Sage.Integration.Diagnostics.Properties
         return ((bool)(this["EnableConsumer"]));
       }
     }
+
+    [ApplicationScopedSetting]
+    [DefaultSettingValue("True")]
+    [DebuggerNonUserCode]
+    public bool EnableSystem
+    {
+      get
+      {
+        return ((bool)(this["EnableSystem"]));
+      }
+    }
+
+    [ApplicationScopedSetting]
+    [DefaultSettingValue("True")]
+    [DebuggerNonUserCode]
+    public bool EnableMessages
+    {
+      get
+      {
+        return ((bool)(this["EnableMessages"]));
+      }
+    }
+
+    [ApplicationScopedSetting]
+    [DefaultSettingValue("True")]
+    [DebuggerNonUserCode]
+    public bool EnableCommon
+    {
+      get
+      {
+        return ((bool)(this["EnableCommon"]));
+      }
+    }
+
+    [ApplicationScopedSetting]
+    [DefaultSettingValue("True")]
+    [DebuggerNonUserCode]
+    public bool EnableMessageQueue
+    {
+      get
+      {
+        return ((bool)(this["EnableMessageQueue"]));
+      }
+    }
+
+    [ApplicationScopedSetting]
+    [DefaultSettingValue("True")]
+    [DebuggerNonUserCode]
+    public bool EnableVerbose
+    {
+      get
+      {
+        return ((bool)(this["EnableVerbose"]));
+      }
+    }
+
+    [ApplicationScopedSetting]
+    [DefaultSettingValue("True")]
+    [DebuggerNonUserCode]
+    public bool EnableGeneral
+    {
+      get
+      {
+        return ((bool)(this["EnableGeneral"]));
+      }
+    }
+
+    [ApplicationScopedSetting]
+    [DefaultSettingValue("True")]
+    [DebuggerNonUserCode]
+    public bool EnableIssue
+    {
+      get
+      {
+        return ((bool)(this["EnableIssue"]));
+      }
+    }
+
+    [ApplicationScopedSetting]
+    [DefaultSettingValue("True")]
+    [DebuggerNonUserCode]
+    public bool EnableDebug
+    {
+      get
+      {
+        return ((bool)(this["EnableDebug"]));
+      }
+    }
+
+    [ApplicationScopedSetting]
+    [DefaultSettingValue("True")]
+    [DebuggerNonUserCode]
+    public bool EnableException
+    {
+      get
+      {
+        return ((bool)(this["EnableException"]));
+      }
+    }
+
+    [ApplicationScopedSetting]
+    [DefaultSettingValue("True")]
+    [DebuggerNonUserCode]
+    public bool EnableWarning
+    {
+      get
+      {
+        return ((bool)(this["EnableWarning"]));
+      }
+    }
   }
 }
