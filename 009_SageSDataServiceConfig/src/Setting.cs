@@ -13,6 +13,7 @@ namespace Sage.SData.Service.Config
 		SSLPort,
 		EnableSSLPort,
 		CertificateLookupValue,
-		CertificateLookupType
+		CertificateLookupType,
+		EndPointLocation
 	}
 }
