@@ -57,8 +57,8 @@ namespace AccountsAdminDataService.Model
 
             // find nearest best match
             var find = cutoff.Keys.ToList().BinarySearch((long)ts.TotalSeconds);
-            // negative values indicate a nearest match
-            var near = find < 0 ? Math.Abs(find) - 1 : find;
+            // negative values indicate a nearest match; an exact cutoff belongs to the next format
+            var near = find < 0 ? Math.Abs(find) - 1 : find + 1;
             // use custom formatter to get the string
             return string.Format(
                 new HMSFormatter(),
