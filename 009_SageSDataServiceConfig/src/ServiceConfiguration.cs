@@ -58,7 +58,8 @@ namespace Sage.SData.Service.Config
 			{ Setting.SSLPort, Common_Syndication_Settings_Section },
 			{ Setting.EnableSSLPort, Common_Syndication_Settings_Section },
 			{ Setting.CertificateLookupValue, Common_Syndication_Settings_Section },
-			{ Setting.CertificateLookupType, Common_Syndication_Settings_Section }
+			{ Setting.CertificateLookupType, Common_Syndication_Settings_Section },
+			{ Setting.EndPointLocation, Common_Syndication_Settings_Section }
 		};
 
 		static Dictionary<Setting, string> SettingDefault = new Dictionary<Setting, string>
@@ -72,6 +73,7 @@ namespace Sage.SData.Service.Config
 			{ Setting.EnableSSLPort, "False" },
 			{ Setting.CertificateLookupValue, "" },
 			{ Setting.CertificateLookupType, "Thumbprint" },
+			{ Setting.EndPointLocation, null },
 		};
 
 		private string _strFilename;
