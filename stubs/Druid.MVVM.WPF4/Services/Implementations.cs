@@ -63,7 +63,6 @@ namespace Druid.MVVM.WPF4.Services
                     var window = (Window)_locator.CreateView(viewModel);
                     viewModel.Initialise(window as IView, args);
                     window.Owner = _shell;
-                    window.Closed += (s, e) => viewModel.OnClosed();
                     if (modal) window.ShowDialog(); else window.Show();
                     return;
                 }
