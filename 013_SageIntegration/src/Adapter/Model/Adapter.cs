@@ -17,6 +17,11 @@ namespace Sage.Integration.Adapter.Model
     /// A flag bit that can be combined with others by bitwise OR.
     /// </summary>
     ReloadNotSupported = 1,
+
+    /// <summary>
+    /// The adapter can be reloaded while the server runs.
+    /// </summary>
+    SupportsDynamicReloading = 2,
   };
 
   //

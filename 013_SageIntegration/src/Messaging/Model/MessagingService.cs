@@ -441,6 +441,10 @@ namespace Sage.Integration.Messaging.Model
     Browser = 1,
 
     Application = 2,
+
+    Xml = 3,
+
+    Mobile = 4,
   };
 
   //
@@ -452,6 +456,11 @@ namespace Sage.Integration.Messaging.Model
     // Summary:
     //   The hash matches the one encoded on the server.
     Passed,
+
+    //
+    // Summary:
+    //   Another name for Passed.
+    Valid = Passed,
 
     //
     // Summary:
@@ -472,5 +481,10 @@ namespace Sage.Integration.Messaging.Model
     // Summary:
     //   The password computed does not match the one in the service.
     PasswordMismatch,
+
+    //
+    // Summary:
+    //   Another name for PasswordMismatch.
+    Invalid = PasswordMismatch,
   };
 };

@@ -56,5 +56,29 @@ namespace Sage.Integration.Messaging.Model
     //   and recent modification.
     [XmlEnum("head")]
     HEAD,
+
+    //
+    // Summary:
+    //   The OPTIONS method asks which communication options the resource supports.
+    [XmlEnum("options")]
+    Options,
+
+    //
+    // Summary:
+    //   No verb has been set yet.
+    [XmlEnum("none")]
+    None,
+
+    //
+    // Summary:
+    //   Other names the callers use for the same verbs (one value each, so they compare equal).
+    [XmlIgnore] Get = GET,
+    [XmlIgnore] Read = GET,
+    [XmlIgnore] Query = GET,
+    [XmlIgnore] Put = PUT,
+    [XmlIgnore] Update = PUT,
+    [XmlIgnore] Post = POST,
+    [XmlIgnore] Create = POST,
+    [XmlIgnore] Delete = DELETE,
   };
 };

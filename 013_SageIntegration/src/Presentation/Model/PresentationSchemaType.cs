@@ -7,6 +7,10 @@ namespace Sage.Integration.Presentation.Model
     {
         Content,
         Alternate,
-        Undefined
+        Undefined,
+        Request,
+        Response,
+        Edit,
+        Summary
     }
 }
