@@ -46,6 +46,13 @@ namespace Druid.DataVirtualization
             CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
+        // Loads still running for a disposed collection report nothing.
+        public override void Dispose()
+        {
+            Interlocked.Increment(ref _generation);
+            base.Dispose();
+        }
+
         protected override void LoadCount()
         {
             Count = 0;

@@ -1,7 +1,6 @@
 using AccountsAdminDataService.Model;
 using BRARETEC.Module.Core.Utils;
 using BRARETEC.Module.Core.ViewModel;
-using Druid.DataVirtualization;
 using System;
 using System.ComponentModel;
 using System.Threading;
@@ -50,7 +49,6 @@ namespace Console.Tests
         class BackupList : SimpleListViewModel<BackupItem>
         {
             public string Saved;
-            public readonly ManualResetEventSlim PageLoaded = new ManualResetEventSlim();
 
             public BackupList(string saved) : base(null, DataServiceTests.Data)
             {
@@ -64,17 +62,10 @@ namespace Console.Tests
             public override string LoadSort() => Saved;
             public override void SaveSort(string sortString) => Saved = sortString;
 
-            protected override void ProcessPageAfterPopulate(DataPage<BackupItem> obj)
-            {
-                base.ProcessPageAfterPopulate(obj);
-                PageLoaded.Set();
-            }
-
+            // The first row, once its page has come in from the service.
             public BackupItem First()
             {
-                PageLoaded.Reset();
-                if (Items[0] == null)
-                    Assert.True(PageLoaded.Wait(5000));
+                Assert.True(SpinWait.SpinUntil(() => Items[0] != null, 5000));
                 return Items[0];
             }
         }
