@@ -6,15 +6,6 @@ using System.ComponentModel;
 
 namespace BRARETEC.Module.Core
 {
-    public enum ModuleStateEnum
-    {
-        Starting,
-        Activated,
-        Deactivated,
-        Closing,
-        Closed
-    }
-
     /// <summary>
     /// A module the console shell hosts: its size, views and lifecycle.
     /// </summary>

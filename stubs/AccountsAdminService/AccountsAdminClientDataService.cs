@@ -24,6 +24,7 @@ namespace AccountsAdminService
         private static bool _storesALicence;
         private static bool _analyticsOptOut;
         private static bool _majorVersionUpdateEnabled;
+        private static bool _emailNotificationsEnabled;
         private static readonly List<string> _emailNotifications = new List<string>();
 
         private readonly AdminClient _client = new AdminClient();
@@ -188,6 +189,11 @@ namespace AccountsAdminService
             return ServiceResultMessageEnum.Unsupported;
         }
 
+        public ServiceResultMessageEnum SetBackupEnabled(IEnumerable<CompanyItem> companies)
+        {
+            return Results.From(_client.SetBackupEnabled(companies.Select(c => new Company { Id = c.Id, CompanyName = c.CompanyName, Path = c.Path, BackupEnabled = c.IsSelected }).ToList()));
+        }
+
         /// <summary>
         /// Overview of a company: its latest backup and its latest check data result.
         /// </summary>
@@ -311,6 +317,10 @@ namespace AccountsAdminService
             }
             result = ServiceResultMessageEnum.Success;
         }
+
+        public bool GetEmailNotificationsEnabled() => _emailNotificationsEnabled;
+
+        public ServiceResultMessageEnum SetEmailNotificationsEnabled(bool enabled) => Change(() => _emailNotificationsEnabled = enabled);
 
         private class EmailProvider : IItemsProvider<EmailNotificationItem>
         {

@@ -27,6 +27,11 @@ namespace AccountsAdminService.Interfaces
         /// <summary>Adds to the list kept until FlushCachedItems; false when it holds the item already.</summary>
         bool AddCachedItem<T>(T item) where T : class;
         void FlushCachedItems<T>(out ServiceResultMessageEnum result) where T : class;
+        /// <summary>Backs up the companies that are selected and no longer the others given.</summary>
+        ServiceResultMessageEnum SetBackupEnabled(IEnumerable<CompanyItem> companies);
+
+        bool GetEmailNotificationsEnabled();
+        ServiceResultMessageEnum SetEmailNotificationsEnabled(bool enabled);
 
         ServiceResultMessageEnum ClearLicence();
         ServiceResultMessageEnum AllowLicenceToBeStored(bool allow);

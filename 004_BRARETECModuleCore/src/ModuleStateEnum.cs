@@ -1,0 +1,11 @@
+namespace BRARETEC.Module.Core
+{
+    public enum ModuleStateEnum
+    {
+        Starting,
+        Activated,
+        Deactivated,
+        Closing,
+        Closed
+    }
+}
