@@ -234,7 +234,7 @@ namespace Sage.Integration.Client
             bReply = _eHttpStatusCode == HttpStatusCode.OK || _eHttpStatusCode == HttpStatusCode.NoContent;
             break;
           default:
-            Debug.Assert(false, "Unknown verb type in SDataRequest::IsStatusValidForVerb");
+            System.Diagnostics.Debug.Assert(false, "Unknown verb type in SDataRequest::IsStatusValidForVerb");
             break;
           }
         }
