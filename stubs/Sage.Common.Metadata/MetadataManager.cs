@@ -107,9 +107,8 @@ namespace Sage.Common.Metadata
                 int position = 0;
                 foreach (TypeHolder holder in list)
                     foreach (PropertyHolder property in holder)
-                        if (property.IsValid)
-                            property.Property = CreateProperty(((ReflectionPropertyHolder)property).PropertyInfo,
-                                property.IsOverriden ? 0 : ++position);
+                        property.Property = CreateProperty(((ReflectionPropertyHolder)property).PropertyInfo,
+                            property.IsValid && !property.IsOverriden ? ++position : 0);
 
                 holders = list.ToArray();
                 _oTypeToHolders[type] = holders;
@@ -119,7 +118,7 @@ namespace Sage.Common.Metadata
 
         private static bool IsFrameworkNamespace(string ns)
         {
-            return ns != null && (ns == "System" || ns.StartsWith("System.") || ns == "Sage.Common.Syndication");
+            return ns != null && (ns == "System" || ns.StartsWith("System.") || ns == "Microsoft" || ns.StartsWith("Microsoft."));
         }
 
         /// <summary>Metadata of a property: its SME attribute, else one chosen from its type.</summary>
@@ -437,7 +436,9 @@ namespace Sage.Common.Metadata
                     object value = info.GetValue(source, null);
                     if (value == null || value.Equals(info.PropertyType.IsValueType ? Activator.CreateInstance(info.PropertyType) : null))
                         continue;
-                    XmlAttribute attribute = _oDocument.CreateAttribute("sme", Char.ToLowerInvariant(info.Name[0]) + info.Name.Substring(1), SmeNamespace);
+                    XmlAttribute attribute;
+                    lock (_oDocument)
+                        attribute = _oDocument.CreateAttribute("sme", Char.ToLowerInvariant(info.Name[0]) + info.Name.Substring(1), SmeNamespace);
                     attribute.Value = value is bool ? XmlConvert.ToString((bool)value)
                         : value is Enum ? Char.ToLowerInvariant(value.ToString()[0]) + value.ToString().Substring(1)
                         : Convert.ToString(value, CultureInfo.InvariantCulture);
