@@ -26,22 +26,25 @@ namespace Sage.Common.Syndication
         public bool Indent { get; private set; }
     }
 
-    public interface IMediaTypeSerializer
+    /// <summary>Reads and writes feeds and entries in the format of its MediaType.</summary>
+    public interface IFeedSerializer
     {
         MediaType MediaType { get; set; }
         void LoadFromStream<T>(Feed<T> feed, Stream stream) where T : FeedEntry, new();
         void LoadFromStream<T>(T entry, Stream stream) where T : FeedEntry;
-    }
-
-    public interface IFeedSerializer : IMediaTypeSerializer
-    {
         void SaveToStream(IFeed feed, Stream stream, ISerializationSettings settings, InclusionNode inclusion);
         void SaveToStream(FeedEntry entry, Stream stream, ISerializationSettings settings, InclusionNode inclusion);
+    }
+
+    /// <summary>A serializer of a media type; every one also carries feeds and entries (Atom, XML or JSON).</summary>
+    public interface IMediaTypeSerializer : IFeedSerializer
+    {
     }
 
     public interface IXmlSerializer : IMediaTypeSerializer
     {
         void SaveToStream(object value, string styleSheet, Stream stream, TextEncoding encoding);
+        void SaveToStream(object value, Stream stream, TextEncoding encoding);
         void LoadFromStream(object value, Stream stream, TextEncoding encoding);
     }
 
@@ -101,14 +104,52 @@ namespace Sage.Common.Syndication
             }
         }
 
-        public virtual void LoadFromStream<T>(Feed<T> feed, Stream stream) where T : FeedEntry, new()
+        bool IsXml { get { return MediaType == MediaType.Xml || MediaType == MediaType.XmlPayload; } }
+        bool IsJson { get { return MediaType == MediaType.Json || MediaType == MediaType.JsonArray; } }
+
+        /// <summary>Atom, or for XML the payloads under one element, or for JSON the payloads.</summary>
+        public void SaveToStream(IFeed feed, Stream stream, ISerializationSettings settings, InclusionNode inclusion)
         {
-            throw new NotSupportedException(MediaTypeNames.GetMediaType(MediaType) + " content cannot be read as a feed");
+            bool indent = settings != null && settings.Indent;
+            if (IsJson)
+                JsonSerializer.Write(PayloadXml.ToElement(feed, "feed"), true, stream);
+            else if (IsXml)
+                WriteDocument(new XDocument(PayloadXml.ToElement(feed, PayloadXml.GetRootName(feed.GetType()))), stream, indent);
+            else
+                WriteDocument(new XDocument(AtomXml.ToElement(feed)), stream, indent);
         }
 
-        public virtual void LoadFromStream<T>(T entry, Stream stream) where T : FeedEntry
+        public void SaveToStream(FeedEntry entry, Stream stream, ISerializationSettings settings, InclusionNode inclusion)
         {
-            throw new NotSupportedException(MediaTypeNames.GetMediaType(MediaType) + " content cannot be read as an entry");
+            bool indent = settings != null && settings.Indent;
+            XElement payload = PayloadXml.ToElement(entry, PayloadXml.GetRootName(entry.GetType()));
+            if (IsJson)
+                JsonSerializer.Write(payload, false, stream);
+            else if (IsXml)
+                WriteDocument(new XDocument(payload), stream, indent);
+            else
+                WriteDocument(new XDocument(AtomXml.ToElement(entry)), stream, indent);
+        }
+
+        public void LoadFromStream<T>(Feed<T> feed, Stream stream) where T : FeedEntry, new()
+        {
+            XElement root = Load(stream);
+            if (IsXml) PayloadXml.ReadInto(root, feed);
+            else AtomXml.LoadFeed(feed, root);
+        }
+
+        public void LoadFromStream<T>(T entry, Stream stream) where T : FeedEntry
+        {
+            XElement root = Load(stream);
+            if (IsXml) PayloadXml.ReadInto(root, entry);
+            else AtomXml.LoadEntry(entry, root);
+        }
+
+        XElement Load(Stream stream)
+        {
+            if (IsJson)
+                throw new NotSupportedException(MediaTypeNames.GetMediaType(MediaType) + " content cannot be read as a feed or entry");
+            return XDocument.Load(stream).Root;
         }
 
         protected static void WriteText(string text, Stream stream)
@@ -124,28 +165,25 @@ namespace Sage.Common.Syndication
         }
     }
 
+    public class FeedSerializer : MediaTypeSerializer
+    {
+        public FeedSerializer() : this(MediaType.Atom) { }
+        public FeedSerializer(MediaType mediaType) : base(mediaType) { }
+    }
+
     /// <summary>Atom feeds and entries with the SData payload, HTTP and UUID extensions.</summary>
-    public class FeedSerializer : MediaTypeSerializer, IFeedSerializer
+    internal static class AtomXml
     {
         static readonly XNamespace Atom = Namespaces.Atom, SData = Namespaces.SData, Http = Namespaces.Http;
         static readonly string[] LinkRelations = { "self", "via", "related", "edit", "alternate", "context", "schema" };
 
-        public FeedSerializer() : base(MediaType.Atom) { }
-
-        public void SaveToStream(IFeed feed, Stream stream, ISerializationSettings settings, InclusionNode inclusion)
+        public static XElement ToElement(IFeed feed)
         {
             XElement root = new XElement(Atom + "feed", Declarations());
             AddCommon(root, feed.Id ?? feed.Url, feed.Title, feed.Updated, feed.Author, feed.Links, feed.Url, feed.Categories);
             foreach (FeedEntry entry in feed.Entries)
-                root.Add(ToElement(entry));
-            WriteDocument(new XDocument(root), stream, settings != null && settings.Indent);
-        }
-
-        public void SaveToStream(FeedEntry entry, Stream stream, ISerializationSettings settings, InclusionNode inclusion)
-        {
-            XElement root = ToElement(entry);
-            root.Add(Declarations());
-            WriteDocument(new XDocument(root), stream, settings != null && settings.Indent);
+                root.Add(ToElement(entry, false));
+            return root;
         }
 
         static object[] Declarations()
@@ -181,9 +219,14 @@ namespace Sage.Common.Syndication
                     category.Label == null ? null : new XAttribute("label", category.Label)));
         }
 
-        static XElement ToElement(FeedEntry entry)
+        public static XElement ToElement(FeedEntry entry)
         {
-            XElement element = new XElement(Atom + "entry");
+            return ToElement(entry, true);
+        }
+
+        static XElement ToElement(FeedEntry entry, bool root)
+        {
+            XElement element = new XElement(Atom + "entry", root ? Declarations() : null);
             AddCommon(element, entry.Id ?? entry.Uri, entry.Title, entry.Updated, entry.Author, entry.Links, entry.Uri, entry.Categories);
             if (entry.Content != null)
                 element.Add(new XElement(Atom + "content", new XAttribute("type", entry.Content.Type), entry.Content.Text));
@@ -201,14 +244,8 @@ namespace Sage.Common.Syndication
             return element;
         }
 
-        public override void LoadFromStream<T>(Feed<T> feed, Stream stream)
+        public static void LoadEntry(FeedEntry entry, XElement root)
         {
-            LoadFeed(feed, XDocument.Load(stream).Root);
-        }
-
-        public override void LoadFromStream<T>(T entry, Stream stream)
-        {
-            XElement root = XDocument.Load(stream).Root;
             // a feed sent where an entry is expected gives its first entry
             if (root.Name == Atom + "feed")
                 root = root.Element(Atom + "entry");
@@ -216,7 +253,7 @@ namespace Sage.Common.Syndication
                 ReadEntry(root, entry);
         }
 
-        static void LoadFeed(IFeed feed, XElement root)
+        public static void LoadFeed(IFeed feed, XElement root)
         {
             feed.Id = (string)root.Element(Atom + "id");
             feed.Title = (string)root.Element(Atom + "title");
@@ -299,6 +336,11 @@ namespace Sage.Common.Syndication
     {
         public XmlSerializer() : base(MediaType.Xml) { }
 
+        public void SaveToStream(object value, Stream stream, TextEncoding encoding)
+        {
+            SaveToStream(value, null, stream, encoding);
+        }
+
         public void SaveToStream(object value, string styleSheet, Stream stream, TextEncoding encoding)
         {
             XDocument document;
@@ -337,15 +379,6 @@ namespace Sage.Common.Syndication
             return tracking;
         }
 
-        public override void LoadFromStream<T>(Feed<T> feed, Stream stream)
-        {
-            PayloadXml.ReadInto(XDocument.Load(stream).Root, feed);
-        }
-
-        public override void LoadFromStream<T>(T entry, Stream stream)
-        {
-            PayloadXml.ReadInto(XDocument.Load(stream).Root, entry);
-        }
     }
 
     public class TrackingSerializer : XmlSerializer { }
@@ -377,8 +410,13 @@ namespace Sage.Common.Syndication
 
         public void SaveToStream(object value, Stream stream, TextEncoding encoding)
         {
+            Write(PayloadXml.ToElement(value, PayloadXml.GetRootName(value.GetType())), value is IEnumerable && !(value is string), stream);
+        }
+
+        internal static void Write(XElement element, bool array, Stream stream)
+        {
             StringBuilder json = new StringBuilder();
-            Write(PayloadXml.ToElement(value, PayloadXml.GetRootName(value.GetType())), value is IEnumerable && !(value is string), json);
+            Write(element, array, json);
             WriteText(json.ToString(), stream);
         }
 

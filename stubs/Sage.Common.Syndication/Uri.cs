@@ -11,6 +11,7 @@ namespace Sage.Common.Syndication
     /// <summary>One path segment: its name (Text) and the text inside its parentheses (Predicate), quotes kept.</summary>
     public class UriPathSegment
     {
+        public UriPathSegment() : this("") { }
         public UriPathSegment(string text) : this(text, null) { }
 
         public UriPathSegment(string text, string predicate)
@@ -413,8 +414,8 @@ namespace Sage.Common.Syndication
                 foreach (KeyValuePair<string, string> arg in _oQuery)
                 {
                     if (query.Length > 0) query.Append('&');
-                    query.Append(Escape(arg.Key));
-                    if (arg.Value != null) query.Append('=').Append(Escape(arg.Value));
+                    query.Append(Escape(arg.Key, "/?"));
+                    if (arg.Value != null) query.Append('=').Append(Escape(arg.Value, "/?"));
                 }
                 return query.ToString();
             }
@@ -430,11 +431,16 @@ namespace Sage.Common.Syndication
         /// <summary>Escapes what may not stand in a URL; '%' is left alone so already escaped text stays as it is.</summary>
         static string Escape(string text)
         {
+            return Escape(text, "");
+        }
+
+        static string Escape(string text, string allowed)
+        {
             StringBuilder result = new StringBuilder();
             foreach (byte b in Encoding.UTF8.GetBytes(text ?? ""))
             {
                 char c = (char)b;
-                if (b < 0x80 && (Char.IsLetterOrDigit(c) || "-_.~!$'()*,;:@%=".IndexOf(c) >= 0))
+                if (b < 0x80 && (Char.IsLetterOrDigit(c) || "-_.~!$'()*,;:@%=".IndexOf(c) >= 0 || allowed.IndexOf(c) >= 0))
                     result.Append(c);
                 else
                     result.Append('%').Append(b.ToString("X2"));
