@@ -11,7 +11,6 @@ using System.Runtime.InteropServices;
 using Sage.Integration.Server.Model;
 using System.Security.Cryptography;
 using Sage.Common.Syndication;
-using Sage.Utilities.Diagnostics;
 using Sage.Integration.Client;
 using Sage.Common;
 using System.ComponentModel;
