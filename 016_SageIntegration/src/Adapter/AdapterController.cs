@@ -279,7 +279,7 @@ namespace Sage.Integration.Adapter
         /// Runs inside the adapter's domain, hosts the adapter as a service, and serves as the
         /// IMessagingService visible to it.
         /// </summary>
-        internal class RealAdapterController : Service, IMessagingService
+        internal class RealAdapterController : Server.Service, IMessagingService
         {
             #region Constructors
 

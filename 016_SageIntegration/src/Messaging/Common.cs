@@ -194,7 +194,7 @@ namespace Sage.Integration.Messaging
                 {
                     MemoryStream oStream = new MemoryStream();
                     IProtocolRequest oRequest = new MarshalByRefProtocolRequest(
-                                                            new ProtocolRequest(new SDataUri(resource), MediaType.Xslt, oStream));
+                                                            new ProtocolRequest(new SDataUri(resource), MediaType.Xslt, oStream) { Verb = RequestVerb.Get });
 
                     IProtocolMessagingService oService = (IProtocolMessagingService)Request.Current.Messaging.GetService(typeof(IProtocolMessagingService));
                     

@@ -17,7 +17,7 @@ using Sage.Integration.Server.Properties;
 
 namespace Sage.Integration.Messaging
 {
-    public class MessagingService : Server.Service, Sage.Integration.Messaging.Model.IProtocolMessagingService
+    public class MessagingService : Server.Service, Sage.Integration.Messaging.Model.IProtocolMessagingService, Sage.Integration.Messaging.Model.IMessagingService
     {
         public MessagingService()
         {

@@ -47,7 +47,7 @@ namespace Sage.Integration.Messaging
                         {
                             using (MemoryStream stream = new MemoryStream())
                             {
-                                ProtocolRequest protocolRequest = new ProtocolRequest(new SDataUri(entry.Url), MediaType.Atom, stream);
+                                ProtocolRequest protocolRequest = new ProtocolRequest(new SDataUri(entry.Url), MediaType.Atom, stream) { Verb = RequestVerb.Get };
 
                                 messaging.Process(protocolRequest);
 

@@ -507,7 +507,7 @@ namespace Sage.Integration.Messaging
 				// that calls the given target method
 				string strInvoker = "Invoke" + Guid.NewGuid().ToString("N");
 
-				TypeBuilder type = DynamicHelper.GetModuleBuilder(null).DefineType(strInvoker, TypeAttributes.NotPublic, typeof(RequestTargetRuntimeInvoker));
+				TypeBuilder type = DynamicHelper.GetModuleBuilder((Type)null).DefineType(strInvoker, TypeAttributes.NotPublic, typeof(RequestTargetRuntimeInvoker));
 				type.AddInterfaceImplementation(typeof(IFastMethodInvoker));
 
 				type.DefineDefaultConstructor(MethodAttributes.Public);

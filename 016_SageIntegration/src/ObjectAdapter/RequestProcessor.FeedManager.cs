@@ -346,7 +346,7 @@ namespace Sage.Integration.ObjectAdapter
         {
             feedEntry = CreateFeedEntryInstance(context, null);
 
-            _oFeedOperations.LoadFeedEntryFromStream(context.Request.Serializer, feedEntry, context.Request.Stream);
+            _oFeedOperations.LoadFeedEntryFromStream((IFeedSerializer)context.Request.Serializer, feedEntry, context.Request.Stream);
             return CopyFeedEntryToInstance(context, feedEntry, null);
         }
 
@@ -742,7 +742,7 @@ namespace Sage.Integration.ObjectAdapter
         {
             FeedEntry oFeedEntry = CreateFeedEntryInstance(context, null);
 
-            _oFeedOperations.LoadFeedEntryFromStream(context.Request.Serializer, oFeedEntry, context.Request.Stream);
+            _oFeedOperations.LoadFeedEntryFromStream((IFeedSerializer)context.Request.Serializer, oFeedEntry, context.Request.Stream);
 
             if (_eObjectConstructorType == ConstructorType.Empty)
             {

@@ -397,16 +397,16 @@ namespace Sage.Integration.ObjectAdapter
 			if (collection != null)
 			{
 				// If we are inserting into a collection, return the result of the collection method
-				// invoked through ICollectionOperations on requestContext.Instance.
+				// invoked through ICollectionOperations on requestContext.ParentContext.Instance.
 
 				_oIILGenerator.Emit(OpCodes.Ldarg_1);
-				// The stack order is requestContext, component, then Instance cast to
-				// ICollectionOperations. collectionMethod receives the values in that order.
-				_oIILGenerator.Emit(OpCodes.Ldarg_2);
-				_oIILGenerator.Emit(OpCodes.Ldarg_1);
-				_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oIRequestContext_Instance);
+				_oIILGenerator.Emit(OpCodes.Callvirt, RuntimeRequestProcessor._oIRequestContext_ParentContext);
+				_oIILGenerator.Emit(OpCodes.Callvirt, RuntimeRequestProcessor._oIRequestContext_Instance);
 				_oIILGenerator.Emit(OpCodes.Castclass, typeof(ICollectionOperations));
-				_oIILGenerator.Emit(OpCodes.Call, collectionMethod);
+				// The stack order is the collection, then requestContext and component as arguments.
+				_oIILGenerator.Emit(OpCodes.Ldarg_1);
+				_oIILGenerator.Emit(OpCodes.Ldarg_2);
+				_oIILGenerator.Emit(OpCodes.Callvirt, collectionMethod);
 			}
 			// Handle to the case where we're adding or updating the root object.
 			else if (objectOp != null)
@@ -415,13 +415,13 @@ namespace Sage.Integration.ObjectAdapter
 				// invoked through IObjectOperations on requestContext.Instance.
 
 				_oIILGenerator.Emit(OpCodes.Ldarg_1);
-				// This is the same stack layout as the collection case, with Instance cast to
-				// IObjectOperations and passed to objectMethod.
-				_oIILGenerator.Emit(OpCodes.Ldarg_2);
-				_oIILGenerator.Emit(OpCodes.Ldarg_1);
-				_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oIRequestContext_Instance);
+				_oIILGenerator.Emit(OpCodes.Callvirt, RuntimeRequestProcessor._oIRequestContext_Instance);
 				_oIILGenerator.Emit(OpCodes.Castclass, typeof(IObjectOperations));
-				_oIILGenerator.Emit(OpCodes.Call, objectMethod);
+				// This is the same stack layout as the collection case, with Instance cast to
+				// IObjectOperations as the target of objectMethod.
+				_oIILGenerator.Emit(OpCodes.Ldarg_1);
+				_oIILGenerator.Emit(OpCodes.Ldarg_2);
+				_oIILGenerator.Emit(OpCodes.Callvirt, objectMethod);
 			}
 			// Handle case of where we're adding or updating a child object.
 			else
@@ -508,8 +508,8 @@ namespace Sage.Integration.ObjectAdapter
 									// Instance is the target. Otherwise the parent context's
 									// Instance is.
 									if (!uriIsCollection)
-										_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oIRequestContext_ParentContext);
-									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oIRequestContext_Instance);
+										_oIILGenerator.Emit(OpCodes.Callvirt, RuntimeRequestProcessor._oIRequestContext_ParentContext);
+									_oIILGenerator.Emit(OpCodes.Callvirt, RuntimeRequestProcessor._oIRequestContext_Instance);
 									_oIILGenerator.Emit(OpCodes.Castclass, last.Type);
 
 									_oIILGenerator.Emit(OpCodes.Ldarg_2);
@@ -634,15 +634,15 @@ namespace Sage.Integration.ObjectAdapter
 				// Return the result of GetObjectFromPath() invoked through IObjectOperations on requestContext.RootInstance.
 
 				_oIILGenerator.Emit(OpCodes.Ldarg_1);
-				// This uses the same stack layout as CreateMethod: requestContext, path,
-				// predicates, then RootInstance cast to IObjectOperations.
+				_oIILGenerator.Emit(OpCodes.Callvirt, RuntimeRequestProcessor._oIRequestContext_RootInstance);
+				_oIILGenerator.Emit(OpCodes.Castclass, typeof(IObjectOperations));
+				// This uses the same stack layout as CreateMethod: RootInstance cast to
+				// IObjectOperations, then requestContext, path and predicates.
+				_oIILGenerator.Emit(OpCodes.Ldarg_1);
 				_oIILGenerator.Emit(OpCodes.Ldarg_2);
 				_oIILGenerator.Emit(OpCodes.Ldarg_3);
-				_oIILGenerator.Emit(OpCodes.Ldarg_1);
-				_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oIRequestContext_RootInstance);
-				_oIILGenerator.Emit(OpCodes.Castclass, typeof(IObjectOperations));
 
-				_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oIObjectOperations_GetObjectFromPath);
+				_oIILGenerator.Emit(OpCodes.Callvirt, RuntimeRequestProcessor._oIObjectOperations_GetObjectFromPath);
 			}
 			else
 			{
@@ -657,7 +657,7 @@ namespace Sage.Integration.ObjectAdapter
 
 				// object requestInstance = requestContext.RootInstance;
 				_oIILGenerator.Emit(OpCodes.Ldarg_1);
-				_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oIRequestContext_RootInstance);
+				_oIILGenerator.Emit(OpCodes.Callvirt, RuntimeRequestProcessor._oIRequestContext_RootInstance);
 				_oIILGenerator.Emit(OpCodes.Stloc, local);
 
 				// Emit the navigation code for each segment of the request path
@@ -711,10 +711,11 @@ namespace Sage.Integration.ObjectAdapter
 						_oIILGenerator.Emit(OpCodes.Ldloc, local);
 						_oIILGenerator.Emit(OpCodes.Castclass, typeof(ICollectionOperations));
 
+						_oIILGenerator.Emit(OpCodes.Ldarg_1);
 						_oIILGenerator.Emit(OpCodes.Ldarg_3);
 						_oIILGenerator.Emit(OpCodes.Ldc_I4, index);
 						_oIILGenerator.Emit(OpCodes.Ldelem_Ref);
-						_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oICollectionOperations_GetItem);
+						_oIILGenerator.Emit(OpCodes.Callvirt, RuntimeRequestProcessor._oICollectionOperations_GetItem);
 						_oIILGenerator.Emit(OpCodes.Stloc, local);
 					}
 					else if (iter.IndexType != null)

@@ -16,7 +16,7 @@ using Sage.Common.Syndication.Serialization;
 using Sage.Integration.Navigation;
 using Sage.Integration.Presentation.Xml;
 using Sage.Common.Syndication.Model;
-using Sage.Common.Actions.Actions;
+using static Sage.Common.Actions.Actions;
 
 namespace Sage.Integration.Presentation
 {

@@ -1,4 +1,4 @@
-using Sage.Integration.Adapter.Model.ModelAdapter;
+using static Sage.Integration.Adapter.Model.ModelAdapter;
 
 namespace Sage.Integration.Adapter.Model
 {
