@@ -55,7 +55,7 @@ namespace Sage.Common.Syndication
             : this(severity, message, code, GetHttpStatusCode(code)) { }
 
         public DiagnosesException(Severity severity, string message, DiagnosisCode code, HttpStatusCode httpStatusCode)
-            : this(new Diagnoses { new Diagnosis(severity, message, code, null, Environment.StackTrace) }, httpStatusCode) { }
+            : this(new Diagnoses { new Diagnosis(severity, message, code, null, null) }, httpStatusCode) { }
 
         public DiagnosesException(Severity severity, Exception exception)
             : this(new Diagnoses { new Diagnosis(severity, exception.Message, DiagnosisCode.ServerError, null, exception.ToString()) }, HttpStatusCode.InternalServerError) { }

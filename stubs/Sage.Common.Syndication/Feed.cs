@@ -107,7 +107,8 @@ namespace Sage.Common.Syndication
         /// <summary>The entry's own URL (its self link).</summary>
         [XmlIgnore] public string Uri { get; set; }
         [XmlIgnore] public Guid UUID { get; set; }
-        [XmlIgnore] public HttpStatusCode HttpStatusCode { get; set; }
+        /// <summary>The entry's own status; Unused (the default) when it has none.</summary>
+        [XmlIgnore] public HttpStatusCode HttpStatusCode { get; set; } = HttpStatusCode.Unused;
         [XmlIgnore] public string HttpLocation { get; set; }
         [XmlIgnore] public string HttpETag { get; set; }
     }

@@ -22,8 +22,13 @@ namespace Sage.Common.Syndication
         {
             public MemberInfo Info;
             public Type Type;
-            public XName Name;
+            public string Name, Namespace;
             public XName ItemName;
+
+            public XName GetName(XName parent)
+            {
+                return IsAttribute ? XName.Get(Name) : XName.Get(Name, Namespace ?? parent.NamespaceName);
+            }
             public bool IsAttribute;
 
             public object GetValue(object target)
@@ -61,11 +66,6 @@ namespace Sage.Common.Syndication
             return XName.Get(tick < 0 ? name : name.Substring(0, tick), root != null ? root.Namespace ?? "" : "");
         }
 
-        static string NamespaceOf(Type type)
-        {
-            return GetRootName(type).NamespaceName;
-        }
-
         static List<Member> GetMembers(Type type)
         {
             lock (_oMembers)
@@ -74,7 +74,6 @@ namespace Sage.Common.Syndication
                 if (_oMembers.TryGetValue(type, out members))
                     return members;
                 members = new List<Member>();
-                string ns = NamespaceOf(type);
                 foreach (MemberInfo info in type.GetMembers(BindingFlags.Public | BindingFlags.Instance))
                 {
                     PropertyInfo property = info as PropertyInfo;
@@ -95,16 +94,22 @@ namespace Sage.Common.Syndication
                     if (attribute != null)
                     {
                         member.IsAttribute = true;
-                        member.Name = XName.Get(String.IsNullOrEmpty(attribute.AttributeName) ? info.Name : attribute.AttributeName);
+                        member.Name = String.IsNullOrEmpty(attribute.AttributeName) ? info.Name : attribute.AttributeName;
                     }
                     else if (array != null && !String.IsNullOrEmpty(array.ElementName))
-                        member.Name = XName.Get(array.ElementName, array.Namespace ?? ns);
+                    {
+                        member.Name = array.ElementName;
+                        member.Namespace = array.Namespace;
+                    }
                     else if (element != null && !String.IsNullOrEmpty(element.ElementName))
-                        member.Name = XName.Get(element.ElementName, element.Namespace ?? ns);
+                    {
+                        member.Name = element.ElementName;
+                        member.Namespace = element.Namespace;
+                    }
                     else
-                        member.Name = XName.Get(info.Name, ns);
+                        member.Name = info.Name;
                     if (item != null && !String.IsNullOrEmpty(item.ElementName))
-                        member.ItemName = XName.Get(item.ElementName, item.Namespace ?? ns);
+                        member.ItemName = XName.Get(item.ElementName, item.Namespace ?? "");
                     members.Add(member);
                 }
                 _oMembers[type] = members;
@@ -137,6 +142,12 @@ namespace Sage.Common.Syndication
         public static string ToText(object value)
         {
             if (value is bool) return XmlConvert.ToString((bool)value);
+            if (value is Enum && !value.GetType().IsDefined(typeof(FlagsAttribute), false))
+            {
+                // of several names for one value, the first declared
+                FieldInfo field = value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(f => f.GetValue(null).Equals(value));
+                if (field != null) return field.Name;
+            }
             if (value is DateTime) return XmlConvert.ToString((DateTime)value, XmlDateTimeSerializationMode.RoundtripKind);
             if (value is DateTimeOffset) return XmlConvert.ToString((DateTimeOffset)value);
             if (value is TimeSpan) return XmlConvert.ToString((TimeSpan)value);
@@ -187,7 +198,7 @@ namespace Sage.Common.Syndication
             {
                 foreach (object item in items)
                     if (item != null)
-                        element.Add(ToElement(item, itemName ?? GetRootName(item.GetType()), null, depth + 1));
+                        element.Add(ToElement(item, itemName ?? InNamespace(GetRootName(item.GetType()), name), null, depth + 1));
                 return element;
             }
             Type type = value.GetType();
@@ -203,11 +214,17 @@ namespace Sage.Common.Syndication
                 if (memberValue == null)
                     continue;
                 if (member.IsAttribute)
-                    element.SetAttributeValue(member.Name, ToText(memberValue));
+                    element.SetAttributeValue(member.GetName(name), ToText(memberValue));
                 else
-                    element.Add(ToElement(memberValue, member.Name, member.ItemName, depth + 1));
+                    element.Add(ToElement(memberValue, member.GetName(name), member.ItemName, depth + 1));
             }
             return element;
+        }
+
+        /// <summary>A name without namespace takes the namespace of the element it stands in.</summary>
+        static XName InNamespace(XName name, XName parent)
+        {
+            return name.Namespace == XNamespace.None ? XName.Get(name.LocalName, parent.NamespaceName) : name;
         }
 
         /// <summary>Reads an element's attributes and children into the matching members of an object.</summary>
@@ -258,9 +275,9 @@ namespace Sage.Common.Syndication
             return entry;
         }
 
-        static bool Matches(XName expected, XName actual)
+        static bool Matches(string expected, XName actual)
         {
-            return String.Equals(expected.LocalName, actual.LocalName, StringComparison.OrdinalIgnoreCase);
+            return String.Equals(expected, actual.LocalName, StringComparison.OrdinalIgnoreCase);
         }
 
         static object FromElement(XElement element, Type type)

@@ -232,7 +232,7 @@ namespace Sage.Common.Syndication
                 element.Add(new XElement(Atom + "content", new XAttribute("type", entry.Content.Type), entry.Content.Text));
             if (entry.UUID != Guid.Empty)
                 element.Add(new XElement(SData + "uuid", entry.UUID.ToString()));
-            if (entry.HttpStatusCode != 0)
+            if (entry.HttpStatusCode != HttpStatusCode.Unused)
                 element.Add(new XElement(Http + "httpStatus", ((int)entry.HttpStatusCode).ToString(CultureInfo.InvariantCulture)));
             if (entry.HttpLocation != null)
                 element.Add(new XElement(Http + "location", entry.HttpLocation));
@@ -287,7 +287,7 @@ namespace Sage.Common.Syndication
             string uuid = (string)element.Element(SData + "uuid");
             entry.UUID = String.IsNullOrEmpty(uuid) ? Guid.Empty : new Guid(uuid);
             string status = (string)element.Element(Http + "httpStatus");
-            entry.HttpStatusCode = String.IsNullOrEmpty(status) ? 0 : (HttpStatusCode)Int32.Parse(status, CultureInfo.InvariantCulture);
+            entry.HttpStatusCode = String.IsNullOrEmpty(status) ? HttpStatusCode.Unused : (HttpStatusCode)Int32.Parse(status, CultureInfo.InvariantCulture);
             entry.HttpLocation = (string)element.Element(Http + "location");
             entry.HttpETag = (string)element.Element(Http + "etag");
             XElement payload = PayloadXml.FirstElement(element.Element(SData + "payload"));

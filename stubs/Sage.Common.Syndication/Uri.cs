@@ -506,11 +506,26 @@ namespace Sage.Common.Syndication
         public SDataSystemUri(Uri uri) : base(uri) { }
         public SDataSystemUri(UriFormatter uri) : base(uri) { }
 
-        /// <summary>The predicate of the last segment: "$schemas('x')".</summary>
+        /// <summary>
+        /// The predicate of the last segment. A file name sets the name as predicate and its
+        /// extension as format: "ResourceList.xslt" gives "$schemas(ResourceList)?format=xsl".
+        /// </summary>
         public string ServicePredicate
         {
             get { return _oSegments.Count == 0 ? null : _oSegments[_oSegments.Count - 1].Predicate; }
-            set { if (_oSegments.Count > 0) _oSegments[_oSegments.Count - 1].Predicate = value; }
+            set
+            {
+                if (_oSegments.Count == 0)
+                    return;
+                MediaType format;
+                int dot = value == null ? -1 : value.LastIndexOf('.');
+                if (dot > 0 && MediaTypeNames.TryGetMediaType(value.Substring(dot + 1), out format))
+                {
+                    Format = format;
+                    value = value.Substring(0, dot);
+                }
+                _oSegments[_oSegments.Count - 1].Predicate = value;
+            }
         }
     }
 
