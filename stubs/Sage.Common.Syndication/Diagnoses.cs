@@ -6,7 +6,7 @@ using System.Xml.Serialization;
 
 namespace Sage.Common.Syndication
 {
-    public enum Severity { Info, Warning, Transient, Error, Critical, Fatal }
+    public enum Severity { Warning, Error, Critical, Fatal }
 
     public enum DiagnosisCode
     {
@@ -24,13 +24,11 @@ namespace Sage.Common.Syndication
             Severity = severity;
             Message = message;
             SDataCode = code;
-            ApplicationCode = applicationCode;
             StackTrace = stackTrace;
         }
 
         [XmlElement("severity")] public Severity Severity { get; set; }
         [XmlElement("sdataCode")] public DiagnosisCode SDataCode { get; set; }
-        [XmlElement("applicationCode")] public string ApplicationCode { get; set; }
         [XmlElement("message")] public string Message { get; set; }
         [XmlElement("stackTrace")] public string StackTrace { get; set; }
     }

@@ -64,10 +64,8 @@ namespace Sage.Common.Syndication
 
     public class FeedAuthor
     {
-        public FeedAuthor() { }
         public FeedAuthor(string name) { Name = name; }
         public string Name { get; set; }
-        public string Email { get; set; }
     }
 
     /// <summary>The Atom content of an entry.</summary>
@@ -95,14 +93,12 @@ namespace Sage.Common.Syndication
     public class FeedEntry
     {
         FeedLinkCollection _oLinks = new FeedLinkCollection();
-        List<FeedCategory> _oCategories = new List<FeedCategory>();
 
         [XmlIgnore] public string Id { get; set; }
         [XmlIgnore] public string Title { get; set; }
         [XmlIgnore] public DateTime Updated { get; set; }
         [XmlIgnore] public FeedAuthor Author { get; set; }
         [XmlIgnore] public FeedLinkCollection Links { get { return _oLinks; } }
-        [XmlIgnore] public List<FeedCategory> Categories { get { return _oCategories; } }
         [XmlIgnore] public FeedContents Content { get; set; }
         /// <summary>The entry's own URL (its self link).</summary>
         [XmlIgnore] public string Uri { get; set; }
@@ -116,12 +112,9 @@ namespace Sage.Common.Syndication
     public interface IFeed
     {
         string Id { get; set; }
-        string Title { get; set; }
         string Url { get; set; }
-        DateTime Updated { get; set; }
         FeedAuthor Author { get; set; }
         FeedLinkCollection Links { get; }
-        List<FeedCategory> Categories { get; }
         List<string> Sorts { get; }
         List<string> Groups { get; }
         IList<FeedEntry> Entries { get; }
@@ -132,18 +125,14 @@ namespace Sage.Common.Syndication
     public class Feed<T> : IFeed where T : FeedEntry, new()
     {
         readonly FeedLinkCollection _oLinks = new FeedLinkCollection();
-        readonly List<FeedCategory> _oCategories = new List<FeedCategory>();
         readonly List<string> _oSorts = new List<string>();
         readonly List<string> _oGroups = new List<string>();
         readonly List<FeedEntry> _oEntries = new List<FeedEntry>();
 
         [XmlIgnore] public string Id { get; set; }
-        [XmlIgnore] public string Title { get; set; }
         [XmlIgnore] public string Url { get; set; }
-        [XmlIgnore] public DateTime Updated { get; set; }
         [XmlIgnore] public FeedAuthor Author { get; set; }
         [XmlIgnore] public FeedLinkCollection Links { get { return _oLinks; } }
-        [XmlIgnore] public List<FeedCategory> Categories { get { return _oCategories; } }
         [XmlIgnore] public List<string> Sorts { get { return _oSorts; } }
         [XmlIgnore] public List<string> Groups { get { return _oGroups; } }
         [XmlIgnore] public IList<FeedEntry> Entries { get { return _oEntries; } }
@@ -180,40 +169,26 @@ namespace Sage.Common.Syndication
     /// <summary>Progress of an asynchronous operation (202 Accepted), polled by the client.</summary>
     public interface ITracking
     {
-        string Phase { get; set; }
-        string PhaseDetail { get; set; }
         decimal Progress { get; set; }
         int ElapsedSeconds { get; set; }
-        int RemainingSeconds { get; set; }
         int PollingMillis { get; set; }
     }
 
     [XmlRoot("tracking", Namespace = Namespaces.SData)]
     public class Tracking : ITracking
     {
-        [XmlElement("phase")] public string Phase { get; set; }
-        [XmlElement("phaseDetail")] public string PhaseDetail { get; set; }
         [XmlElement("progress")] public decimal Progress { get; set; }
         [XmlElement("elapsedSeconds")] public int ElapsedSeconds { get; set; }
-        [XmlElement("remainingSeconds")] public int RemainingSeconds { get; set; }
         [XmlElement("pollingMillis")] public int PollingMillis { get; set; }
     }
 
     /// <summary>The synchronisation digest of a resource kind.</summary>
     [XmlRoot("digest", Namespace = Namespaces.Sync)]
-    public class Digest
-    {
-        [XmlElement("origin")] public string Origin { get; set; }
-    }
+    public class Digest { }
 
     /// <summary>The synchronisation state of one digest entry.</summary>
     [XmlRoot("syncState", Namespace = Namespaces.Sync)]
-    public class SyncState
-    {
-        [XmlElement("endPoint")] public string EndPoint { get; set; }
-        [XmlElement("tick")] public long Tick { get; set; }
-        [XmlElement("stamp")] public DateTime Stamp { get; set; }
-    }
+    public class SyncState { }
 
     /// <summary>A service description returned by a request target, sent as XML.</summary>
     public class Service { }

@@ -14,15 +14,14 @@ namespace Sage.Common.Syndication
 {
     public interface ISerializationSettings
     {
-        CultureInfo Culture { get; }
         bool Indent { get; }
     }
 
+    /// <summary>Values are written culture-invariant whatever the culture; indent spreads the XML over lines.</summary>
     public class SerializationSettings : ISerializationSettings
     {
         public SerializationSettings(CultureInfo culture) : this(culture, false) { }
-        public SerializationSettings(CultureInfo culture, bool indent) { Culture = culture; Indent = indent; }
-        public CultureInfo Culture { get; private set; }
+        public SerializationSettings(CultureInfo culture, bool indent) { Indent = indent; }
         public bool Indent { get; private set; }
     }
 
@@ -180,7 +179,7 @@ namespace Sage.Common.Syndication
         public static XElement ToElement(IFeed feed)
         {
             XElement root = new XElement(Atom + "feed", Declarations());
-            AddCommon(root, feed.Id ?? feed.Url, feed.Title, feed.Updated, feed.Author, feed.Links, feed.Url, feed.Categories);
+            AddCommon(root, feed.Id ?? feed.Url, null, DateTime.MinValue, feed.Author, feed.Links, feed.Url);
             foreach (FeedEntry entry in feed.Entries)
                 root.Add(ToElement(entry, false));
             return root;
@@ -191,14 +190,13 @@ namespace Sage.Common.Syndication
             return new object[] { new XAttribute(XNamespace.Xmlns + "sdata", SData), new XAttribute(XNamespace.Xmlns + "http", Http) };
         }
 
-        static void AddCommon(XElement element, string id, string title, DateTime updated, FeedAuthor author, FeedLinkCollection links, string self, System.Collections.Generic.List<FeedCategory> categories)
+        static void AddCommon(XElement element, string id, string title, DateTime updated, FeedAuthor author, FeedLinkCollection links, string self)
         {
             element.Add(new XElement(Atom + "id", id ?? ""), new XElement(Atom + "title", title ?? ""));
             if (updated != DateTime.MinValue)
                 element.Add(new XElement(Atom + "updated", PayloadXml.ToText(updated)));
             if (author != null)
-                element.Add(new XElement(Atom + "author", new XElement(Atom + "name", author.Name ?? ""),
-                    author.Email == null ? null : new XElement(Atom + "email", author.Email)));
+                element.Add(new XElement(Atom + "author", new XElement(Atom + "name", author.Name ?? "")));
             if (!String.IsNullOrEmpty(self) && links.Find(LinkType.Self) == null)
                 element.Add(new XElement(Atom + "link", new XAttribute("rel", "self"), new XAttribute("href", self)));
             foreach (FeedLink link in links)
@@ -212,11 +210,6 @@ namespace Sage.Common.Syndication
                     sdataLink == null || sdataLink.PayloadPath == null ? null : new XAttribute(SData + "payloadPath", sdataLink.PayloadPath),
                     sdataLink == null || sdataLink.Lookup == null ? null : new XAttribute(SData + "lookup", sdataLink.Lookup)));
             }
-            foreach (FeedCategory category in categories)
-                element.Add(new XElement(Atom + "category",
-                    category.Scheme == null ? null : new XAttribute("scheme", category.Scheme),
-                    new XAttribute("term", category.Term ?? ""),
-                    category.Label == null ? null : new XAttribute("label", category.Label)));
         }
 
         public static XElement ToElement(FeedEntry entry)
@@ -227,7 +220,7 @@ namespace Sage.Common.Syndication
         static XElement ToElement(FeedEntry entry, bool root)
         {
             XElement element = new XElement(Atom + "entry", root ? Declarations() : null);
-            AddCommon(element, entry.Id ?? entry.Uri, entry.Title, entry.Updated, entry.Author, entry.Links, entry.Uri, entry.Categories);
+            AddCommon(element, entry.Id ?? entry.Uri, entry.Title, entry.Updated, entry.Author, entry.Links, entry.Uri);
             if (entry.Content != null)
                 element.Add(new XElement(Atom + "content", new XAttribute("type", entry.Content.Type), entry.Content.Text));
             if (entry.UUID != Guid.Empty)
@@ -256,11 +249,8 @@ namespace Sage.Common.Syndication
         public static void LoadFeed(IFeed feed, XElement root)
         {
             feed.Id = (string)root.Element(Atom + "id");
-            feed.Title = (string)root.Element(Atom + "title");
-            feed.Updated = ReadDate(root);
             feed.Author = ReadAuthor(root);
             ReadLinks(root, feed.Links);
-            ReadCategories(root, feed.Categories);
             FeedLink self = feed.Links.Find(LinkType.Self);
             feed.Url = self == null ? null : self.Uri;
             foreach (XElement element in root.Elements(Atom + "entry"))
@@ -278,7 +268,6 @@ namespace Sage.Common.Syndication
             entry.Updated = ReadDate(element);
             entry.Author = ReadAuthor(element);
             ReadLinks(element, entry.Links);
-            ReadCategories(element, entry.Categories);
             FeedLink self = entry.Links.Find(LinkType.Self);
             entry.Uri = self == null ? null : self.Uri;
             XElement content = element.Element(Atom + "content");
@@ -304,7 +293,7 @@ namespace Sage.Common.Syndication
         static FeedAuthor ReadAuthor(XElement element)
         {
             XElement author = element.Element(Atom + "author");
-            return author == null ? null : new FeedAuthor((string)author.Element(Atom + "name")) { Email = (string)author.Element(Atom + "email") };
+            return author == null ? null : new FeedAuthor((string)author.Element(Atom + "name"));
         }
 
         static void ReadLinks(XElement element, FeedLinkCollection links)
@@ -322,12 +311,6 @@ namespace Sage.Common.Syndication
                     result.Type = MediaTypeNames.GetMediaType(type);
                 links.Add(result);
             }
-        }
-
-        static void ReadCategories(XElement element, System.Collections.Generic.List<FeedCategory> categories)
-        {
-            foreach (XElement category in element.Elements(Atom + "category"))
-                categories.Add(new FeedCategory((string)category.Attribute("scheme"), (string)category.Attribute("term"), (string)category.Attribute("label")));
         }
     }
 

@@ -299,13 +299,9 @@ namespace Sage.Common.Syndication
                 _oSegments.RemoveAt(_oSegments.Count - 1);
         }
 
-        public string Host { get { return _strHost; } set { _strHost = value; } }
+        public string Host { get { return _strHost; } }
         public int Port { get { return _iPort; } set { _iPort = value; } }
-        public bool UseSSL
-        {
-            get { return _strScheme == Uri.UriSchemeHttps; }
-            set { _strScheme = value ? Uri.UriSchemeHttps : Uri.UriSchemeHttp; }
-        }
+        public bool UseSSL { get { return _strScheme == Uri.UriSchemeHttps; } }
 
         int ServiceIndex
         {
