@@ -51,13 +51,27 @@ namespace Sage.Common.Syndication
     {
         const string RegistryKey = @"SOFTWARE\Sage\SData\Configuration";
 
-        static int _iPort = Settings.Default.Port;
-        static int _iSSLPort = Settings.Default.SSLPort;
-        static bool _bEnableStandardPort = Settings.Default.EnableStandardPort;
-        static bool _bEnableSSLPort = Settings.Default.EnableSSLPort;
-        static string _strCertificateLookupValue = Settings.Default.CertificateLookupValue;
-        static CertificateLookupType _eCertificateLookupType = Settings.Default.CertificateLookupType;
-        static string _strIPAddress = Settings.Default.IPAddress;
+        static int _iPort = (int)Setting("Port");
+        static int _iSSLPort = (int)Setting("SSLPort");
+        static bool _bEnableStandardPort = (bool)Setting("EnableStandardPort");
+        static bool _bEnableSSLPort = (bool)Setting("EnableSSLPort");
+        static string _strCertificateLookupValue = (string)Setting("CertificateLookupValue");
+        static CertificateLookupType _eCertificateLookupType = (CertificateLookupType)Setting("CertificateLookupType");
+        static string _strIPAddress = (string)Setting("IPAddress");
+
+        /// <summary>
+        /// A setting from the current AppDomain's configuration file (Mono's settings provider reads
+        /// only the entry program's), else from Properties.Settings.
+        /// </summary>
+        static object Setting(string name)
+        {
+            ClientSettingsSection section = ConfigurationManager.GetSection("applicationSettings/" + typeof(Settings).FullName) as ClientSettingsSection;
+            SettingElement element = section == null ? null : section.Settings.Get(name);
+            if (element == null)
+                return Settings.Default[name];
+            Type type = Settings.Default.Properties[name].PropertyType;
+            return System.ComponentModel.TypeDescriptor.GetConverter(type).ConvertFromInvariantString(element.Value.ValueXml.InnerText);
+        }
 
         [ThreadStatic]
         static bool _bUseSSL;
@@ -84,7 +98,7 @@ namespace Sage.Common.Syndication
         {
             get
             {
-                string folder = Settings.Default.SettingsFolder;
+                string folder = (string)Setting("SettingsFolder");
                 if (String.IsNullOrEmpty(folder))
                     folder = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Sage"), "SData");
                 Directory.CreateDirectory(folder);
