@@ -118,20 +118,27 @@ namespace Sage.Integration.Presentation
 				if (request.Response.Serializer is IHtmlSerializer)
 				{
 					// The direct output uses the Response schema, unlike the embedded content,
-					// which uses the Request schema. The HTML is written to the response stream as
-					// UTF-8, and the feed is then cleared even if no HTML was produced.
+					// which uses the Request schema. The HTML becomes the response body in place of
+					// the entry, and the feed is then cleared even if no HTML was produced.
 					string html = GenerateHtml(request, entry, null, PresentationSchemaType.Response);
 					if (!string.IsNullOrEmpty(html))
-						((IHtmlSerializer)request.Response.Serializer).SaveToStream(html, request.Response.Stream, TextEncoding.UTF8);
+					{
+						request.Response.Html = html;
+						request.Response.FeedEntry = null;
+					}
 					// flush the feed and send it back
 					request.Response.Feed = null;
 				}
 				else if (request.Response.Serializer is IXmlSerializer)
 				{
-					// XML is written the same way, but the feed is left in place.
+					// XML becomes the body the same way, in place of the feed and entry.
 					xml = GenerateXml(request, entry, null, PresentationSchemaType.Response);
 					if (!string.IsNullOrEmpty(xml))
-						((IXmlSerializer)request.Response.Serializer).SaveToStream(xml, request.Response.Stream, TextEncoding.UTF8);
+					{
+						request.Response.Xml = xml;
+						request.Response.Feed = null;
+						request.Response.FeedEntry = null;
+					}
 				}
 			}
 		}

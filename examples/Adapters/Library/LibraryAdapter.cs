@@ -1,0 +1,138 @@
+// The adapter writer's part for an object graph (ObjectAdapter): a catalog of authors and books held
+// in memory, served as feeds under /sdata/library/catalog/Authors and /sdata/library/catalog/Books.
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using Sage.Integration.Messaging.Model;
+using Sage.Integration.ObjectAdapter;
+
+namespace Examples.Adapters.Library
+{
+    [RequestPath("library")]
+    [Description("Library (object adapter example)")]
+    public class LibraryAdapter : ObjectAdapter
+    {
+        public LibraryAdapter()
+        {
+            Catalog catalog = new Catalog();
+            catalog.Authors.Add(new Author { Id = "a1", Name = "Mary Shelley" });
+            catalog.Books.Add(new Book { Id = "b1", Title = "Frankenstein", AuthorId = "a1", Year = 1818 });
+            AddRootInstance("catalog", catalog);
+        }
+    }
+
+    public class Catalog
+    {
+        public Catalog()
+        {
+            Authors = new AuthorList();
+            Books = new BookShelf();
+        }
+
+        public AuthorList Authors { get; private set; }
+
+        public BookShelf Books { get; private set; }
+    }
+
+    public class Author
+    {
+        [ObjectIdentifier]
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+    }
+
+    public class Book
+    {
+        [ObjectIdentifier]
+        public string Id { get; set; }
+
+        public string Title { get; set; }
+
+        public string AuthorId { get; set; }
+
+        public int Year { get; set; }
+    }
+
+    /// <summary>
+    /// Found by reflection: the string indexer reaches an author, Post/Put/Delete change the list.
+    /// </summary>
+    public class AuthorList : KeyedCollection<string, Author>
+    {
+        protected override string GetKeyForItem(Author item)
+        {
+            return item.Id;
+        }
+
+        public Author Post(Author author)
+        {
+            Add(author);
+            return author;
+        }
+
+        public Author Put(Author author)
+        {
+            return author;
+        }
+
+        public void Delete(Author author)
+        {
+            Remove(author);
+        }
+    }
+
+    /// <summary>
+    /// Answers through ICollectionOperations: the service asks the shelf for items by key and
+    /// hands it new, changed and removed books.
+    /// </summary>
+    public class BookShelf : ICollectionOperations, IEnumerable<Book>
+    {
+        private readonly Dictionary<string, Book> _oBooks = new Dictionary<string, Book>();
+
+        public Book this[string id]
+        {
+            get { return _oBooks.TryGetValue(id, out Book book) ? book : null; }
+        }
+
+        public Book Add(Book book)
+        {
+            _oBooks[book.Id] = book;
+            return book;
+        }
+
+        public object GetItem(IRequestContext context, string item)
+        {
+            return this[item.Trim('\'')];
+        }
+
+        public object CreateItem(IRequestContext context)
+        {
+            return new Book();
+        }
+
+        public object AddItem(IRequestContext context, object instance)
+        {
+            return Add((Book)instance);
+        }
+
+        public object UpdateItem(IRequestContext context, object instance)
+        {
+            return instance;
+        }
+
+        public void RemoveItem(IRequestContext context, object instance)
+        {
+            _oBooks.Remove(((Book)instance).Id);
+        }
+
+        public IEnumerator<Book> GetEnumerator()
+        {
+            return _oBooks.Values.GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}
