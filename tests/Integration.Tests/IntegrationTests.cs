@@ -1,0 +1,141 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Net;
+using System.Text;
+using Sage.Common.Syndication;
+using Sage.Integration.Adapter;
+using Sage.Integration.Messaging;
+using Sage.Integration.Messaging.Model;
+using Sage.Integration.Server;
+using Xunit;
+
+namespace Integration.Tests
+{
+    /// <summary>An adapter for the installation tests: its application path is "testapp".</summary>
+    [Application("testapp")]
+    [Description("Test adapter")]
+    public class TestAdapter : Sage.Integration.Adapter.Adapter
+    {
+    }
+
+    [RequestPath("items")]
+    public class ItemsRequest
+    {
+        [GetRequestTarget]
+        public string GetItems()
+        {
+            return "<items/>";
+        }
+    }
+
+    /// <summary>One integration server for all tests, started as the service starts it.</summary>
+    public class ServerFixture : IDisposable
+    {
+        public readonly IntegrationServer Server = new IntegrationServer();
+        public readonly IMessagingService Messaging;
+
+        public ServerFixture()
+        {
+            Server.Start(new string[0]);
+            Messaging = (IMessagingService)Server.GetService(typeof(IMessagingService));
+        }
+
+        public void Dispose()
+        {
+            Server.Stop();
+        }
+    }
+
+    /// <summary>The client side of a request as the HTTP host hands it over: an application user agent, no body.</summary>
+    public class Client : IProtocolRequest, IBrowserCapabilities
+    {
+        public RequestVerb Verb { get { return RequestVerb.None; } }
+        public SDataUri Uri { get { return null; } }
+        public IUserAuthentication User { get { return null; } }
+        public IBrowserCapabilities Browser { get { return this; } }
+        public Stream Stream { get; set; }
+        public MediaType ContentType { get { return MediaType.None; } }
+        public IProtocolResponse Response { get { return null; } }
+        public string GetKnownRequestHeader(HttpRequestHeader index) { return null; }
+        public string GetUnknownRequestHeader(string name) { return null; }
+        public UserAgentType UserAgentType { get { return UserAgentType.Application; } }
+        public string Product { get { return "Integration.Tests"; } }
+        public System.Web.HttpBrowserCapabilities Capabilities { get { return null; } }
+    }
+
+    public class IntegrationTests : IClassFixture<ServerFixture>
+    {
+        private readonly ServerFixture _oFixture;
+
+        public IntegrationTests(ServerFixture fixture)
+        {
+            _oFixture = fixture;
+        }
+
+        private HttpStatusCode Send(RequestVerb verb, string path, MediaType accept, out string body)
+        {
+            MemoryStream stream = new MemoryStream();
+            SDataUri uri = new SDataUri();
+            uri.BuildLocalPath(path);
+            ProtocolRequest request = new ProtocolRequest(uri, new Client(), accept, stream) { Verb = verb };
+            _oFixture.Messaging.Process(request);
+            body = Encoding.UTF8.GetString(stream.ToArray());
+            return ((IProtocolResponse)request).StatusCode;
+        }
+
+        [Fact]
+        public void SystemRequestListsTheRequestTargets()
+        {
+            string body;
+            Assert.True(Send(RequestVerb.Get, "$system", MediaType.Xml, out body) == HttpStatusCode.OK, body);
+            Assert.Contains("endPointBag", body);
+            Assert.Contains("$system/adapters", body);
+        }
+
+        [Fact]
+        public void UnknownPathIsNotFoundWithADiagnosis()
+        {
+            string body;
+            Assert.Equal(HttpStatusCode.NotFound, Send(RequestVerb.Get, "nosuchapp/-/nothing", MediaType.Atom, out body));
+            Assert.Contains("diagnosis", body);
+            Assert.Contains("nosuchapp", body);
+        }
+
+        [Fact]
+        public void InstalledAdapterIsSavedListedAndRouted()
+        {
+            AdapterInstallation.Current.Install(typeof(TestAdapter), true);
+
+            // Read back from the endpoints file by a fresh registry.
+            AdapterInstallation.InstalledAdapters fromFile = new AdapterInstallation.InstalledAdapters();
+            fromFile.Load();
+            InstalledAdapter adapter = fromFile.Adapters.Find(a => a.Type == typeof(TestAdapter).FullName);
+            Assert.NotNull(adapter);
+            Assert.Contains(adapter.EndPoints, e => e.Url == "testapp/items" && e.Verb == RequestVerb.Get);
+
+            string body;
+            Assert.True(Send(RequestVerb.Get, "$system/adapters", MediaType.Atom, out body) == HttpStatusCode.OK, body);
+            Assert.Contains("<feed", body);
+            Assert.Contains("Test adapter", body);
+
+            // Dispatched to the adapter, then to its request target.
+            Assert.True(Send(RequestVerb.Get, "testapp/items", MediaType.Xml, out body) == HttpStatusCode.OK, body);
+            Assert.Contains("<items", body);
+        }
+
+        [Fact]
+        public void PathsRouteByPredicatesAndPrefixes()
+        {
+            string body;
+            Assert.True(Send(RequestVerb.Get, "$schemas(ResourceList)", MediaType.Xslt, out body) == HttpStatusCode.OK, body);
+            Assert.Contains("xsl:stylesheet", body);
+            Assert.Contains("<style", body);
+
+            AdapterInstallation.Current.Install(typeof(TestAdapter), true);
+            SDataUri uri = new SDataUri("http://localhost:5493/sdata/testapp/items('1')/lines");
+            Assert.Equal(typeof(TestAdapter).FullName, AdapterInstallation.Current[uri.DirectPath].Type);
+            Assert.Null(AdapterInstallation.Current[new SDataUri("http://localhost:5493/sdata/otherapp/items").DirectPath]);
+        }
+    }
+}
