@@ -131,6 +131,7 @@ namespace Integration.Tests
             Assert.True(Send(RequestVerb.Get, "$schemas(ResourceList)", MediaType.Xslt, out body) == HttpStatusCode.OK, body);
             Assert.Contains("xsl:stylesheet", body);
             Assert.Contains("<style", body);
+            Assert.True(Send(RequestVerb.Get, "$schemas(NoSuchList)", MediaType.Xslt, out body) == HttpStatusCode.NotFound, body);
 
             AdapterInstallation.Current.Install(typeof(TestAdapter), true);
             SDataUri uri = new SDataUri("http://localhost:5493/sdata/testapp/items('1')/lines");

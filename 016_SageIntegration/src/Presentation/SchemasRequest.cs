@@ -44,7 +44,7 @@ namespace Sage.Integration.Presentation
 			Sage.Common.Syndication.MediaType mediaType = request.Response.ContentType;
 
 			if (mediaType != Sage.Common.Syndication.MediaType.XSL)
-				throw new DiagnosesException(Severity.Error, String.Format(Resources.ErrorUnknownSchema, resource), DiagnosisCode.UnknownResource, HttpStatusCode.NotFound);
+				throw new DiagnosesException(Severity.Error, String.Format(Resources.ErrorUnknownSchema, resource, SchemasPath), DiagnosisCode.UnknownResource, HttpStatusCode.NotFound);
 
 			string resourceKey = resource + "_xslt";
 			string output = XSLCSSMergeManager.GetOutput(resourceKey, Default_CSS);
@@ -53,7 +53,7 @@ namespace Sage.Integration.Presentation
 				output = XSLCSSMergeManager.GenerateOutput(resourceKey, Sage.Integration.Server.Properties.Resources.ResourceManager.GetString(resourceKey), Default_CSS, Sage.Integration.Server.Properties.Resources.Default_css);
 
 			if (output == null)
-				throw new DiagnosesException(Severity.Error, String.Format(Sage.Integration.Server.Properties.Resources.ErrorUnknownSchema, resourceKey), DiagnosisCode.UnknownResource, HttpStatusCode.NotFound);
+				throw new DiagnosesException(Severity.Error, String.Format(Sage.Integration.Server.Properties.Resources.ErrorUnknownSchema, resourceKey, SchemasPath), DiagnosisCode.UnknownResource, HttpStatusCode.NotFound);
 
 			TextSerializer serializer = new TextSerializer();
 			serializer.SaveToStream(output, request.Response.Stream, Sage.Common.Syndication.TextEncoding.Utf8);
