@@ -54,7 +54,7 @@ namespace BRARETEC.Backup.ViewModel
             base.InitialiseFilter(collection);
 
             // The cast throws if DateFilter holds no value when the filter is set up.
-            FilterSetter.SetDateFilter<AccountsAdminDataService.Model.CheckDataItem>((DateTime)DateFilter, collection, "DateAndTime");
+            FilterSetter.SetDateFilter<AccountsAdminDataService.Model.CheckDataItem>((DateFilterEnum)DateFilter, collection, "DateAndTime");
         }
 
         public override EnumInfo<DeletionEnum> SelectedDeletionOption

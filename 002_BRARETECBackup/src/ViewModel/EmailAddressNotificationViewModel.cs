@@ -294,7 +294,7 @@ namespace BRARETEC.Backup.ViewModel
         private void OnFinishedSave(ServiceResultMessageEnum res)
         {
             // If OK
-            if (res == ServiceResultMessageEnum.Success_OK)
+            if (res == ServiceResultMessageEnum.Success)
             {
                 // Hide the window
                 CancelCommand.Execute(null);
@@ -388,7 +388,7 @@ namespace BRARETEC.Backup.ViewModel
 
                     IsSaving = false;
 
-                    // Runs after IsSaving is cleared, and closes the window only on Success_OK; on
+                    // Runs after IsSaving is cleared, and closes the window only on Success; on
                     // failure the window stays open.
                     OnFinishedSave(res);
 
