@@ -43,6 +43,7 @@ namespace Integration.Tests
 
         public void Dispose()
         {
+            AdapterInstallation.Current.Uninstall(typeof(TestAdapter).Assembly.FullName, typeof(TestAdapter).FullName);
             Server.Stop();
         }
     }
