@@ -544,7 +544,7 @@ namespace Sage.Integration.ObjectAdapter
 
             oIL.Emit(OpCodes.Ldarg_1); // Push parameter 2 (requestContext) on the Evaluation stack
             oIL.Emit(OpCodes.Castclass, typeof(IRequestContext));
-            oIL.Emit(OpCodes.Call, _oIRequestContext_Instance); // Push context.Instance on the Evaluation stack
+            oIL.Emit(OpCodes.Callvirt, _oIRequestContext_Instance); // Push context.Instance on the Evaluation stack
 
             foreach (ParameterInfo oParameterInfo in oInstanceMethod.GetParameters())
             {
@@ -556,7 +556,7 @@ namespace Sage.Integration.ObjectAdapter
                     oIL.Emit(OpCodes.Ldarg_1);
                     oIL.Emit(OpCodes.Ldtoken, oParameterInfo.ParameterType); // Push parameter Type on the Evaluation stack
                     oIL.Emit(OpCodes.Call, _oGetTypeFromHandle); // Get Type Value
-                    oIL.Emit(OpCodes.Call, _oIRequestContext_GetRequestContents); // Push context.GetRequestContents(type) on the Evaluation stack
+                    oIL.Emit(OpCodes.Callvirt, _oIRequestContext_GetRequestContents); // Push context.GetRequestContents(type) on the Evaluation stack
                     oIL.Emit(OpCodes.Castclass, oParameterInfo.ParameterType);
                 }
                 else
@@ -564,7 +564,7 @@ namespace Sage.Integration.ObjectAdapter
                     // Push parameter 2 (requestContext) on the Evaluation stack
                     oIL.Emit(OpCodes.Ldarg_1);
                     oIL.Emit(OpCodes.Ldstr, oParameterInfo.Name); // Push parameter name on the Evaluation stack
-                    oIL.Emit(OpCodes.Call, _oIRequestContext_GetArgument); // Push context.GetArgument(name) on the Evaluation stack
+                    oIL.Emit(OpCodes.Callvirt, _oIRequestContext_GetArgument); // Push context.GetArgument(name) on the Evaluation stack
                 }
             }
 
@@ -958,25 +958,26 @@ namespace Sage.Integration.ObjectAdapter
             // entry, then a constructor of the object, then a parameterless create method.
             if (typeof(IObjectOperations).IsAssignableFrom(_oType))
             {
-                oIL.Emit(OpCodes.Ldarg_1); // Load context
                 oIL.Emit(OpCodes.Ldarg_1);
-                oIL.Emit(OpCodes.Call, _oIRequestContext_Instance); // Load Instance of context
+                oIL.Emit(OpCodes.Callvirt, _oIRequestContext_Instance); // Load Instance of context
                 oIL.Emit(OpCodes.Castclass, typeof(IObjectOperations));
-                oIL.Emit(OpCodes.Call, _oIObjectOperations_CreateObject); // context.Instance.CreateObject(context)
+                oIL.Emit(OpCodes.Ldarg_1); // Load context
+                oIL.Emit(OpCodes.Callvirt, _oIObjectOperations_CreateObject); // context.Instance.CreateObject(context)
             }
             else if (typeof(ICollectionOperations).IsAssignableFrom(_oType))
             {
-                oIL.Emit(OpCodes.Ldarg_1); // Load context
                 oIL.Emit(OpCodes.Ldarg_1);
-                oIL.Emit(OpCodes.Call, _oIRequestContext_Instance); // Load Instance of context
+                oIL.Emit(OpCodes.Callvirt, _oIRequestContext_Instance); // Load Instance of context
                 oIL.Emit(OpCodes.Castclass, typeof(ICollectionOperations));
-                oIL.Emit(OpCodes.Call, _oICollectionOperations_CreateItem); // context.Instance.CreateItem(context)
+                oIL.Emit(OpCodes.Ldarg_1); // Load context
+                oIL.Emit(OpCodes.Callvirt, _oICollectionOperations_CreateItem); // context.Instance.CreateItem(context)
             }
             else if (typeof(IObjectOperations).IsAssignableFrom(_oFeedEntryType))
             {
                 oIL.Emit(OpCodes.Ldarg_2); // Load feedEntry
                 oIL.Emit(OpCodes.Castclass, typeof(IObjectOperations));
-                oIL.Emit(OpCodes.Call, _oIObjectOperations_CreateObject); // feedEntry.CreateObject(context)
+                oIL.Emit(OpCodes.Ldarg_1); // Load context
+                oIL.Emit(OpCodes.Callvirt, _oIObjectOperations_CreateObject); // feedEntry.CreateObject(context)
             }
             else
             {

@@ -100,6 +100,15 @@ namespace Examples.Adapters.Library
             return book;
         }
 
+        /// <summary>
+        /// A service operation: POST .../Books/$service/Copy?id=b1&amp;newId=b9.
+        /// </summary>
+        public Book Copy(string id, string newId)
+        {
+            Book book = this[id];
+            return Add(new Book { Id = newId, Title = book.Title, AuthorId = book.AuthorId, Year = book.Year });
+        }
+
         public object GetItem(IRequestContext context, string item)
         {
             return this[item.Trim('\'')];
