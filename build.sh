@@ -8,9 +8,11 @@ for mk in stubs/*/Makefile; do [ -f "$mk" ] && { make -s -C "$(dirname "$mk")" |
 dotnet build Backend.slnx -nologo -v q -clp:ErrorsOnly || exit 1
 [ "${1:-}" = test ] || exit 0
 runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+# Windows Forms code (014's client reads Form.ActiveForm) needs an X display: give it Xvfb when there is none.
+xvfb=""; [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null && xvfb="xvfb-run -a"
 passed=0; failed=0; rc=0
 for dll in tests/*/bin/Debug/net48/*.Tests.dll; do
-  out=$(cd "$(dirname "$dll")" && mono "$runner" "$(basename "$dll")" -noshadow -parallel none 2>&1); r=$?
+  out=$(cd "$(dirname "$dll")" && $xvfb mono "$runner" "$(basename "$dll")" -noshadow -parallel none 2>&1); r=$?
   echo "$out"
   sum=$(echo "$out" | grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' | tail -1)
   t=$(echo "$sum" | sed -E 's/Total: ([0-9]+).*/\1/'); e=$(echo "$sum" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
