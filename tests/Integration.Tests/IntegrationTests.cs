@@ -48,7 +48,7 @@ namespace Integration.Tests
         }
     }
 
-    /// <summary>The client side of a request as the HTTP host hands it over: an application user agent, no body.</summary>
+    /// <summary>The client side of a request as the HTTP host hands it over: an application user agent, the body and its media type.</summary>
     public class Client : IProtocolRequest, IBrowserCapabilities
     {
         public RequestVerb Verb { get { return RequestVerb.None; } }
@@ -56,7 +56,7 @@ namespace Integration.Tests
         public IUserAuthentication User { get { return null; } }
         public IBrowserCapabilities Browser { get { return this; } }
         public Stream Stream { get; set; }
-        public MediaType ContentType { get { return MediaType.None; } }
+        public MediaType ContentType { get; set; }
         public IProtocolResponse Response { get { return null; } }
         public string GetKnownRequestHeader(HttpRequestHeader index) { return null; }
         public string GetUnknownRequestHeader(string name) { return null; }
@@ -76,10 +76,15 @@ namespace Integration.Tests
 
         private HttpStatusCode Send(RequestVerb verb, string path, MediaType accept, out string body)
         {
+            return Send(verb, path, accept, new Client { ContentType = MediaType.None }, out body);
+        }
+
+        private HttpStatusCode Send(RequestVerb verb, string path, MediaType accept, Client client, out string body)
+        {
             MemoryStream stream = new MemoryStream();
             SDataUri uri = new SDataUri();
             uri.BuildLocalPath(path);
-            ProtocolRequest request = new ProtocolRequest(uri, new Client(), accept, stream) { Verb = verb };
+            ProtocolRequest request = new ProtocolRequest(uri, client, accept, stream) { Verb = verb };
             _oFixture.Messaging.Process(request);
             body = Encoding.UTF8.GetString(stream.ToArray());
             return ((IProtocolResponse)request).StatusCode;
@@ -106,7 +111,11 @@ namespace Integration.Tests
         [Fact]
         public void InstalledAdapterIsSavedListedAndRouted()
         {
-            AdapterInstallation.Current.Install(typeof(TestAdapter), true);
+            string xml = "<adapter xmlns=\"http://schemas.sage.com/sage.integration/2008\"><assembly>" + typeof(TestAdapter).Assembly.FullName +
+                "</assembly><type>" + typeof(TestAdapter).FullName + "</type><path>" + typeof(TestAdapter).Assembly.Location + "</path></adapter>";
+            Client poster = new Client { ContentType = MediaType.Xml, Stream = new MemoryStream(Encoding.UTF8.GetBytes(xml)) };
+            string body;
+            Assert.True(Send(RequestVerb.Post, "$system/adapters", MediaType.Xml, poster, out body) == HttpStatusCode.Created, body);
 
             // Read back from the endpoints file by a fresh registry.
             AdapterInstallation.InstalledAdapters fromFile = new AdapterInstallation.InstalledAdapters();
@@ -115,12 +124,13 @@ namespace Integration.Tests
             Assert.NotNull(adapter);
             Assert.Contains(adapter.EndPoints, e => e.Url == "testapp/items" && e.Verb == RequestVerb.Get);
 
-            string body;
             Assert.True(Send(RequestVerb.Get, "$system/adapters", MediaType.Atom, out body) == HttpStatusCode.OK, body);
             Assert.Contains("<feed", body);
             Assert.Contains("Test adapter", body);
 
-            // Dispatched to the adapter, then to its request target.
+            // Dispatched to the adapter, then to its request target once its end points are enabled.
+            Assert.Equal(HttpStatusCode.Forbidden, Send(RequestVerb.Get, "testapp/items", MediaType.Xml, out body));
+            Assert.True(Send(RequestVerb.Put, "$system/registry/endpoints/$service/enable", MediaType.Xml, out body) == HttpStatusCode.OK, body);
             Assert.True(Send(RequestVerb.Get, "testapp/items", MediaType.Xml, out body) == HttpStatusCode.OK, body);
             Assert.Contains("<items", body);
         }
