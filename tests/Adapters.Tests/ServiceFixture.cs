@@ -31,7 +31,7 @@ namespace Adapters.Tests
 
         public static string AdapterXml(Type type)
         {
-            return "<adapter xmlns=\"http://schemas.sage.com/sage.integration/2008\"><assembly>" + type.Assembly.GetName().Name
+            return "<adapter xmlns=\"http://schemas.sage.com/sage.integration/2008\"><assembly>" + type.Assembly.FullName
                 + "</assembly><type>" + type.FullName + "</type><path>" + type.Assembly.Location + "</path></adapter>";
         }
 

@@ -95,7 +95,7 @@ namespace Sage.Integration.ObjectAdapter
 			_oIObjectOperations_GetObjectFromPath = _oType.GetMethod("GetObjectFromPath", _oBindingFlags);
 			_oIObjectOperations_AddObject = _oType.GetMethod("AddObject", _oBindingFlags);
 			_oIObjectOperations_UpdateObject = _oType.GetMethod("UpdateObject", _oBindingFlags);
-			_oIObjectOperations_RemoveObject = _oType.GetMethod("UpdateObject", _oBindingFlags);
+			_oIObjectOperations_RemoveObject = _oType.GetMethod("RemoveObject", _oBindingFlags);
 
 			_oString_IsNullOrEmpty = typeof(String).GetMethod("IsNullOrEmpty", BindingFlags.Public | BindingFlags.Static);
 		}

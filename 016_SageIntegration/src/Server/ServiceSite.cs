@@ -22,6 +22,13 @@ namespace Sage.Integration.Server
 		private IService _oService;
 
 		/// <summary>
+		/// The site whose hosted service is being asked on this thread; a hosted service that
+		/// comes back to that same site has not got the service.
+		/// </summary>
+		[ThreadStatic]
+		private static ServiceSite _oAskingSite;
+
+		/// <summary>
 		/// Initializes a new instance of the <see cref="ServiceSite"/> class.
 		/// </summary>
 		/// <param name="service">The service to associate with this site.</param>
@@ -72,8 +79,19 @@ namespace Sage.Integration.Server
 				return null;
 			}
 			// The site delegates to the service it hosts, so a request for any type is answered by
-			// that service's own GetService.
-			return _oService.GetService(serviceType);
+			// that service's own GetService, unless that service is already asking this site.
+			if (_oAskingSite == this)
+				return null;
+			ServiceSite outer = _oAskingSite;
+			_oAskingSite = this;
+			try
+			{
+				return _oService.GetService(serviceType);
+			}
+			finally
+			{
+				_oAskingSite = outer;
+			}
 		}
 	}
 }

@@ -107,7 +107,12 @@ namespace Examples.Adapters.Contacts
             IList list = (IList)parent.Payload;
             for (int i = 0; i < list.Count; i++)
                 if (((IIdentified)list[i]).Id == ((IIdentified)instance.Payload).Id)
+                {
+                    // The company's contacts are not part of its payload; keep them.
+                    if (instance.Payload is Company)
+                        ((Company)instance.Payload).Contacts = ((Company)list[i]).Contacts;
                     list[i] = instance.Payload;
+                }
             return instance;
         }
 
