@@ -1129,17 +1129,17 @@ namespace Sage.Integration.ObjectAdapter
                 oIL.Emit(OpCodes.Castclass, typeof(IObjectOperations));
                 oIL.Emit(OpCodes.Ldarg_1); // Load context
                 oIL.Emit(OpCodes.Ldarg_2); // Load component
-                oIL.Emit(OpCodes.Call, _oIObjectOperations_GetObjectIdentifier); // Load feedEntry.GetObjectIdentifier(context, component)
+                oIL.Emit(OpCodes.Callvirt, _oIObjectOperations_GetObjectIdentifier); // Load feedEntry.GetObjectIdentifier(context, component)
             }
             else if (typeof(IObjectOperations).IsAssignableFrom(_oObjectType))
             {
                 oIL.Emit(OpCodes.Ldarg_1); // Load context
-                oIL.Emit(OpCodes.Call, _oIRequestContext_Instance); // Load Instance of context
+                oIL.Emit(OpCodes.Callvirt, _oIRequestContext_Instance); // Load Instance of context
 
                 oIL.Emit(OpCodes.Castclass, typeof(IObjectOperations));
                 oIL.Emit(OpCodes.Ldarg_1); // Load context
                 oIL.Emit(OpCodes.Ldarg_2); // Load component
-                oIL.Emit(OpCodes.Call, _oIObjectOperations_GetObjectIdentifier); // context.Instance.GetObjectIdentifier(context, component)
+                oIL.Emit(OpCodes.Callvirt, _oIObjectOperations_GetObjectIdentifier); // context.Instance.GetObjectIdentifier(context, component)
             }
             else
             {
