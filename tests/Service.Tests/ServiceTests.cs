@@ -150,6 +150,7 @@ namespace Service.Tests
 
             Assert.Equal(HttpStatusCode.Unauthorized, _oService.Send("GET", https + "crm/contacts/-/contacts", null, out string challenge));
             Assert.Contains("Basic realm=\"sdata\"", challenge);
+            Assert.Equal(HttpStatusCode.OK, _oService.Send("GET", https + "crm/contacts/-/contacts", null, out _, setup: r => r.Credentials = new NetworkCredential("manager", _strPassword)));
             Assert.Equal(HttpStatusCode.OK, _oService.Send("GET", https + "crm/contacts/-/contacts?username=manager&password=" + _strPassword, null, out _));
         }
     }
