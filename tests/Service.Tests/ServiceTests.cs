@@ -98,10 +98,18 @@ namespace Service.Tests
         [Fact]
         public void RegistryEndPointsAreFilteredDisabledAndEnabled()
         {
+            const string Crm = "endPointType eq 'application' and applicationName eq 'crm'";
+            Func<string, HttpStatusCode> put = method =>
+            {
+                SDataUri uri = Uri("$system", "registry", "endpoints");
+                uri.ServiceMethod = method;
+                uri.Where = Crm;
+                return new SDataRequest(uri.Uri, RequestVerb.Update).Send();
+            };
             Func<bool> crm = () =>
             {
                 SDataUri uri = Uri("$system", "registry", "endpoints");
-                uri.Where = "endPointType eq 'application' and applicationName eq 'crm'";
+                uri.Where = Crm;
                 EndPointFeed feed = new EndPointFeed();
                 Assert.Equal(HttpStatusCode.OK, new SDataRequest(uri.Uri).RequestFeed(feed));
                 return ((EndPointEntry)Assert.Single(feed.Entries)).IsBrowsable;
@@ -114,10 +122,10 @@ namespace Service.Tests
             _oService.Send("GET", "$system/registry/endpoints", null, out string all);
             Assert.Contains("<applicationName>crm</applicationName>", all);
 
-            Assert.Equal(HttpStatusCode.OK, _oService.Send("PUT", "$system/registry/endpoints/$service/disable?where=applicationName%20eq%20'crm'", "", out _));
+            Assert.Equal(HttpStatusCode.OK, put("disable"));
             Assert.False(crm());
             Assert.DoesNotContain(true, saved());
-            Assert.Equal(HttpStatusCode.OK, _oService.Send("PUT", "$system/registry/endpoints/$service/enable?where=applicationName%20eq%20'crm'", "", out _));
+            Assert.Equal(HttpStatusCode.OK, put("enable"));
             Assert.True(crm());
             Assert.DoesNotContain(false, saved());
         }
