@@ -52,6 +52,9 @@ namespace Service.Tests
                 Assert.False(_oService.HasExited || i > 300, "The service did not start: " + _oErrors);
                 Thread.Sleep(100);
             }
+            // The example adapter that asks for credentials, installed through $system/adapters and enabled through the registry.
+            Assert.Equal(HttpStatusCode.Created, Send("POST", "$system/adapters", AdapterXml(typeof(Examples.Adapters.Contacts.ContactsAdapter)), out _));
+            Assert.Equal(HttpStatusCode.OK, Send("PUT", "$system/registry/endpoints/$service/enable", "", out _));
         }
 
         /// <summary>A new run folder: the service's files in its "Sage SData" folder.</summary>

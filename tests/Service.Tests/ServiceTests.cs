@@ -26,11 +26,6 @@ namespace Service.Tests
         public ServiceTests(ServiceFixture service)
         {
             _oService = service;
-            if (!_oService.Send("GET", "$system/adapters", null, out string adapters).Equals(HttpStatusCode.OK) || !adapters.Contains(typeof(ContactsAdapter).FullName))
-            {
-                Assert.Equal(HttpStatusCode.Created, _oService.Send("POST", "$system/adapters", ServiceFixture.AdapterXml(typeof(ContactsAdapter)), out _));
-                Assert.Equal(HttpStatusCode.OK, _oService.Send("PUT", "$system/registry/endpoints/$service/enable", "", out _));
-            }
         }
 
         private SDataUri Uri(params string[] path)
