@@ -14,16 +14,16 @@ namespace Adapters.Tests
     /// </summary>
     public class ServiceFixture : IDisposable
     {
-        public const string Contacts = "crm/contacts/-/";
-        private readonly IntegrationServer _oIntegration;
+        public static readonly ICredentials Manager = new NetworkCredential("manager", "example");
+        public readonly IntegrationServer Server;
         private readonly Sage.Common.Web.Server.Server _oWeb;
 
         public ServiceFixture()
         {
-            _oIntegration = new IntegrationServer();
-            _oIntegration.Start(null);
-            _oWeb = new Sage.Common.Web.Server.Server(IPAddress.Loopback, _oIntegration.Port, _oIntegration.Server,
-                AppDomain.CurrentDomain.BaseDirectory, typeof(Sage.SData.Service.Host), _oIntegration.GetService(typeof(IMessagingService)));
+            Server = new IntegrationServer();
+            Server.Start(null);
+            _oWeb = new Sage.Common.Web.Server.Server(IPAddress.Loopback, Server.Port, Server.Server,
+                AppDomain.CurrentDomain.BaseDirectory, typeof(Sage.SData.Service.Host), Server.GetService(typeof(IMessagingService)));
             _oWeb.Start();
             Install(typeof(Examples.Adapters.Library.LibraryAdapter));
             Install(typeof(Examples.Adapters.Contacts.ContactsAdapter));
@@ -35,15 +35,19 @@ namespace Adapters.Tests
                 + "</assembly><type>" + type.FullName + "</type><path>" + type.Assembly.Location + "</path></adapter>";
         }
 
+        /// <summary>
+        /// Installs the adapter, then enables its end points (an installed adapter starts disabled).
+        /// </summary>
         public void Install(Type type)
         {
-            Assert.Equal(HttpStatusCode.Created, Send("POST", "$system/adapters", AdapterXml(type), "application/xml", out _));
-            Assert.Equal(HttpStatusCode.OK, Send("PUT", "$system/registry/endpoints/$service/enable", null, null, out _));
+            Assert.Equal(HttpStatusCode.Created, Send("POST", "$system/adapters", AdapterXml(type), "application/xml").Status);
+            Assert.Equal(HttpStatusCode.OK, Send("PUT", "$system/registry/endpoints/$service/enable").Status);
         }
 
-        public HttpStatusCode Send(string verb, string path, string body, string contentType, out string response, ICredentials credentials = null)
+        public Reply Send(string verb, string path, string body = null, string contentType = "application/atom+xml", ICredentials credentials = null)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://localhost:" + _oIntegration.Port + "/sdata/" + path);
+            string url = path.StartsWith("http") ? path : "http://localhost:" + Server.Port + "/sdata/" + path;
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = verb;
             request.Credentials = credentials;
             if (body != null)
@@ -58,16 +62,20 @@ namespace Adapters.Tests
             catch (WebException e) when (e.Response != null) { answer = (HttpWebResponse)e.Response; }
             using (answer)
             using (StreamReader reader = new StreamReader(answer.GetResponseStream()))
-            {
-                response = reader.ReadToEnd();
-                return answer.StatusCode;
-            }
+                return new Reply { Status = answer.StatusCode, Body = reader.ReadToEnd(), Location = answer.Headers["Location"] };
         }
 
         public void Dispose()
         {
             _oWeb.Stop();
-            _oIntegration.Stop();
+            Server.Stop();
         }
+    }
+
+    public class Reply
+    {
+        public HttpStatusCode Status;
+        public string Body;
+        public string Location;
     }
 }

@@ -55,10 +55,16 @@ namespace Examples.Adapters.Library
     }
 
     /// <summary>
-    /// Found by reflection: the string indexer reaches an author, Post/Put/Delete change the list.
+    /// Found by reflection: the string indexer reaches an author (null for none), Post/Put/Delete
+    /// change the list.
     /// </summary>
     public class AuthorList : KeyedCollection<string, Author>
     {
+        public new Author this[string id]
+        {
+            get { return Contains(id) ? base[id] : null; }
+        }
+
         protected override string GetKeyForItem(Author item)
         {
             return item.Id;
