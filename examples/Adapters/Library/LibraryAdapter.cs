@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using Sage.Integration.Adapter;
 using Sage.Integration.Messaging.Model;
 using Sage.Integration.ObjectAdapter;
 
@@ -18,6 +19,18 @@ namespace Examples.Adapters.Library
             catalog.Authors.Add(new Author { Id = "a1", Name = "Mary Shelley" });
             catalog.Books.Add(new Book { Id = "b1", Title = "Frankenstein", AuthorId = "a1", Year = 1818 });
             AddRootInstance("catalog", catalog);
+        }
+    }
+
+    /// <summary>
+    /// Lets installutil install the adapter (and uninstall it with /u).
+    /// </summary>
+    [RunInstaller(true)]
+    public class LibraryAdapterInstaller : AdapterInstaller
+    {
+        public LibraryAdapterInstaller()
+            : base(typeof(LibraryAdapter))
+        {
         }
     }
 
