@@ -79,6 +79,9 @@ namespace Adapters.Tests
         {
             Assert.Contains("<name>Analytical Engines</name>", _oService.Send("GET", Contacts + "companies", credentials: ServiceFixture.Manager).Body);
             Assert.Contains("<td>Ada Lovelace</td>", _oService.Send("GET", Contacts + "contacts('p1')?format=html", credentials: ServiceFixture.Manager).Body);
+            Reply xml = _oService.Send("GET", Contacts + "companies('c1')?format=xml", credentials: ServiceFixture.Manager);
+            Assert.Contains("<label label=\"name\" item=\"2\">Analytical Engines</label>", xml.Body);
+            Assert.DoesNotContain("<entry", xml.Body);
             Assert.Contains("<name>Ada Lovelace</name>", _oService.Send("GET", Contacts + "companies('c1')/Contacts", credentials: ServiceFixture.Manager).Body);
             Assert.Contains("sme:pluralName=\"companies\"", _oService.Send("GET", Contacts + "companies/$schema", credentials: ServiceFixture.Manager).Body);
         }
