@@ -58,6 +58,7 @@ namespace Sage.Common.Syndication
         static string _strCertificateLookupValue = (string)Setting("CertificateLookupValue");
         static CertificateLookupType _eCertificateLookupType = (CertificateLookupType)Setting("CertificateLookupType");
         static string _strIPAddress = (string)Setting("IPAddress");
+        static string _strSettingsFolder = (string)Setting("SettingsFolder");
 
         /// <summary>
         /// A setting from the current AppDomain's configuration file (Mono's settings provider reads
@@ -98,7 +99,7 @@ namespace Sage.Common.Syndication
         {
             get
             {
-                string folder = (string)Setting("SettingsFolder");
+                string folder = _strSettingsFolder;
                 if (String.IsNullOrEmpty(folder))
                     folder = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Sage"), "SData");
                 Directory.CreateDirectory(folder);

@@ -435,6 +435,7 @@ namespace Sage.Integration.Adapter
 
                     if (disposable != null) disposable.Dispose();
 
+                    RequestTargetRegistration.Current.Unregister(_oAdapter.GetType().Assembly.FullName);
                     _oAdapter = null;
                 }
 

@@ -1189,8 +1189,9 @@ namespace Sage.Integration.ObjectAdapter
                 // Replace the single instance id in the collection id
                 SDataSystemUri oInstanceUri = new SDataSystemUri(strCollectionId);
                 // The last path segment gets the id as predicate, e.g. ".../accounts" with id 5
-                // becomes ".../accounts('5')".
-                oInstanceUri.PathSegments[oInstanceUri.PathSegments.Length - 1].Predicate = "'" + id.ToString() + "'";
+                // becomes ".../accounts('5')"; an id that OnPostGetFeedEntry already quoted stays as it is.
+                string strPredicate = id.ToString();
+                oInstanceUri.PathSegments[oInstanceUri.PathSegments.Length - 1].Predicate = strPredicate.StartsWith("'") ? strPredicate : "'" + strPredicate + "'";
 
                 strId = oInstanceUri.ToString();
             }
