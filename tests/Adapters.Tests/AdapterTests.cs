@@ -28,7 +28,13 @@ namespace Adapters.Tests
         [Fact]
         public void UninstalledAdapterLeavesRegistryAndPath()
         {
-            Assert.Contains("/sdata/library</url>", _oService.Send("GET", "$system/registry/endpoints?includeContent=false").Body);
+            string registry = _oService.Send("GET", "$system/registry/endpoints?includeContent=false").Body;
+            Assert.Contains("/sdata/library</url>", registry);
+            Assert.Contains("/sdata/library/$endPoints</url>", registry);
+            string sites = _oService.Send("GET", "$system/registry/endpoints?where=endPointType eq 'WebSite'").Body;
+            Assert.Contains("<endPointType>WebSite</endPointType>", sites);
+            Assert.Contains("<applicationName>library</applicationName>", sites);
+            Assert.DoesNotContain("<endPointType>ResourceOperation</endPointType>", sites);
             try
             {
                 Assert.Equal(HttpStatusCode.OK, _oService.Send("DELETE", "$system/adapters", ServiceFixture.AdapterXml(typeof(LibraryAdapter)), "application/xml").Status);

@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using Sage.Common.Syndication;
 using Sage.Integration.Adapter;
 using Sage.Integration.Messaging.Model;
 using Sage.Integration.ObjectAdapter;
@@ -19,6 +20,27 @@ namespace Examples.Adapters.Library
             catalog.Authors.Add(new Author { Id = "a1", Name = "Mary Shelley" });
             catalog.Books.Add(new Book { Id = "b1", Title = "Frankenstein", AuthorId = "a1", Year = 1818 });
             AddRootInstance("catalog", catalog);
+        }
+
+        /// <summary>
+        /// GET /sdata/library/$endPoints: publishes the library as a web site, which the registry
+        /// merges into $system/registry/endpoints for the configuration tool.
+        /// </summary>
+        [EndPoints]
+        public EndPointFeed GetEndPoints(IRequest request)
+        {
+            SDataUri uri = new SDataUri().BuildLocalPath(AdapterInstallation.GetApplicationPath(GetType()));
+            EndPointFeed feed = new EndPointFeed();
+            feed.Entries.Add(new EndPointEntry
+            {
+                Title = "Library",
+                Description = AdapterInstallation.FindTitle(GetType()),
+                EndPointType = EndPointType.WebSite,
+                ApplicationName = uri.Product,
+                Url = uri.Uri.ToString(),
+                IsBrowsable = true
+            });
+            return feed;
         }
     }
 
