@@ -364,9 +364,10 @@ namespace Sage.Common.Syndication
         public string Adapter { get { return SegmentText(0); } }
         public string Contract { get { return SegmentText(1); } }
         public string CompanyDataset { get { return SegmentText(2); } }
-        public string CollectionType { get { return SegmentText(3); } }
-        public string CollectionPredicate { get { return CollectionType == null ? null : _oSegments[3].Predicate; } }
-        public IExpression CollectionPredicateExpression { get { return CollectionType == null ? null : _oSegments[3].PredicateExpression; } }
+        /// <summary>The collection segment's name; empty when the URL names none (an application or contract).</summary>
+        public string CollectionType { get { return SegmentText(3) ?? String.Empty; } }
+        public string CollectionPredicate { get { return CollectionType.Length == 0 ? null : _oSegments[3].Predicate; } }
+        public IExpression CollectionPredicateExpression { get { return CollectionType.Length == 0 ? null : _oSegments[3].PredicateExpression; } }
 
         static string JoinPath(IEnumerable<UriPathSegment> segments, bool names)
         {

@@ -104,6 +104,16 @@ namespace Adapters.Tests
             Assert.Equal(HttpStatusCode.NotFound, _oService.Send("GET", self, credentials: ServiceFixture.Manager).Status);
         }
 
+        [Fact]
+        public void ModelAdapterCollectionAnswersOnlyWhatTheWhereMatches()
+        {
+            string company = "<company xmlns=\"http://example.org/contacts\"><id>c3</id><name>Babbage and Sons</name></company>";
+            Assert.Equal(HttpStatusCode.Created, _oService.Send("POST", Contacts + "companies", Entry(company), credentials: ServiceFixture.Manager).Status);
+            string found = _oService.Send("GET", Contacts + "companies?where=name eq 'Babbage and Sons'", credentials: ServiceFixture.Manager).Body;
+            Assert.Contains("<name>Babbage and Sons</name>", found);
+            Assert.DoesNotContain("Analytical Engines", found);
+        }
+
         private Reply Poll(Reply accepted)
         {
             Assert.Equal(HttpStatusCode.Accepted, accepted.Status);

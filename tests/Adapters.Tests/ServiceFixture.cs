@@ -20,6 +20,9 @@ namespace Adapters.Tests
 
         public ServiceFixture()
         {
+            // The server in this process also sends to itself (its registrations): enough
+            // connections that the tests' requests never queue behind those.
+            ServicePointManager.DefaultConnectionLimit = 16;
             Server = new IntegrationServer();
             Server.Start(null);
             _oWeb = new Sage.Common.Web.Server.Server(IPAddress.Loopback, Server.Port, Server.Server,

@@ -44,7 +44,7 @@ namespace Service.Tests
             {
                 { "Port", Port.ToString() }, { "SSLPort", SSLPort.ToString() }, { "EnableSSLPort", "True" },
                 { "CertificateLookupType", "Subject" }, { "CertificateLookupValue", Subject },
-                { "SettingsFolder", Path.Combine(Run, "settings") },
+                { "SettingsFolder", Path.Combine(Run, "settings") }, { "EnableBasicAuthentication", "False" },
             };
             _oService = Start(Run, Settings, _oErrors);
             for (int i = 0; !Connects(Port) || !Connects(SSLPort); i++)
@@ -67,13 +67,25 @@ namespace Service.Tests
             return run;
         }
 
-        /// <summary>Writes the service's configuration file in the run folder with these settings and runs it there.</summary>
+        /// <summary>
+        /// Writes the service's configuration file in the run folder with these settings, in the
+        /// Syndication section and in 012's own (each reads the names it knows), and runs it there.
+        /// </summary>
         public static Process Start(string run, Dictionary<string, string> settings, StringBuilder errors)
         {
-            var xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><configSections><sectionGroup name=\"applicationSettings\" type=\"System.Configuration.ApplicationSettingsGroup, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089\"><section name=\"Sage.Common.Syndication.Properties.Settings\" type=\"System.Configuration.ClientSettingsSection, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089\" /></sectionGroup></configSections><applicationSettings><Sage.Common.Syndication.Properties.Settings>");
-            foreach (var setting in settings)
-                xml.AppendFormat("<setting name=\"{0}\" serializeAs=\"String\"><value>{1}</value></setting>", setting.Key, setting.Value);
-            File.WriteAllText(Path.Combine(run, "Sage SData", "Sage.SData.Service.exe.config"), xml.Append("</Sage.Common.Syndication.Properties.Settings></applicationSettings></configuration>").ToString());
+            string[] sections = { "Sage.Common.Syndication.Properties.Settings", "Sage.SData.Service.Properties.Settings" };
+            var xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><configSections><sectionGroup name=\"applicationSettings\" type=\"System.Configuration.ApplicationSettingsGroup, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089\">");
+            foreach (string section in sections)
+                xml.AppendFormat("<section name=\"{0}\" type=\"System.Configuration.ClientSettingsSection, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089\" />", section);
+            xml.Append("</sectionGroup></configSections><applicationSettings>");
+            foreach (string section in sections)
+            {
+                xml.Append("<" + section + ">");
+                foreach (var setting in settings)
+                    xml.AppendFormat("<setting name=\"{0}\" serializeAs=\"String\"><value>{1}</value></setting>", setting.Key, setting.Value);
+                xml.Append("</" + section + ">");
+            }
+            File.WriteAllText(Path.Combine(run, "Sage SData", "Sage.SData.Service.exe.config"), xml.Append("</applicationSettings></configuration>").ToString());
 
             string host = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "mono-service.exe");
             var start = new ProcessStartInfo("mono", "\"" + host + "\" \"-l:Sage SData/Sage.SData.Service.lock\" \"Sage SData/Sage.SData.Service.exe\"")
@@ -131,7 +143,7 @@ namespace Service.Tests
             }
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -140,20 +152,26 @@ namespace Service.Tests
             return port;
         }
 
-        private static bool Connects(int port)
+        public static bool Connects(int port)
         {
             try { using (new TcpClient("localhost", port)) return true; }
             catch (SocketException) { return false; }
         }
 
+        /// <summary>Sends SIGTERM, as the README's stop does (OnStop runs), and waits for the exit.</summary>
+        public static void Stop(Process service)
+        {
+            if (!service.HasExited)
+            {
+                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                service.WaitForExit(10000);
+            }
+        }
+
         /// <summary>Stops the service as the README does (SIGTERM runs OnStop) and removes the certificate.</summary>
         public void Dispose()
         {
-            if (!_oService.HasExited)
-            {
-                Process.Start("kill", "-TERM " + _oService.Id).WaitForExit();
-                _oService.WaitForExit(10000);
-            }
+            Stop(_oService);
             var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadWrite);
             foreach (X509Certificate2 certificate in store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, Subject, false))

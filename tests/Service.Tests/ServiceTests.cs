@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using Examples.Adapters.Contacts;
 using Examples.Adapters.Library;
@@ -87,6 +89,45 @@ namespace Service.Tests
             Assert.Equal(HttpStatusCode.OK, new SDataRequest(Uri("$system", "serverpaths").Uri, paths, RequestVerb.Delete).Send());
             _oService.Send("GET", "$system/serverpaths", null, out listed);
             Assert.DoesNotContain("http://localhost:2/sdata", listed);
+        }
+
+        /// <summary>
+        /// A second service (B) on its own port and settings folder, registered with this one (A)
+        /// through A's $system/serverpaths: each lists the other; B stopped leaves A's list, and B
+        /// started again still lists A.
+        /// </summary>
+        [Fact]
+        public void PeersRegisterThroughServerPathsAndKeepTheirListAcrossARestart()
+        {
+            string run = ServiceFixture.NewRun();
+            int port = ServiceFixture.FreePort();
+            var settings = new Dictionary<string, string> { { "Port", port.ToString() }, { "SettingsFolder", Path.Combine(run, "settings") } };
+            string a = "http://localhost:" + _oService.Port + "/sdata", b = "http://localhost:" + port + "/sdata";
+            Func<string, string> servers = url => { _oService.Send("GET", url + "/$system/servers", null, out string feed); return feed; };
+            Func<Process> start = () =>
+            {
+                Process service = ServiceFixture.Start(run, settings, new StringBuilder());
+                Assert.True(SpinWait.SpinUntil(() => ServiceFixture.Connects(port), 30000));
+                return service;
+            };
+            Process peer = start();
+            try
+            {
+                var paths = new ServerPathFeed();
+                paths.Entries.Add(new ServerPath { Url = b, Title = "B" });
+                Assert.Equal(HttpStatusCode.Created, new SDataRequest(Uri("$system", "serverpaths").Uri, paths).Send());
+                Assert.True(SpinWait.SpinUntil(() => servers(a).Contains(b) && servers(b).Contains(a), 10000));
+
+                ServiceFixture.Stop(peer);
+                Assert.DoesNotContain(b, servers(a));
+                peer = start();
+                Assert.Contains(a, servers(b));
+            }
+            finally
+            {
+                ServiceFixture.Stop(peer);
+                Directory.Delete(run, true);
+            }
         }
 
         /// <summary>The configuration tool's calls: the filtered registry feed, then disable and enable, kept in the endpoints file.</summary>

@@ -24,7 +24,7 @@ namespace Sage.SData.Service.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
         public bool EnableBasicAuthentication {
             get {
                 return ((bool)(this["EnableBasicAuthentication"]));

@@ -188,6 +188,7 @@ namespace Sage.Integration.Adapter
 			{
 				lock (_oServers)
 				{
+					new SettingsFile().Save(_oServers.ToArray());
 				}
 			}
 

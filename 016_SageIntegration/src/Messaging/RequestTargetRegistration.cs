@@ -473,13 +473,14 @@ namespace Sage.Integration.Messaging
 			/// Double-checked build: the flag is set even when no fast invoker is built, so
 			/// non-public methods are not rechecked on every call and fall back to reflection. The
 			/// flag is not volatile, so the inner check under the lock is what prevents the invoker
-			/// from being built twice.
+			/// from being built twice. The lock is one for all invokers: they are emitted into one
+			/// dynamic module, which Mono's ModuleBuilder does not guard against concurrent definitions.
 			/// </summary>
 			public void Invoke(IRequest request)
 			{
 				if (!_bFastMethodInvokerCreated)
 				{
-					lock (_oMethod)
+					lock (typeof(RequestTargetInvoker))
 					{
 						if (!_bFastMethodInvokerCreated)
 						{

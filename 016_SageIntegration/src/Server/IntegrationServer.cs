@@ -298,12 +298,29 @@ namespace Sage.Integration.Server
             (this as Model.IIntegrationServer).RegisterServer(serverUri.Uri.ToString(), false);
         }
 
+        /// <summary>
+        /// Sends a POST carrying this server's entry to $system/servers on the server at path,
+        /// without waiting for the answer. With a handshake, that server registers back.
+        /// </summary>
         void IIntegrationServer.RegisterServer(string path, bool requiresHandshake)
         {
+            Sage.Integration.Diagnostics.Trace.TraceInformation(Category.Server, "{RegisterServer ");
+
+            SDataUri uri = new SDataUri(path);
+            uri.AppendPath("$system", "servers");
+
+            Feeds.Server server = CreateServerRegistrationFeedEntry(true);
+            server.RequiresHandshake = requiresHandshake;
+            SDataRequest request = new SDataRequest(uri.Uri, new RequestOperation(Messaging.Model.RequestVerb.Post, server));
+            request.BeginSend(RegisterServerCompleted);
         }
 
         private void RegisterServerCompleted(IAsyncResult asyncResult)
         {
+            // Closing the answer frees its connection for the next request to that server.
+            System.Net.HttpWebResponse response = SDataRequest.EndSend(asyncResult);
+            if (response != null)
+                response.Close();
             Sage.Integration.Diagnostics.Trace.TraceInformation(Category.Server, " RegisterServer}");
         }
 

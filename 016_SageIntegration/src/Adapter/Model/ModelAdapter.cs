@@ -395,6 +395,7 @@ namespace Sage.Integration.Adapter.Model
             if (OnTryVerbHandler(context, instance, RequestVerb.Get))
                 return;
 
+			instance = ApplyFilter(context, instance, context.Uri.WhereExpression);
 			instance = FinalisePrimaryContent(context, context.Uri.ToString(), instance);
 
 			IFeed feed = instance as IFeed;
