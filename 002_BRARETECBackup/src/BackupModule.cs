@@ -5,8 +5,11 @@
 using BRARETEC.Backup.Properties;
 using BRARETEC.Backup.View;
 using BRARETEC.Backup.ViewModel;
+using AccountsAdminService.Interfaces;
 using BRARETEC.Module.Core;
+using BRARETEC.Module.Core.Utils;
 using Druid.MVVM.WPF4.Services;
+using System;
 using System.Collections.Generic;
 
 namespace BRARETEC.Backup
@@ -35,6 +38,26 @@ namespace BRARETEC.Backup
             new ViewMeta { Title = Resources.View_CheckDataTitle, HelpID = HelpID.CHECKDATA, WebHelpID = WebHelpID.CHECKDATA, ViewModelType = typeof(CheckDataViewModel) },
             new ViewMeta { Title = Resources.View_ServerSettingsTitle, HelpID = HelpID.SETTINGS, WebHelpID = WebHelpID.SETTINGS, ViewModelType = typeof(SettingsViewModel) },
         };
+
+        /// <summary>
+        /// The pages read the data service, so it is connected here when it is not, as the Data
+        /// Service page does: to the control service's selected server, else the /s: server, else
+        /// this machine, with the control service's version.
+        /// </summary>
+        public override void OnActivated(INavigationService ns)
+        {
+            base.OnActivated(ns);
+            var dataService = Locator.Resolve<IAccountsAdminClientDataService>();
+            if (dataService.IsConnected)
+                return;
+            var controlService = Locator.Resolve<IAccountsAdminControlService>();
+            string server = controlService.GetSelectedServer();
+            if (string.IsNullOrEmpty(server))
+                server = Locator.Resolve<CommandLineArguments>().Server;
+            if (string.IsNullOrEmpty(server))
+                server = Environment.MachineName;
+            dataService.Connect_Raw(server, controlService.GetServiceVersion());
+        }
 
         public override void RegisterViewModels(IViewModelLocator locator, INavigationService ns)
         {

@@ -53,9 +53,17 @@ namespace AccountsAdminService
 
         public void SetServiceStatus(int status) => _status = status;
 
-        public ServiceResultMessageEnum Start(string server) => Results.From(_client.StartDataService(server));
+        public ServiceResultMessageEnum Start(string server) => Requested(Results.From(_client.StartDataService(server)), ServiceStatusEnum.Starting);
 
-        public ServiceResultMessageEnum Shutdown(string server) => Results.From(_client.ShutdownDataService(server));
+        public ServiceResultMessageEnum Shutdown(string server) => Requested(Results.From(_client.ShutdownDataService(server)), ServiceStatusEnum.Stopping);
+
+        // A request the service took leaves it starting or stopping until a status query sees it settle.
+        private ServiceResultMessageEnum Requested(ServiceResultMessageEnum result, ServiceStatusEnum status)
+        {
+            if (result == ServiceResultMessageEnum.Success)
+                _status = (int)status;
+            return result;
+        }
 
         public List<UserItem> GetConnectedUsers(string server, out ServiceResultMessageEnum result)
         {

@@ -4,9 +4,11 @@ using AccountsAdminService.Interfaces;
 using BRARETEC.Backup;
 using BRARETEC.Backup.ArgumentWrappers;
 using BRARETEC.Backup.ViewModel;
+using BRARETEC.Module.Core.Utils;
 using Druid.DataVirtualization;
 using Druid.MVVM.WPF4.Services;
 using Druid.MVVM.WPF4.View;
+using GalaSoft.MvvmLight.Ioc;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -84,6 +86,22 @@ namespace ConsoleModules.Tests
             Assert.Equal("Daily", args.BackupLocationSubFolder);
             Assert.True(closeRequested);
             Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void Module_ActivatedWithAnUnconnectedClient_ConnectsIt_ForTheHealthLogsSettings()
+        {
+            Data.Disconnect();
+            SimpleIoc.Default.Reset();
+            SimpleIoc.Default.Register<IAccountsAdminClientDataService>(() => Data);
+            SimpleIoc.Default.Register<IAccountsAdminControlService>(() => Control);
+            SimpleIoc.Default.Register(() => new CommandLineArguments(new string[0], new string[0]));
+
+            new BackupModule(new ViewModelLocator()).OnActivated(null);
+            Assert.True(Data.IsConnected);
+            // The settings the health logs page loads when it opens (its view model needs WPF).
+            Assert.Equal(0u, Data.LoadSettings(out ServiceResultMessageEnum result).DeleteCheckDataOlderThanDays);
+            Assert.Equal(ServiceResultMessageEnum.Success, result);
         }
 
         [Theory]

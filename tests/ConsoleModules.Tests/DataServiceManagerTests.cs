@@ -71,18 +71,50 @@ namespace ConsoleModules.Tests
             return (List<string>)args[0];
         }
 
+        static void Activate(ViewModelBase vm) => OnUi(() => vm.GetType().GetMethod("OnViewActivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(vm, null));
+
+        // Runs what the UI thread has queued, then what that queued in turn (a task's continuation).
+        static void Drain()
+        {
+            OnUi(() => { });
+            OnUi(() => { });
+        }
+
         [Fact]
-        public void Proxy_OnlyAnAbsoluteHttpAddressIsValid_AndIsSavedToTheService()
+        public void DataService_StopThenStart_ReconnectsTheDataServiceAtThePoll()
+        {
+            Control.SetSelectedServer("localhost");
+            Assert.Equal(ServiceResultMessageEnum.Success, Control.Connect("localhost", 28, "DataServiceManager"));
+            Control.SetServiceStatus((int)ServiceStatusEnum.Running);
+            Connected();
+            var vm = new DataServiceManagerViewModel(null, null, Data, Control, Args());
+            Activate(vm);
+
+            foreach (var settled in new[] { ServiceStatusEnum.Stopped, ServiceStatusEnum.Running })
+            {
+                OnUi(() => vm.StartStopCommand.Execute(null));
+                Drain();
+                OnUi(() => vm.GetServiceStatus());
+                Drain();
+                Assert.Equal(settled, vm.ServiceStatus);
+            }
+            Assert.True(SpinWait.SpinUntil(() => Data.IsConnected && vm.IsDataServiceConnected && !vm.IsBusy, 5000));
+        }
+
+        [Fact]
+        public void Proxy_EnteredWithTheDataServiceConnected_AppliesOnlyAnAbsoluteHttpAddress()
         {
             Control.SetSelectedServer("localhost");
             Control.SetServiceStatus((int)ServiceStatusEnum.Running);
             var vm = new ProxySettingsViewModel(null, null, Data, Control);
             Assert.Equal(new[] { Resources.ServerNotConnected }, ValidationErrors(vm));
 
-            OnUi(() => typeof(ProxySettingsViewModel).GetMethod("OnViewActivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(vm, null));
-            Assert.True(SpinWait.SpinUntil(() => vm.IsDataServiceConnected && !vm.IsBusy, 5000));
+            Connected();
+            Activate(vm);
+            Assert.True(vm.IsDataServiceConnected);
 
             vm.UseProxy = true;
+            Assert.True(vm.CanApplySettings);
             foreach (var address in new[] { "", "proxy.example:8080", "ftp://proxy.example" })
             {
                 vm.ProxyAddress = address;

@@ -5,7 +5,7 @@ using BRARETEC.Module.Core.ViewModel;
 using Druid.DataVirtualization;
 using Druid.MVVM.WPF4.Services;
 using Druid.MVVM.WPF4.ViewModel;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using System;
 using System.Collections.Generic;

@@ -126,7 +126,8 @@ namespace BRARETEC.DataServiceManager.ViewModel
             _useProxyHasBeenModified = false;
             _controlService.Connect(SelectedServer, _controlService.GetServiceVersion(), "DataServiceManager");
             // Read back after Connect so the property reflects the server the control service
-            // actually holds; assigning it also forces IsDataServiceConnected to false.
+            // actually holds; assigning it also clears IsDataServiceConnected, which the checks
+            // below set again.
             SelectedServer = _controlService.GetSelectedServer();
             ServiceStatus = (ServiceStatusEnum)_controlService.GetServiceStatus();
 
@@ -137,7 +138,8 @@ namespace BRARETEC.DataServiceManager.ViewModel
             }
 
             // The data service is contacted only when the service reports Started and a server is
-            // chosen; otherwise the connected flag is cleared.
+            // chosen; when it is already connected, the flag is set again and the settings loaded.
+            // Otherwise the connected flag is cleared.
             if (ServiceStatus == ServiceStatusEnum.Started)
             {
                 if(!string.IsNullOrEmpty(SelectedServer))
@@ -145,6 +147,11 @@ namespace BRARETEC.DataServiceManager.ViewModel
                     if(!_dataService.IsConnected)
                     {
                         TryConnect();
+                    }
+                    else
+                    {
+                        IsDataServiceConnected = true;
+                        LoadProxySettings();
                     }
                 }
             }
