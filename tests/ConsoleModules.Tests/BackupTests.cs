@@ -62,7 +62,7 @@ namespace ConsoleModules.Tests
             _ = items.Count;
             Assert.Empty(provider.Filters);
 
-            Assert.Equal($"DateTime = {DateTime.Now.Date}", DateFilter.GetFilter(DateFilterEnum.Today));
+            Assert.Equal($"DateTime >= {DateTime.Now.Date} and DateTime < {DateTime.Now.Date.AddDays(1)}", DateFilter.GetFilter(DateFilterEnum.Today));
             Assert.Matches("^Created >= .+ and Created <= .+$", DateFilter.GetFilter(DateFilterEnum.ThisWeek, "Created"));
             Assert.Equal(string.Empty, DateFilter.GetFilter(DateFilterEnum.AllTime));
         }

@@ -20,7 +20,7 @@ namespace BRARETEC.Backup.ViewModel
             switch (filter)
             {
                 case DateFilterEnum.Today:
-                    filterStr = string.Format("{0} = {1}", propertyName, DateTime.Now.Date);
+                    filterStr = string.Format("{0} >= {1} and {0} < {2}", propertyName, now.Date, now.Date.AddDays(1));
                     break;
                 case DateFilterEnum.ThisWeek:
                     // The index {0} appears twice, so both bounds test the same property. For
