@@ -89,6 +89,18 @@ namespace ConsoleModules.Tests
         }
 
         [Fact]
+        public void BackupFolder_FirstEdit_StartsFromTheServersDrive()
+        {
+            char sep = Path.DirectorySeparatorChar;
+            string root = Path.Combine(Path.GetTempPath(), "console-tests-" + Guid.NewGuid().ToString("N"));
+            var vm = new EditBackupFolderViewModel(null, Data);
+
+            vm.Initialise<object>(null, new BackupLocationArgs { MainBackupLocation = root });
+            Assert.Equal(root + sep, vm.MainBackupLocation);
+            Assert.Null(vm.BackupLocationSubFolder);
+        }
+
+        [Fact]
         public void Module_ActivatedWithAnUnconnectedClient_ConnectsIt_ForTheHealthLogsSettings()
         {
             Data.Disconnect();

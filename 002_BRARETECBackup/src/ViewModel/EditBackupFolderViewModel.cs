@@ -67,11 +67,10 @@ namespace BRARETEC.Backup.ViewModel
             // both properties stay null until typed into.
             _backupLocationArgs = args as BackupLocationArgs;
 
-            // Both parts must be non-empty; if either is missing the dialog opens with both fields
-            // empty rather than half filled.
+            // The main location must be non-empty; a missing sub folder is left empty for the
+            // user to type in.
             if (_backupLocationArgs != null &&
-                (!string.IsNullOrEmpty(_backupLocationArgs.MainBackupLocation) && 
-                (!string.IsNullOrEmpty(_backupLocationArgs.BackupLocationSubFolder))))
+                !string.IsNullOrEmpty(_backupLocationArgs.MainBackupLocation))
             {
                 MainBackupLocation = _backupLocationArgs.MainBackupLocation;
                 BackupLocationSubFolder = _backupLocationArgs.BackupLocationSubFolder;
@@ -81,7 +80,7 @@ namespace BRARETEC.Backup.ViewModel
                 MainBackupLocation = $"{MainBackupLocation}{Path.DirectorySeparatorChar}";
                 // Only leading separators are dropped, so "\Daily" becomes "Daily"; trailing or
                 // embedded separators are kept as typed.
-                BackupLocationSubFolder = BackupLocationSubFolder.TrimStart(Path.DirectorySeparatorChar);
+                BackupLocationSubFolder = BackupLocationSubFolder?.TrimStart(Path.DirectorySeparatorChar);
             }
         }
 
