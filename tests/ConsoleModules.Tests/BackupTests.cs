@@ -55,7 +55,7 @@ namespace ConsoleModules.Tests
 
             FilterSetter.SetDateFilter(DateFilterEnum.ThisMonth, items, "Time");
             _ = items.Count;
-            Assert.Equal(new[] { $"Time GreaterThanOrEqual {now:yyyy-MM}-01 00:00", $"Time LessThanOrEqual {lastDay:yyyy-MM-dd} 23:59" },
+            Assert.Equal(new[] { $"Time GreaterThanOrEqual {now:yyyy-MM}-01 00:00", $"Time LessThanOrEqual {lastDay:yyyy-MM-dd} 23:59:59.999" },
                 provider.Filters.Select(f => $"{f.Column} {f.Operator} {f.Value}"));
 
             FilterSetter.SetDateFilter(DateFilterEnum.AllTime, items);

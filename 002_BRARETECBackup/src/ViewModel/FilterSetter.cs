@@ -12,14 +12,14 @@ namespace BRARETEC.Backup.ViewModel
 
         /// <summary>
         /// Bounds are sent as text with fixed times, so "today" on 2024-03-05 becomes the range
-        /// "2024-03-05 00:00" to "2024-03-05 23:59".
+        /// "2024-03-05 00:00" to "2024-03-05 23:59:59.999".
         /// </summary>
         private const string FROM_DATE_FORMAT = "{0:yyyy-MM-dd 00:00}";
         /// <summary>
-        /// The upper bound stops at minute 23:59 under LessThanOrEqual, so whether entries later in
-        /// that minute match depends on how the column compares against this text.
+        /// The upper bound runs to the last millisecond of the day under LessThanOrEqual, so entries
+        /// with seconds in the final minute still match.
         /// </summary>
-        private const string TO_DATE_FORMAT = "{0:yyyy-MM-dd 23:59}";
+        private const string TO_DATE_FORMAT = "{0:yyyy-MM-dd 23:59:59.999}";
 
         #endregion
 
