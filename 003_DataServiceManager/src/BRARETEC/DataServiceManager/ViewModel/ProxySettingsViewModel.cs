@@ -52,7 +52,10 @@ namespace BRARETEC.DataServiceManager.ViewModel
                 // On any failure the fields keep their previous values rather than being cleared.
                 if(result == ServiceResultMessageEnum.Success)
                 {
+                    bool useProxyHasBeenModified = _useProxyHasBeenModified;
                     UseProxy = settings.UseProxy;
+                    _useProxyHasBeenModified = useProxyHasBeenModified;
+                    RaisePropertyChanged(() => CanApplySettings);
                     ProxyAddress = settings.Address;
                     Username = settings.Username;
                     Password = settings.Password;
@@ -178,6 +181,13 @@ namespace BRARETEC.DataServiceManager.ViewModel
                     // the save.
                     MessengerInstance.Send<MessagesEnum>(MessagesEnum.ProxySettingsChanged);
                 }
+                else
+                {
+                    _dialogService.ShowMessage(_view, new MessageArgs(MessageTypeEnum.Error,
+                                                                     "Error",
+                                                                     "The proxy settings could not be saved.",
+                                                                     MessageBoxButton.OK));
+                }
             }
             else
             {
@@ -258,16 +268,16 @@ namespace BRARETEC.DataServiceManager.ViewModel
         {
             // The connect runs off the UI thread; the results are applied back on the dispatcher
             // so bindings update on the UI thread.
+            IsBusy = true;
+            ServiceStatus = ServiceStatusEnum.Connecting;
             System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
-                IsBusy = true;
-                ServiceStatus = ServiceStatusEnum.Connecting;
                 return _dataService.Connect_Raw(SelectedServer, _controlService.GetServiceVersion());
             }).ContinueWith((t) =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
-                    if (t.Result == ServiceResultMessageEnum.Success)
+                    if (!t.IsFaulted && t.Result == ServiceResultMessageEnum.Success)
                     {
                         IsDataServiceConnected = true;
                         ServiceStatus = ServiceStatusEnum.Started;
@@ -281,7 +291,7 @@ namespace BRARETEC.DataServiceManager.ViewModel
                         ServiceStatus = ServiceStatusEnum.Unknown;
                         // The message carries the server name and the description of the failed
                         // result.
-                        CurrentError = string.Format(Resources.ServerConnectFailed, SelectedServer, t.Result.GetEnumDescription());
+                        CurrentError = string.Format(Resources.ServerConnectFailed, SelectedServer, t.IsFaulted ? t.Exception.GetBaseException().Message : t.Result.GetEnumDescription());
                     }
                     IsBusy = false;
                 });
