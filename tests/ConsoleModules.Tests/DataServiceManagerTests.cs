@@ -64,6 +64,29 @@ namespace ConsoleModules.Tests
             Assert.Equal(28, Control.GetServiceVersion());
         }
 
+        [Fact]
+        public void ServerAndVersion_StatusPollWhileNotConnected_LeavesThePageFree()
+        {
+            Control.SetControlServiceConnected(false);
+            var vm = new ServerAndVersionViewModel(null, null, Data, Control, Args("/s:localhost"));
+
+            vm.GetServiceStatus();
+            Assert.False(vm.IsBusy);
+        }
+
+        [Fact]
+        public void ServerAndVersion_CreatedWhileTheControlServiceIsConnected_ReconnectsIt()
+        {
+            Control.SetSelectedServer("localhost");
+            Assert.Equal(ServiceResultMessageEnum.Success, Control.Connect("localhost", 28, "DataServiceManager"));
+            ServerAndVersionViewModel vm = null;
+
+            OnUi(() => vm = new ServerAndVersionViewModel(null, null, Data, Control, Args("/s:localhost")));
+            Assert.True(SpinWait.SpinUntil(() => vm.IsConnected && !vm.IsBusy, 5000));
+            OnUi(() => vm.AutoRefresh = false);
+            Control.SetControlServiceConnected(false);
+        }
+
         static List<string> ValidationErrors(ProxySettingsViewModel vm)
         {
             var args = new object[1];

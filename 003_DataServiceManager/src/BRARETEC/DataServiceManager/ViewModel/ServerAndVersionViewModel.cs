@@ -109,15 +109,13 @@ namespace BRARETEC.DataServiceManager.ViewModel
 
         public void GetServiceStatus()
         {
-            // Busy is set before the checks; if the server is invalid or not connected, nothing
-            // here clears it again.
-            SetBusy(true);
-
             lock (_getStatusLock)
             {
                 ClearError();
                 if (IsServerValid && IsConnected)
                 {
+                    // Busy is set only when a status request is actually made.
+                    SetBusy(true);
                     System.Threading.Tasks.Task.Factory.StartNew(() =>
                     {
 
@@ -346,7 +344,8 @@ namespace BRARETEC.DataServiceManager.ViewModel
 
                                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                                 {
-                                    if (t.Result == ServiceResultMessageEnum.Success)
+                                    var connectResult = t.Exception == null ? t.Result : ServiceResultMessageEnum.AnError;
+                                    if (connectResult == ServiceResultMessageEnum.Success)
                                     {
                                         IsConnected = true;
                                         // The server is remembered only after a successful
@@ -357,7 +356,7 @@ namespace BRARETEC.DataServiceManager.ViewModel
                                     {
                                         IsConnected = false;
                                         ServiceStatus = ServiceStatusEnum.Unknown;
-                                        this.CurrentError = string.Format("Attempt to connect to {0} failed: {1}", SelectedServer, t.Result.GetEnumDescription());
+                                        this.CurrentError = string.Format("Attempt to connect to {0} failed: {1}", SelectedServer, connectResult.GetEnumDescription());
                                     }
                                     SetBusy(false);
                                     RaisePropertyChanged(() => ServiceStatus);
@@ -460,8 +459,9 @@ namespace BRARETEC.DataServiceManager.ViewModel
                                     // close this instance of the app.
                                     Environment.Exit(0);
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
+                                    this.CurrentError = string.Format("Unable to start the update installer: {0}", ex.Message);
                                 }
 
                             }
@@ -541,9 +541,8 @@ namespace BRARETEC.DataServiceManager.ViewModel
 
                     if (IsServerValid & shouldReconnect)
                     {
-                        // Requires ConnectCommand to have been read once already, because the
-                        // command is created lazily by that getter.
-                        _connectControlCommand.Execute(null);
+                        // The ConnectCommand getter creates the command lazily if needed.
+                        ConnectCommand.Execute(null);
                     }
 
                 }
