@@ -126,7 +126,15 @@ namespace BRARETEC.Module.Core.Utils
 
         private static void list_unLoaded(object sender, RoutedEventArgs e)
         {
-            UnHookColumns(sender as ListView);
+            var list = sender as ListView;
+            UnHookColumns(list);
+            if (list != null)
+            {
+                // Loaded hooks everything up again when the list comes back.
+                list.SizeChanged -= GridViewColumns_SizeChanged;
+                list.Loaded -= list_Loaded;
+                list.Loaded += list_Loaded;
+            }
         }
 
         private static void HookColumns(ListView list)
