@@ -6,7 +6,7 @@
  * the column's property name to the command. Each property's callback leaves the handler alone
  * while the other is set, and headers are tied to data through GridViewColumnEx.ColumnInfo.
  * Initial glyphs come from the DataContext's InitialSortedColumn once the ListView has loaded, and
- * all handlers are removed on Unloaded.
+ * all handlers are removed on Unloaded and installed again when the ListView loads again.
  */
 using BRARETEC.Module.Core.ViewModel;
 using Druid.MVVM.WPF4.Extensions;
@@ -191,7 +191,26 @@ namespace BRARETEC.Module.Core.Utils
 
         private static void listView_Unloaded(object sender, RoutedEventArgs e)
         {
-            Unhook(sender as ListView);
+            ListView listView = sender as ListView;
+            Unhook(listView);
+            if (listView is not null && (GetAutoSort(listView) || GetCommand(listView) != null))
+            {
+                listView.Loaded -= new RoutedEventHandler(listView_Reloaded);
+                listView.Loaded += new RoutedEventHandler(listView_Reloaded);
+            }
+        }
+
+        private static void listView_Reloaded(object sender, RoutedEventArgs e)
+        {
+            ListView listView = (ListView)sender;
+            listView.Loaded -= new RoutedEventHandler(listView_Reloaded);
+            if (GetAutoSort(listView) || GetCommand(listView) != null)
+            {
+                listView.RemoveHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ColumnHeader_Click));
+                listView.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ColumnHeader_Click));
+                listView.Unloaded -= new RoutedEventHandler(listView_Unloaded);
+                listView.Unloaded += new RoutedEventHandler(listView_Unloaded);
+            }
         }
 
         /// <summary>
