@@ -113,6 +113,22 @@ namespace Console.Tests
 
             list.SortCommand.Execute("Status");
             Assert.Equal("CompanyName_Descending", list.Saved);
+            Assert.Null(list.ColumnInfo[3].SortDirection);
+            Assert.Equal(ListSortDirection.Descending, list.ColumnInfo[0].SortDirection);
+        }
+
+        [Fact]
+        public void ListSort_ListWithNoDefaultColumn_CanStillBeSorted()
+        {
+            DataServiceTests.Connected();
+            var list = new BackupList(null);
+            list.ColumnInfo[1].IsDefaultSort = false;
+            list.Refresh();
+            Assert.NotNull(list.SortCommand);
+
+            list.SortCommand.Execute("FileSize");
+            Assert.Equal("FileSize_Ascending", list.Saved);
+            Assert.Equal(12u, list.First().Id);
         }
     }
 }

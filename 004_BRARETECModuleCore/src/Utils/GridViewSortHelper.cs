@@ -63,9 +63,9 @@ namespace BRARETEC.Module.Core.Utils
             if (_list.InitialSortedColumn != null)
             { // found an initial sort column
                 this.SetSort(_list.InitialSortedColumn);
-                // SortCommand is assigned only when some initial column exists.
-                _list.SortCommand = new RelayCommand<string>(this.ExecuteSort);
             }
+            // SortCommand is assigned whether or not an initial column exists.
+            _list.SortCommand = new RelayCommand<string>(this.ExecuteSort);
         }
 
         private void ExecuteSort(string propertyName)
@@ -75,7 +75,7 @@ namespace BRARETEC.Module.Core.Utils
             // The current column is the first with a non-null SortDirection; moving to another
             // column resets the old one below, leaving one such column.
             ColumnInfo existingSortColumn = _list.ColumnInfo.Where(c => c.SortDirection != null).FirstOrDefault();
-            if (newSortColumn is null)
+            if (newSortColumn is null || !newSortColumn.CanSort)
             {
                 return; // not valid;
             }
