@@ -2,7 +2,7 @@
  * Restricts a TextBox to whole or decimal numbers through the NumericFilter attached property.
  * Setting Integer or Double hooks typing and paste checks that read the filter again on each
  * event. Typed text is blocked by marking PreviewTextInput handled, pasted text by cancelling the
- * paste command, and all hooks are removed when the TextBox unloads.
+ * paste command; the hooks are removed when the TextBox unloads and restored when it loads again.
  */
 using System.Globalization;
 using System.Windows;
@@ -131,6 +131,26 @@ namespace BRARETEC.Module.Core.Utils
                 textBox.PreviewTextInput -= new TextCompositionEventHandler(tb_PreviewTextInput);
                 textBox.Unloaded -= new RoutedEventHandler(tb_Unloaded);
                 DataObject.RemovePastingHandler(textBox, HandlePaste);
+                textBox.Loaded -= new RoutedEventHandler(tb_Loaded);
+                textBox.Loaded += new RoutedEventHandler(tb_Loaded);
+            }
+        }
+
+        private static void tb_Loaded(object sender, RoutedEventArgs e)
+        {
+            TextBox textBox = sender as TextBox;
+            if (textBox is not null)
+            {
+                textBox.Loaded -= new RoutedEventHandler(tb_Loaded);
+                if (GetNumericFilter(textBox) != NumericFilterEnum.None)
+                {
+                    textBox.Unloaded -= new RoutedEventHandler(tb_Unloaded);
+                    textBox.PreviewTextInput -= new TextCompositionEventHandler(tb_PreviewTextInput);
+                    DataObject.RemovePastingHandler(textBox, HandlePaste);
+                    textBox.Unloaded += new RoutedEventHandler(tb_Unloaded);
+                    textBox.PreviewTextInput += new TextCompositionEventHandler(tb_PreviewTextInput);
+                    DataObject.AddPastingHandler(textBox, HandlePaste);
+                }
             }
         }
 
