@@ -134,7 +134,7 @@ namespace Sage.Integration.Diagnostics
       {
         // Entries are written only when this existence check succeeds; otherwise nothing goes to
         // the event log.
-        var applicationExists = EventLog.SourceExists(@"Application");
+        var applicationExists = EventLog.SourceExists(@"Sage.SData.Service");
 
         if (applicationExists)
         {
