@@ -106,6 +106,7 @@ namespace Sage.SData.Service.Config.UI
         /// </summary>
         public void LoadAdapters()
         {
+            System.Drawing.ImageAnimator.Animate(imageLoading, new EventHandler(Animate));
             tbStatus.Text = oConfig.IsServiceRunning ? Resources.tbStatus_On : Resources.tbStatus_Off;
             
             pnAdaptorsLoading.Visible = true;
@@ -134,8 +135,13 @@ namespace Sage.SData.Service.Config.UI
         void bgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {             
             pnAdaptorsLoading.Visible = false;
+            System.Drawing.ImageAnimator.StopAnimate(imageLoading, new EventHandler(Animate));
             pnAdaptors.Visible = true;
             DisplayAdapters();
+            if (e.Error != null)
+            {
+                MessageBox.Show(this, e.Error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         void StopAnimate(object sender, EventArgs e)
@@ -257,22 +263,36 @@ namespace Sage.SData.Service.Config.UI
 
             /// <summary>
             /// The check box is the visible toggle: its new state is sent to EnableAdapter, and
-            /// Details and Test are enabled to match. An exception from the call is caught and
-            /// leaves the buttons unchanged.
+            /// Details and Test are enabled to match. If the call throws or returns a failure
+            /// status, the check box is put back and the error is shown.
             /// </summary>
             void cb_CheckedChange(object sender, EventArgs e)
             {
                 try
                 {
                     HttpStatusCode result = SDataControlConfigHelper.EnableAdapter(entry, cbActive.Checked);
+                    if ((int)result < 200 || (int)result >= 300)
+                    {
+                        RevertCheck();
+                        MessageBox.Show("Remote access could not be changed (" + result + ").");
+                    }
 
                     bnDetails.Enabled = cbActive.Checked;
                     bnTest.Enabled = cbActive.Checked;
 
                 }
-                catch (Exception )
+                catch (Exception ex)
                 {
+                    RevertCheck();
+                    MessageBox.Show(ex.Message);
                 }
+            }
+
+            private void RevertCheck()
+            {
+                cbActive.CheckedChanged -= new EventHandler(cb_CheckedChange);
+                cbActive.Checked = !cbActive.Checked;
+                cbActive.CheckedChanged += new EventHandler(cb_CheckedChange);
             }
 
             void rb_CheckedChange(object sender, EventArgs e)
@@ -310,7 +330,7 @@ namespace Sage.SData.Service.Config.UI
             if (feed != null && feed.Entries.Count > 0)
             {
                 lblNoAdaptors.Visible = false;
-                pnAdaptors.Controls.Clear();
+                ClearAdapterRows();
                 iNextItemYPos = 0;
                 foreach (EndPointEntry entry in feed.Entries)
                 {
@@ -325,7 +345,21 @@ namespace Sage.SData.Service.Config.UI
             }
             else
             {
+                ClearAdapterRows();
                 lblNoAdaptors.Visible = true;
+            }
+        }
+
+        private void ClearAdapterRows()
+        {
+            for (int i = pnAdaptors.Controls.Count - 1; i >= 0; i--)
+            {
+                Control c = pnAdaptors.Controls[i];
+                if (c != lblNoAdaptors)
+                {
+                    pnAdaptors.Controls.RemoveAt(i);
+                    c.Dispose();
+                }
             }
         }
 
@@ -341,13 +375,13 @@ namespace Sage.SData.Service.Config.UI
             int y = point1 + (pnAdaptors.Location.Y - point1) / 2;
 
            
-            e.Graphics.DrawLine(new Pen(Color.Gray), new Point(10, y), new Point(Size.Width-10, y));
+            e.Graphics.DrawLine(Pens.Gray, new Point(10, y), new Point(Size.Width-10, y));
 
             point1 = lbSDescription2.Location.Y + lbSDescription2.Height;
             y = point1 + (tbStatus.Location.Y - point1) / 2;
 
             
-            e.Graphics.DrawLine(new Pen(Color.Gray), new Point(10, y), new Point(Size.Width-10, y));
+            e.Graphics.DrawLine(Pens.Gray, new Point(10, y), new Point(Size.Width-10, y));
             
 
         }
@@ -367,6 +401,10 @@ namespace Sage.SData.Service.Config.UI
         /// </summary>
         protected override void Dispose( bool disposing )
         {
+            if (disposing)
+            {
+                System.Drawing.ImageAnimator.StopAnimate(imageLoading, new EventHandler(Animate));
+            }
             if( disposing && (components != null) )
             {
                 components.Dispose();
@@ -553,7 +591,7 @@ namespace Sage.SData.Service.Config.UI
 
         
         /// <summary>
-        /// Runs on the UI thread through Invoke and repaints the spinner only while the loading
+        /// Runs on the UI thread through BeginInvoke and repaints the spinner only while the loading
         /// panel is shown, so frame changes after loading are ignored.
         /// </summary>
         public void Inv(object sender, EventArgs args)
@@ -567,13 +605,14 @@ namespace Sage.SData.Service.Config.UI
         private void Animate(object sender, EventArgs args)
         {
             // ImageAnimator raises its frame-changed callback on its own thread, so the repaint is
-            // marshalled to the UI thread with Invoke; when the loading panel is hidden, nothing
-            // is done.
+            // posted to the UI thread with BeginInvoke, so this thread never waits on the UI thread
+            // while StopAnimate there waits on it; when the loading panel is hidden, nothing is
+            // done.
             if (InvokeRequired && pnAdaptorsLoading.Visible)
             {
                 EventHandler method = new EventHandler(Inv);
                 object[] parameters = { sender, args };
-                Invoke(method, parameters);
+                BeginInvoke(method, parameters);
                 return;
             }
         }
@@ -584,12 +623,14 @@ namespace Sage.SData.Service.Config.UI
             // made; MakeTransparent with no argument treats the copy's bottom-left pixel colour as
             // transparent.
             ImageAnimator.UpdateFrames();
-            Bitmap loading = new Bitmap(imageLoading, 32, 32);
-            loading.MakeTransparent();
-            if (e != null)
+            using (Bitmap loading = new Bitmap(imageLoading, 32, 32))
             {
-                e.Graphics.Clear(BackColor);
-                e.Graphics.DrawImage(loading, new Point(0, 0));
+                loading.MakeTransparent();
+                if (e != null)
+                {
+                    e.Graphics.Clear(BackColor);
+                    e.Graphics.DrawImage(loading, new Point(0, 0));
+                }
             }
         }
         /// <summary>
