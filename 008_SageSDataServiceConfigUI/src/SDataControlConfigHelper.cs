@@ -42,7 +42,7 @@ namespace Sage.SData.Service.Config.UI {
             // Throws FormatException if the configured port is not numeric; the exception is not
             // caught here.
             int _port = Convert.ToInt32(port);
-            Socket s;
+            Socket s = null;
 
             try
             {
@@ -55,10 +55,11 @@ namespace Sage.SData.Service.Config.UI {
                     s.Close();
             }
             catch(SocketException) {
-                    // A refused or failed connect lands here; with the firewall on, the result is
-                    // still "not by WF", so the PortClosed_WF_Enabled value is never returned from
-                    // this method.
-                    return IsWFEnabled() ? sPortInfo.PortClosed_Not_By_WF : sPortInfo.PortClosed_WF_Disabled;
+                    if (s != null)
+                        s.Close();
+                    // A refused or failed connect lands here; the result tells whether the
+                    // firewall is on.
+                    return IsWFEnabled() ? sPortInfo.PortClosed_WF_Enabled : sPortInfo.PortClosed_WF_Disabled;
              }
 
 
@@ -131,9 +132,8 @@ namespace Sage.SData.Service.Config.UI {
 
                 foreach (INetFwAuthorizedApplication app in fwMgr.LocalPolicy.CurrentProfile.AuthorizedApplications)
                 {
-                    // Exact, case-sensitive string match, so a path that differs only in letter
-                    // case counts as not authorized.
-                    if (app.ProcessImageFileName == fileName)
+                    // Case-insensitive match, as Windows paths ignore letter case.
+                    if (string.Equals(app.ProcessImageFileName, fileName, StringComparison.OrdinalIgnoreCase))
                     {
                         found = true;
                         break;
@@ -320,6 +320,8 @@ namespace Sage.SData.Service.Config.UI {
             // be closed from here.
             if (progressDlg != null)
                 progressDlg.Close();
+            if (e.Error != null)
+                System.Windows.Forms.MessageBox.Show(e.Error.Message);
         }
 
         static void bgWorker_DoWork(object sender, DoWorkEventArgs e)
