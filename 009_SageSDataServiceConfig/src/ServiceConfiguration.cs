@@ -109,9 +109,8 @@ namespace Sage.SData.Service.Config
 		{
 			get
 			{
-				ServiceController controller = new ServiceController(Service_Name);
-
-				return controller.Status == ServiceControllerStatus.Running;
+				using (ServiceController controller = new ServiceController(Service_Name))
+					return controller.Status == ServiceControllerStatus.Running;
 			}
 		}
 
@@ -207,7 +206,7 @@ namespace Sage.SData.Service.Config
 		
 		public void RestartService(bool wait)
 		{
-			ServiceController controller = new ServiceController(Service_Name);
+			using ServiceController controller = new ServiceController(Service_Name);
 
 			int retry = 0;
 			while (retry < Stop_Retry)
@@ -246,12 +245,12 @@ namespace Sage.SData.Service.Config
 
 		public void StartService(bool wait)
 		{
-			ServiceController controller = new ServiceController(Service_Name);
+			using ServiceController controller = new ServiceController(Service_Name);
 
 			int retry = 0;
 			while (retry < Stop_Retry)
 			{
-				if (controller.Status != ServiceControllerStatus.Running)
+				if (controller.Status != ServiceControllerStatus.Running && controller.Status != ServiceControllerStatus.StartPending)
 				{
 					controller.Start();
 					controller.Refresh();
@@ -283,12 +282,12 @@ namespace Sage.SData.Service.Config
 
 		public void StopService(bool wait)
 		{
-			ServiceController controller = new ServiceController(Service_Name);
+			using ServiceController controller = new ServiceController(Service_Name);
 
 			int retry = 0;
 			while (retry < Stop_Retry)
 			{
-				if (controller.Status != ServiceControllerStatus.Stopped)
+				if (controller.Status != ServiceControllerStatus.Stopped && controller.Status != ServiceControllerStatus.StopPending)
 				{
 					controller.Stop();
 					controller.Refresh();

@@ -4,6 +4,7 @@
 // holds the id of a live process; Stop ends that process as mono-service expects (SIGTERM), and
 // Start runs mono-service on SDATA_SERVICE_EXE (default "Sage SData/Sage.SData.Service.exe") with
 // the working folder as the service's folder. Relative paths are taken from the working folder.
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 
@@ -12,10 +13,12 @@ namespace System.ServiceProcess
     public enum ServiceControllerStatus
     {
         Stopped = 1,
+        StartPending = 2,
+        StopPending = 3,
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : Component
     {
         private ServiceControllerStatus? _status;
 
