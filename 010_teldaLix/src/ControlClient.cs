@@ -78,7 +78,7 @@ namespace teldaLix
       ServiceCallResult expectedResult = AdminClient.ToServiceCallResult(result);
       if (expectedResult == ServiceCallResult.Success)
       {
-        users = _users;
+        users = new List<User>(_users);
       }
       return (expectedResult);
     }
