@@ -189,7 +189,7 @@ namespace Sage.Utilities
                             oAssembly = appDomain.Load(oAssemblyName);
 
                             oAppDomainAssemblies.FullNameToAssembly[oAssembly.FullName] = oAssembly;
-                            oAppDomainAssemblies.FilenameToAssembly[filename] = oAssembly;
+                            oAppDomainAssemblies.FilenameToAssembly[sPath] = oAssembly;
 
                             return oAssembly;
                         }
