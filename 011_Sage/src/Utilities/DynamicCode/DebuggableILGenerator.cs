@@ -106,7 +106,7 @@ namespace Sage.Utilities.DynamicCode
             else if (signature is DynamicMethod)
                 {
                 DynamicMethod oDynamicMethod = (DynamicMethod)signature;
-                WriteInfoLine(0, "{0} {1}.{2}({3})", oDynamicMethod.ReturnType, oDynamicMethod.DeclaringType.FullName, oDynamicMethod.Name, sParameterList);
+                WriteInfoLine(0, "{0} {1}.{2}({3})", oDynamicMethod.ReturnType, (oDynamicMethod.DeclaringType != null) ? oDynamicMethod.DeclaringType.FullName : String.Empty, oDynamicMethod.Name, sParameterList);
                 nAttributes = oDynamicMethod.Attributes;
                 }
             else if (signature is ConstructorBuilder)
