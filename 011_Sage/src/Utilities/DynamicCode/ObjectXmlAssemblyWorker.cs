@@ -118,7 +118,7 @@ namespace Sage.Utilities.DynamicCode
                     AssemblyBuilder assemblyBuilder = this.GetAssemblyBuilder();
 
                     if (null != assemblyBuilder)
-                        moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyBuilder.GetName().Name, _emitSymbols);
+                        moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyBuilder.GetName().Name, assemblyBuilder.GetName().Name, _emitSymbols);
 
                     _assemblyNameToModuleBuilder[moduleName] = moduleBuilder;
                 } // if..else
