@@ -24,6 +24,15 @@ namespace Foundation.Tests
         }
 
         [Fact]
+        public void FileSerializeSaveIntoAMissingFolderThrows()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "f");
+            var save = System.Threading.Tasks.Task.Run(() => new FileSerialize<string[]>().Save(new[] { "a" }, file));
+            var e = Assert.Throws<AggregateException>(() => save.Wait(10000));
+            Assert.IsType<DirectoryNotFoundException>(e.InnerException);
+        }
+
+        [Fact]
         public void ComputeHashIsLowercaseMD5Hex()
         {
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72", HashHelper.ComputeHash("abc"));

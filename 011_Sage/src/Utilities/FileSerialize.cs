@@ -45,7 +45,6 @@ namespace Sage.Utilities
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    retry = true;
                 }
                 catch (IOException)
                 {
@@ -82,8 +81,13 @@ namespace Sage.Utilities
 
                     return;
                 }
+                catch (DirectoryNotFoundException)
+                {
+                    throw;
+                }
                 catch (IOException)
                 {
+                    System.Threading.Thread.Sleep(500);
                 }
             }
         }
