@@ -17,7 +17,11 @@ namespace Sage.Utilities
 
         static public string ComputeHash(MD5CryptoServiceProvider md5, Encoding encoding, string value)
         {
-            byte[] arrayBytes = md5.ComputeHash(encoding.GetBytes(value));
+            byte[] arrayBytes;
+            lock (md5)
+            {
+                arrayBytes = md5.ComputeHash(encoding.GetBytes(value));
+            }
             // BitConverter yields "AB-01" for the bytes 0xAB, 0x01. Removing the dashes and
             // lowercasing gives "ab01", 32 characters for a 16-byte MD5 digest.
             string strHash = BitConverter.ToString(arrayBytes);
