@@ -98,6 +98,14 @@ namespace Sage.SData.Service
             catch (Exception e)
             {
                 Diagnostics.Trace.TraceError(Diagnostics.Category.General, String.Format(Properties.Resources.ErrorStartupException, e.Message));
+                try
+                {
+                    OnStop();
+                }
+                catch
+                {
+                    // Keep the original startup exception
+                }
                 throw;
             }
 
