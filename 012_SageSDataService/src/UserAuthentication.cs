@@ -415,7 +415,7 @@ namespace Sage.SData.Service
                 sb.Append(Environment.NewLine);
                 sb.AppendFormat(Properties.Resources.ErrorVerb, _eVerb);
                 sb.Append(Environment.NewLine);
-                sb.AppendFormat(Properties.Resources.ErrorUri, _oUri.ToString());
+                sb.AppendFormat(Properties.Resources.ErrorUri, _oUri != null ? _oUri.ToString() : String.Empty);
 
                 var message = ExceptionHelper.FormatMessage(sb.ToString(), e);
                 Diagnostics.Trace.TraceError(Diagnostics.Category.General, message);
