@@ -174,9 +174,9 @@ namespace Sage.Integration.Client
 
     public ReadOnlyCollection<Diagnosis> Diagnoses
     {
-      // Throws until a send has loaded diagnoses, because the list is created only in
+      // Empty until a send has loaded diagnoses, because the list is created only in
       // LoadDiagnosis.
-      get { return _oDiagnoses.AsReadOnly(); }
+      get { return (_oDiagnoses ?? new Diagnoses()).AsReadOnly(); }
     }
 
     public HttpStatusCode HttpStatusCode
@@ -222,9 +222,9 @@ namespace Sage.Integration.Client
           case RequestVerb.Read:
             bReply = _eHttpStatusCode == HttpStatusCode.OK || _eHttpStatusCode == HttpStatusCode.NotModified;
             break;
-          // Options counts as valid only on 304.
+          // Options counts as valid on 200 or 304.
           case RequestVerb.Options:
-            bReply = _eHttpStatusCode == HttpStatusCode.NotModified;
+            bReply = _eHttpStatusCode == HttpStatusCode.OK || _eHttpStatusCode == HttpStatusCode.NotModified;
             break;
           case RequestVerb.Create:
             bReply = _eHttpStatusCode == HttpStatusCode.Created || _eHttpStatusCode == HttpStatusCode.Accepted;
@@ -376,8 +376,8 @@ namespace Sage.Integration.Client
 
     /// <summary>
     /// Sends the request and, on a success status for the verb, returns the body stream and a
-    /// serializer for its media type. On any other status, both are null and the response is left
-    /// open.
+    /// serializer for its media type. On any other status, both are null and the response is
+    /// closed.
     /// </summary>
     public HttpStatusCode Send(out IMediaTypeSerializer serializer, out Stream stream)
     {
@@ -432,6 +432,8 @@ namespace Sage.Integration.Client
 
         serializer = MediaTypeSerializer.CreateInstance(_eResponseContentType);
       }
+      else
+        oResponse.Close();
 
       return _eHttpStatusCode;
     }
@@ -649,9 +651,8 @@ namespace Sage.Integration.Client
       while (response.StatusCode == HttpStatusCode.Accepted)
       {
         Stream ss = response.GetResponseStream();
-        // The tracking body is parsed using the media type from this request's last send, not the
-        // poll response's type.
-        IXmlSerializer serializer = MediaTypeSerializer.CreateInstance(_eResponseContentType) as IXmlSerializer;
+        // The tracking body is parsed using the media type of the response being polled.
+        IXmlSerializer serializer = MediaTypeSerializer.CreateInstance(responseContentType) as IXmlSerializer;
         Tracking tracking = new Tracking();
 
         try
@@ -703,8 +704,8 @@ namespace Sage.Integration.Client
 
     /// <summary>
     /// Sends the request, retrying on 401: the first retry uses the Windows logon credentials, and
-    /// later retries prompt the user for a name and password. The loop ends on any non-401 response
-    /// that did not use default credentials, or when prompting is disabled or cancelled; the last
+    /// later retries prompt the user for a name and password. The loop ends on any non-401 response,
+    /// or when prompting is disabled or cancelled; the last
     /// response is returned either way.
     /// </summary>
     private HttpWebResponse SendWorker(Uri uri)
@@ -793,9 +794,8 @@ namespace Sage.Integration.Client
         // _eResponseContentType, replacing any earlier value such as the Atom default.
         MediaTypeNames.TryGetMediaType(oResponse.ContentType, out _eResponseContentType);
 
-        // A response obtained with default credentials never ends the loop here, even when it is
-        // not a 401, so it is then handled by the prompt branch below.
-        if (!oRequest.UseDefaultCredentials && oResponse.StatusCode != HttpStatusCode.Unauthorized)
+        // Any response other than a 401 ends the loop here.
+        if (oResponse.StatusCode != HttpStatusCode.Unauthorized)
         {
           if (oResponse.StatusCode != HttpStatusCode.NoContent)
           {
@@ -838,6 +838,7 @@ namespace Sage.Integration.Client
           shouldRetryWithCredentials = true;
         }
 
+        oResponse.Close();
         retryCount++;
       }
 
@@ -883,9 +884,10 @@ namespace Sage.Integration.Client
           {
             using (StreamWriter sw = new StreamWriter(ms))
             {
-              // Each node is re-serialised behind the document's first child (normally the XML
-              // declaration) so the serializer sees a standalone document.
-              sw.Write(document.FirstChild.OuterXml);
+              // Each node is re-serialised behind the document's XML declaration, when present,
+              // so the serializer sees a standalone document.
+              if (document.FirstChild is XmlDeclaration)
+                sw.Write(document.FirstChild.OuterXml);
               sw.Write(node.OuterXml);
               sw.Flush();
 
@@ -908,8 +910,8 @@ namespace Sage.Integration.Client
 
     /// <summary>
     /// Sets method, Accept, conditional headers and body for a single operation. The Content-Type
-    /// is assigned only after the body is written, because it may change to multipart/related once
-    /// attachments are added.
+    /// is assigned before the request stream is obtained; with attachments it becomes
+    /// multipart/related.
     /// </summary>
     private void SendOperation(HttpWebRequest request, RequestOperation operation)
     {
@@ -936,10 +938,15 @@ namespace Sage.Integration.Client
       if (operation.Verb != RequestVerb.Read)
       {
         // Get access to the request body;
-        Stream requestStream = request.GetRequestStream();
+        Stream requestStream = null;
         // With attachments, the payload is first buffered in memory so it can become the first
         // MIME part; otherwise it is written directly into the request body.
-        Stream payloadStream = operation.Files.Count > 0 ? (Stream) new MemoryStream() : requestStream;
+        Stream payloadStream = operation.Files.Count > 0 ? (Stream) new MemoryStream() : null;
+        if (payloadStream == null)
+        {
+          request.ContentType = contentType;
+          payloadStream = requestStream = request.GetRequestStream();
+        }
 
         IMediaTypeSerializer s = MediaTypeSerializer.CreateInstance(operation.MediaType);
 
@@ -988,6 +995,8 @@ namespace Sage.Integration.Client
             // The outgoing type becomes multipart/related with the message boundary; the payload
             // part keeps the operation's own media type.
             contentType = (new ContentType("multipart/related") {Boundary = message.Boundary}).ToString();
+            request.ContentType = contentType;
+            requestStream = request.GetRequestStream();
 
             foreach (AttachedFile file in operation.Files)
             {
@@ -1002,11 +1011,9 @@ namespace Sage.Integration.Client
           }
         }
 
+        // If we're sending something, we have to get the request stream, then let it go.
         if( requestStream != null )
           requestStream.Close();
-
-        // If we're sending something, we have to get the request stream, then let it go.
-        request.ContentType = contentType;
       }
     }
 
