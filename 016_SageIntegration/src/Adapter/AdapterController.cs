@@ -239,6 +239,9 @@ namespace Sage.Integration.Adapter
                 }
             }
 
+            if (_oAppDomain != null && _oAppDomain == AppDomain.CurrentDomain)
+                _oAppDomain.DomainUnload -= new EventHandler(AppDomain_DomainUnload);
+
             if (_oAppDomain != null && _oAppDomain != AppDomain.CurrentDomain)
             {
                 try
@@ -736,7 +739,8 @@ namespace Sage.Integration.Adapter
                     return;
                 }
 
-                _oPathToAssembly[filename] = assembly;
+                lock (_oPathToAssembly)
+                    _oPathToAssembly[filename] = assembly;
 
                 //
                 // Create once per folder
@@ -785,7 +789,12 @@ namespace Sage.Integration.Adapter
 
             // Watchers cover whole folders, so only writes to files of known assemblies raise the
             // event.
-            if (_oPathToAssembly.TryGetValue(e.FullPath, out assembly))
+            bool found;
+
+            lock (_oPathToAssembly)
+                found = _oPathToAssembly.TryGetValue(e.FullPath, out assembly);
+
+            if (found)
                 OnAssemblyChanged(assembly);
         }
 
@@ -794,10 +803,12 @@ namespace Sage.Integration.Adapter
         #region IDisposable
 
         /// <summary>
-        /// The AssemblyLoad handler is left attached, so assemblies loaded later still get added.
+        /// The AssemblyLoad handler is detached, so assemblies loaded later are no longer added.
         /// </summary>
         public void Dispose()
         {
+            AppDomain.CurrentDomain.AssemblyLoad -= 
+                new AssemblyLoadEventHandler(CurrentDomain_AssemblyLoad);
             foreach (FileSystemWatcher watcher in _oFolderToWatcher.Values)
             {
                 watcher.EnableRaisingEvents = false;
@@ -805,7 +816,8 @@ namespace Sage.Integration.Adapter
             }
 
             _oFolderToWatcher.Clear();
-            _oPathToAssembly.Clear();
+            lock (_oPathToAssembly)
+                _oPathToAssembly.Clear();
         }
 
         #endregion
