@@ -489,7 +489,7 @@ namespace Sage.Integration.Adapter
                 {
                     lock (_oAdapters)
                     {
-                        return _oAdapters;
+                        return new List<InstalledAdapter>(_oAdapters);
                     }
                 }
             }
@@ -503,7 +503,7 @@ namespace Sage.Integration.Adapter
                 {
                     lock (_oAdapters)
                     {
-                        return _oEndPoints;
+                        return new List<EndPointDetails>(_oEndPoints);
                     }
                 }
             }
@@ -849,8 +849,7 @@ namespace Sage.Integration.Adapter
 
                 lock (_oAdapters)
                 {
-                    // The array snapshot is what gets serialised. The Adapters getter returns the
-                    // live list, so the copy is taken under the lock.
+                    // The array snapshot is what gets serialised. The copy is taken under the lock.
                     var adapters = Adapters.ToArray();
                     var file = new SettingsFile();
                     file.Save(adapters);
@@ -935,9 +934,8 @@ namespace Sage.Integration.Adapter
             /// <returns>A valid <see cref="InstalledAdapter"/> object or null</returns>
             public InstalledAdapter GetAdapterFromPath(string path, Sage.Integration.Server.Model.IServiceProvider provider)
             {
-                // Adapters returns _oAdapters itself, so this lock is on the same object the other
-                // members use.
-                lock (Adapters)
+                // This lock is on the same object the other members use.
+                lock (_oAdapters)
                 {
                     InstalledAdapter installedAdapter = null;
 
@@ -1021,6 +1019,16 @@ namespace Sage.Integration.Adapter
 
             public void Dispose()
             {
+                if (_oAdapterRegistrationFileWatcher != null)
+                {
+                    _oAdapterRegistrationFileWatcher.EnableRaisingEvents = false;
+                    _oAdapterRegistrationFileWatcher.Changed -= new FileSystemEventHandler(AdapterRegistrationFileWatcher_Changed);
+                    _oAdapterRegistrationFileWatcher.Created -= new FileSystemEventHandler(AdapterRegistrationFileWatcher_Changed);
+                    _oAdapterRegistrationFileWatcher.Deleted -= new FileSystemEventHandler(AdapterRegistrationFileWatcher_Changed);
+                    _oAdapterRegistrationFileWatcher.Dispose();
+                    _oAdapterRegistrationFileWatcher = null;
+                }
+
                 lock (_oAdapters)
                 {
                     foreach (InstalledAdapter adapter in _oPathToAdapter.Values)
