@@ -65,6 +65,9 @@ namespace Integration.Tests
         public System.Web.HttpBrowserCapabilities Capabilities { get { return null; } }
     }
 
+    public class Counted { public int Count { get; set; } }
+    public class CountedAsObject { public object Count { get; set; } }
+
     public class IntegrationTests : IClassFixture<ServerFixture>
     {
         private readonly ServerFixture _oFixture;
@@ -88,6 +91,17 @@ namespace Integration.Tests
             _oFixture.Messaging.Process(request);
             body = Encoding.UTF8.GetString(stream.ToArray());
             return ((IProtocolResponse)request).StatusCode;
+        }
+
+        [Fact]
+        public void EmittedAccessorsConvertAValueType()
+        {
+            var target = new CountedAsObject();
+            Emit.GetShallowObjectCopier(typeof(CountedAsObject), typeof(Counted))(target, new Counted { Count = 3 });
+            Assert.Equal((object)3, target.Count);
+            ((Emit.SetIntDelegate)Emit.GetPropertySetter(typeof(Emit.SetIntDelegate), typeof(CountedAsObject).GetProperty("Count")))(target, 4);
+            Assert.Equal((object)4, target.Count);
+            Assert.Equal("3", ((Emit.GetStringDelegate)Emit.GetPropertyGetter(typeof(Emit.GetStringDelegate), typeof(Counted).GetProperty("Count")))(new Counted { Count = 3 }));
         }
 
         [Fact]

@@ -144,6 +144,7 @@ namespace Sage.Integration.Adapter
 			
 			ILGenerator oILGenerator;
 			MethodInfo oParameterParse;
+			Delegate oGetter = null;
 
 			lock (_oPropertyToGetter)
 			{
@@ -154,7 +155,7 @@ namespace Sage.Integration.Adapter
 
 				// A missing entry or a collected delegate both trigger regeneration under the
 				// lock.
-				if (_oPropertyToGetter.TryGetValue(oPropertyTypeKey, out oWeakReference) == false || oWeakReference.IsAlive == false)
+				if (_oPropertyToGetter.TryGetValue(oPropertyTypeKey, out oWeakReference) == false || (oGetter = (Delegate) oWeakReference.Target) == null)
 				{
 					MethodInfo	oGetDelegateMethod = typeDelegate.GetMethod("Invoke");
 
@@ -191,7 +192,13 @@ namespace Sage.Integration.Adapter
 						// null reference value throws rather than converting.
 						if (typeReturnDelegate == typeof(string))
 						{
-							oParameterParse = typeReturnProperty.GetMethod("ToString", Type.EmptyTypes);
+							if (typeReturnProperty.IsValueType)
+							{
+								oILGenerator.Emit(OpCodes.Box, typeReturnProperty);
+								oParameterParse = typeof(object).GetMethod("ToString", Type.EmptyTypes);
+							}
+							else
+								oParameterParse = typeReturnProperty.GetMethod("ToString", Type.EmptyTypes);
 
 							oILGenerator.Emit(oParameterParse.IsVirtual ? OpCodes.Callvirt : OpCodes.Call, oParameterParse);
 						}
@@ -213,14 +220,14 @@ namespace Sage.Integration.Adapter
 
 					oILGenerator.Emit(OpCodes.Ret);
 
-					oWeakReference = new WeakReference(oDelegateMethod.CreateDelegate(typeDelegate));
+					oGetter = oDelegateMethod.CreateDelegate(typeDelegate);
+					oWeakReference = new WeakReference(oGetter);
 
 					_oPropertyToGetter[oPropertyTypeKey] = oWeakReference;
 				}
 
-				// The strong reference was just created or confirmed alive, but the target is read
-				// again here and can be null if collected in between.
-				return (Delegate) oWeakReference.Target;
+				// The strong reference was just created or read from the live target.
+				return oGetter;
 			}
 		}
 
@@ -235,6 +242,7 @@ namespace Sage.Integration.Adapter
 			DynamicMethod oDelegateMethod;
 			
 			ILGenerator oILGenerator;
+			Delegate oSetter = null;
 
 			lock (_oPropertyToSetter)
 			{
@@ -247,7 +255,7 @@ namespace Sage.Integration.Adapter
 
 				PropertyTypeKey oPropertyTypeKey = new PropertyTypeKey(properties, typeDelegate);
 
-				if (_oPropertyToSetter.TryGetValue(oPropertyTypeKey, out oWeakReference) == false || oWeakReference.IsAlive == false)
+				if (_oPropertyToSetter.TryGetValue(oPropertyTypeKey, out oWeakReference) == false || (oSetter = (Delegate) oWeakReference.Target) == null)
 				{
 					MethodInfo oSetDelegateMethod = typeDelegate.GetMethod("Invoke");
 					
@@ -288,10 +296,11 @@ namespace Sage.Integration.Adapter
 						oILGenerator.Emit(OpCodes.Ldarg, iParameter);
 
 						// Same assignability rule as the getter, applied from the source parameter
-						// type to the property type.
+						// type to the property type; a value type stored into any other type (object,
+						// nullable or other) goes through boxing and conversion.
 						if ( ( (typeSourceDelegate != typeof(object) || typeTargetProperty.IsValueType == false) &&
 							typeTargetProperty.IsAssignableFrom( typeSourceDelegate ) &&
-							( typeSourceDelegate.IsValueType == false || typeTargetProperty.IsGenericType == false ) ) == false )
+							( typeSourceDelegate.IsValueType == false || typeTargetProperty == typeSourceDelegate ) ) == false )
 						{
 							if (typeSourceDelegate.IsValueType)
 								oILGenerator.Emit(OpCodes.Box, typeSourceDelegate);
@@ -311,12 +320,13 @@ namespace Sage.Integration.Adapter
 
 					oILGenerator.Emit(OpCodes.Ret);
 
-					oWeakReference = new WeakReference(oDelegateMethod.CreateDelegate(typeDelegate));
+					oSetter = oDelegateMethod.CreateDelegate(typeDelegate);
+					oWeakReference = new WeakReference(oSetter);
 
 					_oPropertyToSetter[oPropertyTypeKey] = oWeakReference;
 				}
 
-				return (Delegate) oWeakReference.Target;
+				return oSetter;
 			}
 		}
 
@@ -326,12 +336,13 @@ namespace Sage.Integration.Adapter
 			DynamicMethod oCopierMethod;
 			
 			ILGenerator oILGenerator;
+			ObjectCopierDelegate oCopier = null;
 
 			lock (_oObjectCopy)
 			{
 				TypeTypeKey oTypeTypeKey = new TypeTypeKey(target, source);
 
-				if (_oObjectCopy.TryGetValue(oTypeTypeKey, out oWeakReference) == false || oWeakReference.IsAlive == false)
+				if (_oObjectCopy.TryGetValue(oTypeTypeKey, out oWeakReference) == false || (oCopier = (ObjectCopierDelegate) oWeakReference.Target) == null)
 				{
 					oCopierMethod = new DynamicMethod
 					( 
@@ -372,10 +383,9 @@ namespace Sage.Integration.Adapter
 						Type typeSource = sourceProperty.PropertyType;
 						Type typeTarget = targetProperty.PropertyType;
 
-						// Unlike the getter and setter, a plain assignability check decides
-						// conversion here, so a value type assignable to object is stored without
-						// an explicit box.
-						if ( typeTarget.IsAssignableFrom( typeSource ) == false )
+						// A value type stored into a different target type (object, nullable, or
+						// other) goes through boxing and conversion.
+						if ( typeTarget.IsAssignableFrom( typeSource ) == false || ( typeSource.IsValueType && typeTarget != typeSource ) )
 						{
 							if ( typeSource.IsValueType )
 								oILGenerator.Emit( OpCodes.Box, typeSource );
@@ -393,12 +403,13 @@ namespace Sage.Integration.Adapter
 
 					oILGenerator.Emit(OpCodes.Ret);
 
-					oWeakReference = new WeakReference(oCopierMethod.CreateDelegate(typeof(ObjectCopierDelegate)));
+					oCopier = (ObjectCopierDelegate) oCopierMethod.CreateDelegate(typeof(ObjectCopierDelegate));
+					oWeakReference = new WeakReference(oCopier);
 
 					_oObjectCopy[oTypeTypeKey] = oWeakReference;
 				}
 
-				return (ObjectCopierDelegate) oWeakReference.Target;
+				return oCopier;
 			}
 		}
 
