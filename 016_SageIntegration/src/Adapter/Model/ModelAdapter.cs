@@ -517,11 +517,11 @@ namespace Sage.Integration.Adapter.Model
 			IModelInstance instance = GetObject(context);
 			if (OnTryVerbHandler(context, instance, RequestVerb.Put))
 				return;
+			instance = OnPutRequest(context, instance);
+			instance = FinaliseContent(context, GetUriToSelf(instance), instance);
+
 			IFeed feed = instance as IFeed;
 			FeedEntry feedEntry = instance as FeedEntry;
-
-			instance = OnPutRequest(context, instance);
-			FinaliseContent(context, GetUriToSelf(instance), instance);
 
 			if (feed != null)
 				context.Response.Feed = feed;
