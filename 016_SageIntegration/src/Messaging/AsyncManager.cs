@@ -166,7 +166,7 @@ namespace Sage.Integration.Messaging
             //
             // Add to async manger
 
-            AsyncManager.Current.Add(_strTrackingId, this);
+            _strTrackingId = AsyncManager.Current.Add(_strTrackingId, this);
 
             //
             // Run task on thread
