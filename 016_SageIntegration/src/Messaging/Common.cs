@@ -44,7 +44,7 @@ namespace Sage.Integration.Messaging
                 object oTarget;
 
                 if ((!_oTypeToInstance.TryGetValue(type, out oWeakReference)) ||
-                    (!oWeakReference.IsAlive))
+                    ((oTarget = oWeakReference.Target) == null))
                 {
 					if ((args != null) &&
 						(args.Length > 0))
@@ -80,7 +80,7 @@ namespace Sage.Integration.Messaging
                     _oTypeToInstance[type] = oWeakReference;
                 }
 
-                return oWeakReference.Target;
+                return oTarget;
             }
         }
 
