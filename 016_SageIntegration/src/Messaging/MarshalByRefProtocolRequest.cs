@@ -27,9 +27,10 @@ namespace Sage.Integration.Messaging
             // callers must handle a null user for unauthenticated requests.
             try
             {
-                // A null user from the inner request is still wrapped, and later calls on the
-                // wrapper then fail on the null inner reference.
-                _oUser = new MarshalByRefUserAuthentication(_oRequest.User);
+                // A null user from the inner request is not wrapped, so User stays null.
+                IUserAuthentication user = _oRequest.User;
+                if (user != null)
+                    _oUser = new MarshalByRefUserAuthentication(user);
             }
             catch
             {
