@@ -201,8 +201,8 @@ namespace Sage.Integration.Messaging
                 if (request.Response.IsResponseAcceptable(MediaType.Json) && request.Uri.Format == MediaType.Json ||
                     request.Response.IsResponseAcceptable(MediaType.JsonArray) && request.Uri.Format ==MediaType.JsonArray)
                 {
-                    // When both are acceptable, Json wins over JsonArray.
-                    MediaType mediaType = request.Response.IsResponseAcceptable(MediaType.Json) ? MediaType.Json : MediaType.JsonArray;
+                    // The URI format decides between Json and JsonArray.
+                    MediaType mediaType = request.Uri.Format == MediaType.Json ? MediaType.Json : MediaType.JsonArray;
                     IMediaTypeSerializer serializer = MediaTypeSerializer.CreateInstance(mediaType);
                     request.Response.ContentType = mediaType;
                     request.Response.Serializer = serializer;
