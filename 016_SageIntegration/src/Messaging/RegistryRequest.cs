@@ -116,7 +116,7 @@ namespace Sage.Integration.Messaging
                                     subDetails.IsBrowsable = enable;
 
                                     if (subDetails.IsBrowsable)
-                                        details.AliveStamp = DateTime.Now;
+                                        subDetails.AliveStamp = DateTime.Now;
                                 }
                             }
                         }
