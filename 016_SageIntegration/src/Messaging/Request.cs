@@ -151,6 +151,7 @@ namespace Sage.Integration.Messaging
                         {
                             Files.Add(new AttachedFile(part));
                         }
+                        isFirst = false;
                     }
                     // In case of empty root use a new empty request stream
                     if (_oRequestStream == request.Stream)
@@ -457,6 +458,11 @@ namespace Sage.Integration.Messaging
                 _oResponseStream.Seek(0, SeekOrigin.Begin);
                 CopyStream(_oResponseStream, _oRequest.Response.Stream);
             }
+            if (_oMultipart != null)
+            {
+                _oMultipart.Dispose();
+                _oMultipart = null;
+            }
         }
         #endregion Properties for IResponse
 
@@ -575,6 +581,7 @@ namespace Sage.Integration.Messaging
                 if (_oMultipart != null)
                 {
                     _oMultipart.Dispose();
+                    _oMultipart = null;
                 }
             }
         }
