@@ -29,6 +29,25 @@ namespace Integration.Tests
         }
     }
 
+    [RequestPath("things", "things(<id>)")]
+    public class ThingsRequest
+    {
+        [GetRequestTarget]
+        public string GetThing(string id)
+        {
+            return "<thing>" + id + "</thing>";
+        }
+    }
+
+    public class GadgetsRequest
+    {
+        [GetRequestTarget("gadgets", "gadgets(<id>)")]
+        public string GetGadget(string id)
+        {
+            return "<gadget>" + id + "</gadget>";
+        }
+    }
+
     /// <summary>One integration server for all tests, started as the service starts it.</summary>
     public class ServerFixture : IDisposable
     {
@@ -147,6 +166,10 @@ namespace Integration.Tests
             Assert.True(Send(RequestVerb.Put, "$system/registry/endpoints/$service/enable", MediaType.Xml, out body) == HttpStatusCode.OK, body);
             Assert.True(Send(RequestVerb.Get, "testapp/items", MediaType.Xml, out body) == HttpStatusCode.OK, body);
             Assert.Contains("<items", body);
+            Assert.True(Send(RequestVerb.Get, "testapp/things('7')", MediaType.Xml, out body) == HttpStatusCode.OK, body);
+            Assert.Contains("<thing>'7'</thing>", body);
+            Assert.True(Send(RequestVerb.Get, "testapp/gadgets('8')", MediaType.Xml, out body) == HttpStatusCode.OK, body);
+            Assert.Contains("<gadget>'8'</gadget>", body);
         }
 
         [Fact]

@@ -730,7 +730,8 @@ namespace Sage.Integration.Messaging
 
 		/// <summary>
 		/// Trailing slashes are trimmed, so "api/" and "api" register the same routes. A null
-		/// template defaults to the root path. Each concrete, non-ignored type registers once per
+		/// template defaults to the root path, as does an empty one (adapters pass
+		/// String.Empty). Each concrete, non-ignored type registers once per
 		/// RequestPath attribute, or once at the root if it has none.
 		/// </summary>
 		public void Register(string rootPath, string rootTemplate, string assembly, Type type, object[] args, EndPointDetails[] endPoints)
@@ -742,7 +743,7 @@ namespace Sage.Integration.Messaging
 				if (rootPath.EndsWith("/"))
 					rootPath = rootPath.Substring(0, rootPath.Length - 1);
 
-				if (rootTemplate == null)
+				if (String.IsNullOrEmpty(rootTemplate))
 					rootTemplate = rootPath;
 				if (rootTemplate.EndsWith("/"))
 					rootTemplate = rootTemplate.Substring(0, rootTemplate.Length - 1);
@@ -778,7 +779,7 @@ namespace Sage.Integration.Messaging
 							if (String.IsNullOrEmpty(vattributes[i].Template))
 								vtemplates[i] = vpaths[i];
 							else
-								vtemplates[i] = UriPathSegment.AppendPath(rootPath, vattributes[i].Template);
+								vtemplates[i] = UriPathSegment.AppendPath(rootTemplate, vattributes[i].Template);
 
 							vschemaTypes[i] = vattributes[i].SchemaType;
 						}
@@ -827,7 +828,8 @@ namespace Sage.Integration.Messaging
 				// Both tables are cleared. When a type is given, only that type's entries go,
 				// otherwise every entry from the assembly.
 				Unregister(_oRequestTargetToRequestMethod, vassembly, vtype);
-				Unregister(_oRequestTargetToUserAgentRequestMethod, vassembly, vtype);
+				lock (_oRequestTargetToUserAgentRequestMethod)
+					Unregister(_oRequestTargetToUserAgentRequestMethod, vassembly, vtype);
 			}
 		}
 
@@ -866,10 +868,14 @@ namespace Sage.Integration.Messaging
 		internal ICollection<RequestTargetMethod> GetMethods()
 		{
 			// Entries registered for several agents appear once for each key.
-			RequestTargetMethod[] methods = new RequestTargetMethod[_oRequestTargetToRequestMethod.Count + _oRequestTargetToUserAgentRequestMethod.Count];
-			_oRequestTargetToRequestMethod.Values.CopyTo(methods, 0);
-			_oRequestTargetToUserAgentRequestMethod.Values.CopyTo(methods, _oRequestTargetToRequestMethod.Values.Count);
-			return methods;
+			lock (_oRequestTargetToRequestMethod)
+			lock (_oRequestTargetToUserAgentRequestMethod)
+			{
+				RequestTargetMethod[] methods = new RequestTargetMethod[_oRequestTargetToRequestMethod.Count + _oRequestTargetToUserAgentRequestMethod.Count];
+				_oRequestTargetToRequestMethod.Values.CopyTo(methods, 0);
+				_oRequestTargetToUserAgentRequestMethod.Values.CopyTo(methods, _oRequestTargetToRequestMethod.Values.Count);
+				return methods;
+			}
 		}
 
 		/// <summary>
@@ -1031,7 +1037,8 @@ namespace Sage.Integration.Messaging
 						if (String.IsNullOrEmpty(userAgent))
 							_oRequestTargetToRequestMethod[new RequestTargetKey(endPoint.Verb, url)] = method;
 						else
-							_oRequestTargetToUserAgentRequestMethod[new RequestTargetKey(userAgent, endPoint.Verb, url)] = method;
+							lock (_oRequestTargetToUserAgentRequestMethod)
+								_oRequestTargetToUserAgentRequestMethod[new RequestTargetKey(userAgent, endPoint.Verb, url)] = method;
 					}
 				}
 			}
@@ -1042,7 +1049,8 @@ namespace Sage.Integration.Messaging
 			lock (_oRequestTargetToRequestMethod)
 			{
 				Unregister(_oRequestTargetToRequestMethod, handler);
-				Unregister(_oRequestTargetToUserAgentRequestMethod, handler);
+				lock (_oRequestTargetToUserAgentRequestMethod)
+					Unregister(_oRequestTargetToUserAgentRequestMethod, handler);
 			}
 		}
 
@@ -1112,7 +1120,7 @@ namespace Sage.Integration.Messaging
 				if (!String.IsNullOrEmpty(addressTo))
 				{
 					if (!route.StartsWith("/"))
-						addressTo = UriPathSegment.AppendPath(type.Template, resource);
+						addressTo = UriPathSegment.AppendPath(type.Template, addressTo);
 				}
 				else
 				{
@@ -1154,7 +1162,8 @@ namespace Sage.Integration.Messaging
 					if (String.IsNullOrEmpty(userAgent))
 						_oRequestTargetToRequestMethod[new RequestTargetKey(verb, route)] = newmethod;
 					else
-						_oRequestTargetToUserAgentRequestMethod[new RequestTargetKey(userAgent, verb, route)] = newmethod;
+						lock (_oRequestTargetToUserAgentRequestMethod)
+							_oRequestTargetToUserAgentRequestMethod[new RequestTargetKey(userAgent, verb, route)] = newmethod;
 				}
 			}
 		}
