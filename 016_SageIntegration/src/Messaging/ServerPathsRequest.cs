@@ -114,16 +114,19 @@ namespace Sage.Integration.Messaging
         {
             ServerPathFeed feed = new ServerPathFeed();
 
-            foreach (KeyValuePair<string, int> iter in _oServerPaths)
+            lock (_oServerPaths)
             {
-                ServerPath entry = new ServerPath();
-                entry.Url = iter.Key;
-                entry.Title = iter.Key;
+                foreach (KeyValuePair<string, int> iter in _oServerPaths)
+                {
+                    ServerPath entry = new ServerPath();
+                    entry.Url = iter.Key;
+                    entry.Title = iter.Key;
 
-                if (Request.Current.Browser.UserAgentType != UserAgentType.Xml)
-                    BuildContents(entry, iter.Value);
+                    if (Request.Current.Browser.UserAgentType != UserAgentType.Xml)
+                        BuildContents(entry, iter.Value);
 
-                feed.Entries.Add(entry);
+                    feed.Entries.Add(entry);
+                }
             }
 
             return feed;
