@@ -55,6 +55,7 @@ namespace Adapters.Tests
             Assert.Contains("<td>Frankenstein</td>", html.Body);
             Assert.DoesNotContain("<entry", html.Body);
             Assert.Contains("name=\"Author\"", _oService.Send("GET", "library/catalog/Authors/$schema").Body);
+            Assert.Contains("name=\"Book\"", _oService.Send("GET", "library/catalog/Books('b1')/$schema").Body);
         }
 
         [Fact]

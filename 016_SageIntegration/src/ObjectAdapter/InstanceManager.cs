@@ -312,9 +312,9 @@ namespace Sage.Integration.ObjectAdapter
                 {
                     UriPathSegment[] pathSegments = new UriPathSegment[context.Uri.PathSegments.Length - 1];
 
-                    // Segments are copied from context.Uri, not from the normalised copy, so the
-                    // predicates replaced below belong to this new array's segment objects.
-                    Array.Copy(context.Uri.PathSegments, pathSegments, context.Uri.PathSegments.Length - 1); // Omit the $schema segment because we're just after the external object, not its schema file
+                    // Segments are copied from the normalised copy, not from context.Uri, so the
+                    // predicates replaced below belong to the copy's segment objects.
+                    Array.Copy(normaliseUri.PathSegments, pathSegments, context.Uri.PathSegments.Length - 1); // Omit the $schema segment because we're just after the external object, not its schema file
 
                     normaliseUri.PathSegments = pathSegments;
                 }
