@@ -295,8 +295,8 @@ namespace Sage.Integration.ObjectAdapter
                 return string.Format("{0}{1}{2}", ((object)_oUri).ToString(), "/", property);
 
             // Otherwise the identifier is placed in parentheses after the context URI, for example
-            // "/Root/Orders(42)". The property argument is not used on this path.
-            return string.Format("{0}{1}{2}{3}{4}", ((object)_oUri).ToString(), "/", "(", feedManager.GetObjectIdentifier(this, instance, feedEntry).ToString(), ")");
+            // "/Root/Orders(42)". The property then follows after a slash.
+            return string.Format("{0}{1}{2}{3}{4}{5}", ((object)_oUri).ToString(), "(", feedManager.GetObjectIdentifier(this, instance, feedEntry).ToString(), ")", "/", property);
         }
 
         /// <summary>
@@ -329,11 +329,17 @@ namespace Sage.Integration.ObjectAdapter
             // during loading start empty. The earlier dictionary is put back afterwards.
             _oProcessed = new Dictionary<object, object>();
 
-            var feedManager = FeedManager.GetFeedManager(type, this);
-            var entries = feedManager.LoadRequest(this);
-
-            // The earlier dictionary is not put back if LoadRequest throws.
-            _oProcessed = processed;
+            object entries;
+            try
+            {
+                var feedManager = FeedManager.GetFeedManager(type, this);
+                entries = feedManager.LoadRequest(this);
+            }
+            finally
+            {
+                // The earlier dictionary is put back even if LoadRequest throws.
+                _oProcessed = processed;
+            }
             
             return entries;
         }
