@@ -289,8 +289,7 @@ namespace Sage.Integration.Presentation
         /// <param name="value">Value of the argument.</param>
         protected override void OnLoadAttribute(string name, string value)
         {
-            // The base sees every attribute before the switch, and unmatched names reach it a
-            // second time through the default branch.
+            // The base sees every attribute once, before the switch.
             base.OnLoadAttribute(name, value);
 
             switch (name)
@@ -332,7 +331,6 @@ namespace Sage.Integration.Presentation
                     break;
 
                 default:
-                    base.OnLoadAttribute(name, value);
                     break;
             }
         }
@@ -494,7 +492,7 @@ namespace Sage.Integration.Presentation
             }
 
             if (!String.IsNullOrEmpty(itmResult.Image))
-                context.AppendFormat(@" image=""{0}""", LabelAction.CheckRelativeImage(itmResult.Image));
+                context.AppendFormat(@" image=""{0}""", HttpUtility.HtmlEncode(LabelAction.CheckRelativeImage(itmResult.Image)));
 
             // The counter lives in the render context's state bag, so numbering runs across all
             // item-break labels in one render. The first is item="1", then "2", and so on.
