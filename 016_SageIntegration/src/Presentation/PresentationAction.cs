@@ -90,9 +90,10 @@ namespace Sage.Integration.Presentation
 			}
 			set
 			{
-				// Only OnLoadAttribute sets the loaded flag, so the getter returns a value stored
-				// here only once that flag is set.
+				// Assigning a value sets the loaded flag, so the getter returns the value stored
+				// here.
 				_iPrecedence = value;
+				_eAttributesLoaded |= AttributesLoaded.Precedence;
 			}
 		}
 		/// <summary>
