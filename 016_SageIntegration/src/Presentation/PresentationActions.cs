@@ -154,7 +154,7 @@ namespace Sage.Integration.Presentation
                     foreach (object oAttribute in oProperty.GetCustomAttributes(typeof(PresentationSchemaAttribute), true))
                     {
                         PresentationSchemaAttribute oSchema = (PresentationSchemaAttribute)oAttribute;
-                        if (oSchema.Type == schemaType)
+                        if (oSchema.Type == schemaType && _oActions == null)
                         {
                             // get property value.
                             MethodInfo oGet = oProperty.GetGetMethod();
