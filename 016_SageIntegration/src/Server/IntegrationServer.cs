@@ -99,10 +99,12 @@ namespace Sage.Integration.Server
             }
             catch (Exception ex)
             {
-                // Any other startup failure is traced, and OnStop undoes whatever was set up.
+                // Any other startup failure is traced, OnStop undoes whatever was set up, and the
+                // error is rethrown so the host's start fails.
                 // OnStop's null checks let it run even if some fields were never assigned.
                 Trace.TraceError(Category.Server, String.Format(Resources.ErrorServerStartupException, ex.Message));
                 this.OnStop();
+                throw;
             }
 
             Debug.TraceInformation(Category.Server, "Integration Server Started");
