@@ -174,13 +174,19 @@ namespace Sage.Integration.Server
 				byte[] data = Command.FormatSocketCommand(Command.Broadcast,args);
 
 				Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-				IPEndPoint port = new IPEndPoint(IPAddress.Broadcast, Settings.Default.ServerRegistrationPort);
-				IPEndPoint fallback = new IPEndPoint(IPAddress.Parse(BroadcastAddress), Settings.Default.ServerRegistrationPort);
+				try
+				{
+					IPEndPoint port = new IPEndPoint(IPAddress.Broadcast, Settings.Default.ServerRegistrationPort);
+					IPEndPoint fallback = new IPEndPoint(IPAddress.Parse(BroadcastAddress), Settings.Default.ServerRegistrationPort);
 
-				sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-				sender.SendTo(data,port);
-				sender.SendTo(data, fallback);
-				sender.Close();
+					sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+					sender.SendTo(data,port);
+					sender.SendTo(data, fallback);
+				}
+				finally
+				{
+					sender.Close();
+				}
 
 			}
 			catch (Exception e)
@@ -226,8 +232,15 @@ namespace Sage.Integration.Server
 		/// </summary>
 		private void Broadcast_ReceiveFrom(IAsyncResult asyncResult)
 		{
+			// Take local references as the socket may be closed on another thread
+			Socket socket = _oSocket;
+			byte[] receiveData = _oReceiveFromData;
+			IDictionary<string,string> receiveArgs = _oReceiveFromArgs;
+			AsyncCallback callback = _oReceiveFromCallback;
+			EndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
+
 			// Check for having already closed our socket
-			if (_oSocket == null)
+			if (socket == null || receiveData == null || receiveArgs == null || callback == null)
 			{
 				return;
 			}
@@ -237,15 +250,22 @@ namespace Sage.Integration.Server
 
 			try
 			{
-				dataReceived = _oSocket.EndReceiveFrom(asyncResult, ref _oReceiveFromEndPoint);
+				dataReceived = socket.EndReceiveFrom(asyncResult, ref remoteEndPoint);
+			}
+			catch (SocketException e)
+			{
+				Diagnostics.Trace.TraceError(Diagnostics.Category.Service, TracePrefix + string.Format("Exception caught during Broadcast receive - {0}", e.Message));
+				BeginReceive(socket, receiveData, callback);
+				return;
 			}
 			catch
 			{
+				// Closed, or a receive begun on a socket since replaced by Continue
 				return;
 			}
 
 			// Ignore events from our own host
-			string remoteIP = ((IPEndPoint)_oReceiveFromEndPoint).Address.ToString();
+			string remoteIP = ((IPEndPoint)remoteEndPoint).Address.ToString();
 			bool   isLocalAddress = false;
 
 			foreach (IPAddress local in _oLocalAddresses)
@@ -258,25 +278,41 @@ namespace Sage.Integration.Server
 			if (isLocalAddress == false)
 			{
 				// Get buffer contents
-				_oReceiveFromArgs.Clear();
-				string command = Command.GetCommand(_oReceiveFromData, dataReceived, _oReceiveFromArgs);
+				receiveArgs.Clear();
+				string command = Command.GetCommand(receiveData, dataReceived, receiveArgs);
 
 				// Process it if we recognize it
 				if (command == Command.Broadcast)
 				{
-					if (_oReceiveFromArgs.ContainsKey(PathArgument))
+					if (receiveArgs.ContainsKey(PathArgument))
 					{
-						OnRegisterServer(_oReceiveFromArgs[PathArgument]);
+						OnRegisterServer(receiveArgs[PathArgument]);
 					}
 				}
 				else
 				{
-					Diagnostics.Debug.TraceInformation(Diagnostics.Category.Service, string.Format("Socket:Received unknown command {0}", ASCIIEncoding.ASCII.GetString(_oReceiveFromData, 0, dataReceived)));
+					Diagnostics.Debug.TraceInformation(Diagnostics.Category.Service, string.Format("Socket:Received unknown command {0}", ASCIIEncoding.ASCII.GetString(receiveData, 0, dataReceived)));
 				}
 			}
 
 			// Wait for another broadcast announcement
-			_oSocket.BeginReceiveFrom(_oReceiveFromData, 0, MaxDataSize, SocketFlags.None, ref _oReceiveFromEndPoint, _oReceiveFromCallback, null);
+			BeginReceive(socket, receiveData, callback);
+		}
+
+		private static void BeginReceive(Socket socket, byte[] data, AsyncCallback callback)
+		{
+			try
+			{
+				EndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
+				socket.BeginReceiveFrom(data, 0, MaxDataSize, SocketFlags.None, ref remoteEndPoint, callback, null);
+			}
+			catch (ObjectDisposedException)
+			{
+			}
+			catch (SocketException e)
+			{
+				Diagnostics.Trace.TraceError(Diagnostics.Category.Service, TracePrefix + string.Format("Exception caught during Broadcast receive - {0}", e.Message));
+			}
 		}
 
 		private static class Command
