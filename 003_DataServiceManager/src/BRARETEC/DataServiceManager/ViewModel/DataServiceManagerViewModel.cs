@@ -903,7 +903,7 @@ namespace BRARETEC.DataServiceManager.ViewModel
                 return _dataService.Connect_Raw(SelectedServer, _controlService.GetServiceVersion());
             }).ContinueWith(t => DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
-                if(t.Result == ServiceResultMessageEnum.Success)
+                if(!t.IsFaulted && t.Result == ServiceResultMessageEnum.Success)
                 {
                     LoadLicenceCacheSettings();
                     LoadMajorVersionUpdateSettings();
@@ -916,7 +916,7 @@ namespace BRARETEC.DataServiceManager.ViewModel
                 {
                     // On failure the settings are reset and the error names the server and the
                     // result.
-                    CurrentError = string.Format(Properties.Resources.ServerConnectFailed, SelectedServer, EnumHelper.GetEnumDescription(t.Result));
+                    CurrentError = string.Format(Properties.Resources.ServerConnectFailed, SelectedServer, t.IsFaulted ? t.Exception.GetBaseException().Message : EnumHelper.GetEnumDescription(t.Result));
                     DefaultLicenceCacheSettings();
                     DefaultMajorVersionUpdateSettings();
                     DefaultAnalyticsSettings();
