@@ -958,29 +958,29 @@ namespace Sage.Integration.Client
         if (operation.FeedEntry != null)
         {
           // Write feed entry into the request
-          IFeedSerializer ifs = s as IFeedSerializer;
-          if (ifs != null)
-            ifs.SaveToStream(operation.FeedEntry, payloadStream, settings, inclusion);
+          IFeedSerializer feedSerializer = s as IFeedSerializer;
+          if (feedSerializer != null)
+            feedSerializer.SaveToStream(operation.FeedEntry, payloadStream, settings, inclusion);
         }
         else if (operation.Feed != null)
         {
           // Write feed into the request
-          IFeedSerializer ifs = s as IFeedSerializer;
-          if (ifs != null)
-            ifs.SaveToStream(operation.Feed, payloadStream, settings, inclusion);
+          IFeedSerializer feedSerializer = s as IFeedSerializer;
+          if (feedSerializer != null)
+            feedSerializer.SaveToStream(operation.Feed, payloadStream, settings, inclusion);
         }
         else if (!string.IsNullOrEmpty(operation.Text))
         {
           // Write text operation
-          ITextSerializer s2 = s as ITextSerializer;
+          ITextSerializer textSerializer = s as ITextSerializer;
 
-          if (s2 == null)
+          if (textSerializer == null)
           {
-            s2 = new TextSerializer();
+            textSerializer = new TextSerializer();
           }
 
-          if (s2 != null)
-            s2.SaveToStream(operation.Text, payloadStream, operation.TextEncoding);
+          if (textSerializer != null)
+            textSerializer.SaveToStream(operation.Text, payloadStream, operation.TextEncoding);
         }
 
         if (operation.Files.Count > 0)

@@ -39,10 +39,10 @@ namespace Sage.Utilities
                 Assembly[] aAssemblies = appDomain.GetAssemblies();
                 for (int i = 0; i < aAssemblies.Length; i++)
                 {
-                    Assembly oAssembly2 = aAssemblies[i];
-                    if (oAssembly2.GetType(name) != null)
+                    Assembly oCandidate = aAssemblies[i];
+                    if (oCandidate.GetType(name) != null)
                     {
-                        oAssembly = oAssembly2;
+                        oAssembly = oCandidate;
                         break;
                     }
                 }

@@ -104,7 +104,7 @@ namespace Sage.Integration.Adapter
                 // The first endpoint URL is used to look up the installed details inside the
                 // hosting domain. The adapter must therefore have at least one endpoint, or the
                 // indexer throws and the load fails.
-                _oRealController.CreateAdaper(provider, _oAdapterDetails.Assembly, _oAdapterDetails.Type, 
+                _oRealController.CreateAdapter(provider, _oAdapterDetails.Assembly, _oAdapterDetails.Type, 
                     _oAdapterDetails.Path, _oAdapterDetails.EndPoints[0].Url);
 
                 Trace.TraceInformation(Category.System, string.Format("Adapter loaded type={0}", _oAdapterDetails.Type));
@@ -360,7 +360,7 @@ namespace Sage.Integration.Adapter
 
             #region Internal methods
 
-            public void CreateAdaper(IServiceProvider provider, string assembly, string type, string path, string firstEndPoint)
+            public void CreateAdapter(IServiceProvider provider, string assembly, string type, string path, string firstEndPoint)
             {
                 _oProvider = provider;
 

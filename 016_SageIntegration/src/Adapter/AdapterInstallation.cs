@@ -180,7 +180,7 @@ namespace Sage.Integration.Adapter
                         if (requests.Length > 0)
                         {
                             var categories = GetCategories(method);
-                            var userAgents2 = GetUserAgents(method);
+                            var methodUserAgents = GetUserAgents(method);
                             var contentTypes = GetContentTypes(method);
                             MediaType defaultAccept;
                             var acceptTypes = GetAcceptable(method, out defaultAccept);
@@ -191,8 +191,8 @@ namespace Sage.Integration.Adapter
                                 // DescriptionAttribute does not inherit the previous method's
                                 // text.
                                 description = string.Empty;
-                                var attributes2 = (DescriptionAttribute[])method.GetCustomAttributes(typeof(DescriptionAttribute), true);
-                                if (attributes2.Length > 0) description = attributes2[0].Description;
+                                var descriptionAttributes = (DescriptionAttribute[])method.GetCustomAttributes(typeof(DescriptionAttribute), true);
+                                if (descriptionAttributes.Length > 0) description = descriptionAttributes[0].Description;
                                 var uri = new SDataUri();
                                 uri.BuildLocalPath(template);
                                 if (request is ServiceRequestTargetAttribute)
@@ -221,7 +221,7 @@ namespace Sage.Integration.Adapter
                                         Url = uri.Uri.ToString(),
                                         Verb = request.Verb,
                                         Categories = categories,
-                                        UserAgents = userAgents2 == null ? userAgents : userAgents2,
+                                        UserAgents = methodUserAgents == null ? userAgents : methodUserAgents,
                                         ContentType = contentTypes,
                                         Accept = acceptTypes,
                                         DefaultAccept = defaultAccept,
@@ -961,9 +961,9 @@ namespace Sage.Integration.Adapter
                             
                             for ( int j = 0; j < segs.Length; j++ )
                             {
-                                string seg2 = segs[j];
+                                string part = segs[j];
                                 if (key.Length > 0) key.Append(PathSeparator);
-                                key.Append(seg2);
+                                key.Append(part);
                                 
                                 // Remember the path preceding the trailing "*"
                                 if (j == i) wildKey = key.ToString();
@@ -991,9 +991,9 @@ namespace Sage.Integration.Adapter
                                 key.Length = 0;
                                 for (int j = 0; j <= i; j++)
                                 {
-                                    string seg2 = segs[j];
+                                    string part = segs[j];
                                     if (key.Length > 0) key.Append(PathSeparator);
-                                    key.Append(seg2);
+                                    key.Append(part);
                                 }
                                 if (_oPathToAdapter.TryGetValue(key.ToString(), out installedAdapter))
                                 {

@@ -515,11 +515,11 @@ namespace Sage.Integration.Messaging
 
 				Type[] aParameterTypes = new Type[] { typeof(object), typeof(IRequest) };
 				string[] aParameterNames = new string[] { "component", "request" };
-				MethodBuilder method2 = type.DefineMethod("Invoke",
+				MethodBuilder invokeMethod = type.DefineMethod("Invoke",
 				  MethodAttributes.FamANDAssem | MethodAttributes.Family |
 				  MethodAttributes.Virtual, typeof(void), aParameterTypes);
 
-				IILGenerator il = ILGeneratorFactory.GetIILGenerator(method2, aParameterTypes, aParameterNames);
+				IILGenerator il = ILGeneratorFactory.GetIILGenerator(invokeMethod, aParameterTypes, aParameterNames);
 
 				bool bReturnResponse = false;
 				if (method.ReturnType != typeof(void))

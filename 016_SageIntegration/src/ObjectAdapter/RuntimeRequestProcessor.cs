@@ -752,31 +752,31 @@ namespace Sage.Integration.ObjectAdapter
 							// The conversion helper is chosen at build time from the indexer's
 							// first parameter type. For types other than Guid, long, int, short
 							// and string, no conversion is emitted, and the raw string is passed.
-							Type type1 = iter.IndexProperty.GetGetMethod().GetParameters()[0].ParameterType;
+							Type indexParameterType = iter.IndexProperty.GetGetMethod().GetParameters()[0].ParameterType;
 							if (iter.IsExpression)
 							{
-								if (type1 == typeof(Guid))
+								if (indexParameterType == typeof(Guid))
 									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oRuntimeRequestProcessor_GetExpressionGuid);
-								else if (type1 == typeof(long))
+								else if (indexParameterType == typeof(long))
 									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oRuntimeRequestProcessor_GetExpressionLong);
-								else if (type1 == typeof(int))
+								else if (indexParameterType == typeof(int))
 									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oRuntimeRequestProcessor_GetExpressionInt);
-								else if (type1 == typeof(short))
+								else if (indexParameterType == typeof(short))
 									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oRuntimeRequestProcessor_GetExpressionShort);
-								else if (type1 == typeof(String))
+								else if (indexParameterType == typeof(String))
 									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oRuntimeRequestProcessor_GetExpressionString);
 							}
 							else
 							{
-								if (type1 == typeof(Guid))
+								if (indexParameterType == typeof(Guid))
 									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oRuntimeRequestProcessor_GetGuid);
-								else if (type1 == typeof(long))
+								else if (indexParameterType == typeof(long))
 									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oRuntimeRequestProcessor_GetLong);
-								else if (type1 == typeof(int))
+								else if (indexParameterType == typeof(int))
 									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oRuntimeRequestProcessor_GetInt);
-								else if (type1 == typeof(short))
+								else if (indexParameterType == typeof(short))
 									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oRuntimeRequestProcessor_GetShort);
-								else if (type1 == typeof(String))
+								else if (indexParameterType == typeof(String))
 									_oIILGenerator.Emit(OpCodes.Call, RuntimeRequestProcessor._oRuntimeRequestProcessor_GetString);
 							}
 
@@ -866,12 +866,12 @@ namespace Sage.Integration.ObjectAdapter
 					FieldExpression fe = predicates[i].Children[0] as FieldExpression;
 					if (fe != null)
 					{
-						PropertyInfo pi1 = InstanceManager.FindIndexProperty(currentType, null);
-						if (pi1 != null)
+						PropertyInfo defaultIndexProperty = InstanceManager.FindIndexProperty(currentType, null);
+						if (defaultIndexProperty != null)
 						{
-							PropertyInfo pi2 = pi1.PropertyType.GetProperty(fe.FieldName, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
-							if (pi2 != null)
-								indexType = pi2.PropertyType;
+							PropertyInfo fieldProperty = defaultIndexProperty.PropertyType.GetProperty(fe.FieldName, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
+							if (fieldProperty != null)
+								indexType = fieldProperty.PropertyType;
 						}
 					}
 					indexCheck = true;
@@ -936,9 +936,9 @@ namespace Sage.Integration.ObjectAdapter
 		/// </summary>
 		private static IExpression GetExpressionValue(String text)
 		{
-			IEqualityExpression qury = UriPathSegment.ParseExpression(text) as IEqualityExpression;
-			if (qury != null && qury.Children.Count == 2)
-				return qury.Children[1];
+			IEqualityExpression equality = UriPathSegment.ParseExpression(text) as IEqualityExpression;
+			if (equality != null && equality.Children.Count == 2)
+				return equality.Children[1];
 			else
 				return null;
 		}

@@ -140,8 +140,8 @@ namespace Sage.Utilities.DynamicCode
       {
         // Saving goes through the shared ObjectXmlAssemblyWorker under the fixed name
         // "_DynamicHelper.dll", and only when a persistent worker exists.
-        ObjectXmlAssemblyWorker x = ObjectXmlAssemblyWorker.Instance;
-        x.Save("_DynamicHelper.dll");
+        ObjectXmlAssemblyWorker worker = ObjectXmlAssemblyWorker.Instance;
+        worker.Save("_DynamicHelper.dll");
       }
     }
 

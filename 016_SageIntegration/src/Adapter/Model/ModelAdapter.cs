@@ -1141,16 +1141,16 @@ namespace Sage.Integration.Adapter.Model
 			IModelCollectionNavigator navigator = instance as IModelCollectionNavigator;
 			if (navigator != null)
 			{
-				IModelInstance nav = navigator.ApplyFilter(expression, out handled);
+				IModelInstance filtered = navigator.ApplyFilter(expression, out handled);
 				if (handled)
-					instance = nav;
+					instance = filtered;
 			}
 			if (!handled)
 			{
                 // The fallback is given the URI's where expression, not the expression argument.
-                IModelInstance nav = OnApplyFilter(context, instance, context.Uri.WhereExpression, out handled);
+                IModelInstance filtered = OnApplyFilter(context, instance, context.Uri.WhereExpression, out handled);
 				if (handled)
-					instance = nav;
+					instance = filtered;
 			}
 			if (!handled)
 				throw new InvalidOperationException();
@@ -1597,12 +1597,12 @@ namespace Sage.Integration.Adapter.Model
 			protected virtual void BuildRelationships()
 			{
 				Type genericModelFeedEntryType = typeof(ModelFeedEntry<>);
-				foreach (KeyValuePair<Type, Entity> i in _oEntityTypeToEntity)
+				foreach (KeyValuePair<Type, Entity> pair in _oEntityTypeToEntity)
 				{
-					Dictionary<string, Relationship> d = new Dictionary<string,Relationship>(StringComparer.InvariantCultureIgnoreCase);
+					Dictionary<string, Relationship> relationships = new Dictionary<string,Relationship>(StringComparer.InvariantCultureIgnoreCase);
 
 					// loop up through target's type hierarchy, but no further than ModelFeedEntry<>
-					foreach (Type t in FindTypes(i.Value.FeedEntryType, genericModelFeedEntryType, typeof(FeedEntry)))
+					foreach (Type t in FindTypes(pair.Value.FeedEntryType, genericModelFeedEntryType, typeof(FeedEntry)))
 					{
 						foreach (PropertyInfo p in t.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
 						{
@@ -1623,7 +1623,7 @@ namespace Sage.Integration.Adapter.Model
 								continue;
 
 							// target, or we have an intermediate table ...
-							PropertyInfo targetProperty = i.Value.EntityType.GetProperty(p.Name);
+							PropertyInfo targetProperty = pair.Value.EntityType.GetProperty(p.Name);
 							Model.IntermediateProperties intermediateProperties = null;
 							if (targetProperty == null)
 							{
@@ -1631,35 +1631,35 @@ namespace Sage.Integration.Adapter.Model
 								// an intermediate table, or with a many by means of a resource-name_relationship-name convention
 
 								// resource.entity.relationship
-								targetProperty = i.Value.EntityType.GetProperty(i.Value.ResourceKind + '_' + p.Name);
+								targetProperty = pair.Value.EntityType.GetProperty(pair.Value.ResourceKind + '_' + p.Name);
 
 								// resource.entity.entity.relationship
 								if (targetProperty == null)
 								{
-									targetProperty = i.Value.EntityType.GetProperty(GetSingleFromPlural(i.Value.ResourceKind) + '_' + p.Name);
+									targetProperty = pair.Value.EntityType.GetProperty(GetSingleFromPlural(pair.Value.ResourceKind) + '_' + p.Name);
 									if (targetProperty == null)
 										continue;
 									Type intermediateType = targetProperty.PropertyType;
-									intermediateProperties = FindIntermediateProperties(i.Value, source, intermediateType);
+									intermediateProperties = FindIntermediateProperties(pair.Value, source, intermediateType);
 									if (intermediateProperties == null)
 										continue;
 								}
 							}
-							ISMERuntimeObjectProperty instance = MetadataManager.GetMetadata(i.Value.EntityType)[p.Name] as ISMERuntimeObjectProperty;
+							ISMERuntimeObjectProperty relationshipMetadata = MetadataManager.GetMetadata(pair.Value.EntityType)[p.Name] as ISMERuntimeObjectProperty;
 
-							d[p.Name] = new Relationship(
+							relationships[p.Name] = new Relationship(
 								p, 
 								targetProperty, 
 								oneToMany,
-								instance != null && instance.RelationshipInformation != null && instance.RelationshipInformation.IncludeByDefault, 
+								relationshipMetadata != null && relationshipMetadata.RelationshipInformation != null && relationshipMetadata.RelationshipInformation.IncludeByDefault, 
 								source, 
-								instance != null && instance.RelationshipInformation != null ? instance.RelationshipInformation.Relationship : RelationshipType.Undefined,
+								relationshipMetadata != null && relationshipMetadata.RelationshipInformation != null ? relationshipMetadata.RelationshipInformation.Relationship : RelationshipType.Undefined,
 								intermediateProperties
 							);
 						}
 					}
 
-					i.Value.Relationships = d;
+					pair.Value.Relationships = relationships;
 				}
 			}
 
