@@ -44,8 +44,7 @@ namespace RemoveSBDDesktopConfig
         static String GetSBDDesktopConfigLocation()
         {
             var programFilesPath = Environment.GetFolderPath(Environment.Is64BitOperatingSystem ? Environment.SpecialFolder.CommonProgramFilesX86 : Environment.SpecialFolder.CommonProgramFiles);
-            var path = Path.Combine(programFilesPath, "Sage SBD", "SBDDesktop", "v12", "SBDDesktop.exe.config");
-            return path;
+            return Path.Combine(programFilesPath, "Sage SBD", "SBDDesktop", "v12", "SBDDesktop.exe.config");
         }
 
 

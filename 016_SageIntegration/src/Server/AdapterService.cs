@@ -111,7 +111,7 @@ namespace Sage.Integration.Server
         {
             IService service = _oServices.GetService(serviceType);
             if (service == null && Site != null)
-                service = ((Model.IServiceProvider)Site).GetService(serviceType);
+                service = Site.GetService(serviceType);
             return service;
         }
 

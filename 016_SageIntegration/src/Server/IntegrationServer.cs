@@ -265,8 +265,7 @@ namespace Sage.Integration.Server
         /// </summary>
         internal static InstalledAdapter StartAdapter(Model.IServiceProvider provider, string path)
         {
-            InstalledAdapter adapter = AdapterInstallation.Current.GetAdapterFromPath(path, provider);
-            return adapter;
+            return AdapterInstallation.Current.GetAdapterFromPath(path, provider);
         }
 
         /// <summary>

@@ -32,8 +32,7 @@ namespace Sage.Utilities.Globalization
             if (app == null) 
                 return null;
 
-            TranslationLookup lookup = app.GetLookupForCulture(requiredCulture);
-            return lookup;
+            return app.GetLookupForCulture(requiredCulture);
         }
 
         /// <summary>
