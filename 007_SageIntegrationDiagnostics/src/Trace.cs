@@ -134,9 +134,9 @@ namespace Sage.Integration.Diagnostics
       {
         // Entries are written only when this existence check succeeds; otherwise nothing goes to
         // the event log.
-        var applicationExists = EventLog.SourceExists(@"Sage.SData.Service");
+        var sourceExists = EventLog.SourceExists(@"Sage.SData.Service");
 
-        if (applicationExists)
+        if (sourceExists)
         {
           // A fresh EventLog per call, disposed at once, so no handle is held between messages.
           using (EventLog log = new EventLog())

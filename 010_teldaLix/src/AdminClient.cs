@@ -48,10 +48,10 @@ namespace teldaLix
     static extern int AdminGetCount(IntPtr type, ref uint count);
     [DllImport(@"sg50AdminDll.dll")]
     static extern int AdminGetBackupTypeSettings(ref bool accountsDataEnabled, ref bool reportsEnabled, ref bool layoutsEnabled,
-      ref bool attachmentsEnabled, ref bool imaginesEnabled, ref bool archivesEnabled, ref bool tmailDatabaseEnabled, ref bool hmrcSubmissionsEnabled);
+      ref bool attachmentsEnabled, ref bool imagesEnabled, ref bool archivesEnabled, ref bool tmailDatabaseEnabled, ref bool hmrcSubmissionsEnabled);
     [DllImport(@"sg50AdminDll.dll")]
     static extern int AdminSetBackupTypeSettings(bool accountsDataEnabled, bool reportsEnabled,
-      bool layoutsEnabled, bool attachmentsEnabled, bool imaginesEnabled, bool archivesEnabled, bool tmailDatabaseEnabled, bool hmrcSubmissionsEnabled);
+      bool layoutsEnabled, bool attachmentsEnabled, bool imagesEnabled, bool archivesEnabled, bool tmailDatabaseEnabled, bool hmrcSubmissionsEnabled);
     [DllImport(@"sg50AdminDll.dll")]
     static extern int AdminGetTotalBackupBytes(ref Int64 bytes);
     [DllImport(@"sg50AdminDll.dll")]
@@ -71,7 +71,7 @@ namespace teldaLix
       uint errors, uint warnings, uint comments);
     private delegate void GetSettingsDelegate(
       bool dailyBackupEnabled, string dailyBackupTime, bool regularBackupEnabled, int regularBackupIntervalHours,
-      string lastBackupTime, int deleteBackupsOlderThanDays, int deleteCheckDataOlderThanDays,
+      string regularBackupStartingAt, int deleteBackupsOlderThanDays, int deleteCheckDataOlderThanDays,
       char backupDrive, int spaceLimitGB, bool limitReached);
     private delegate void GetProxySettingsDelegate(
       bool useProxy, string proxyAddress, string proxyUser, string proxyPassword, string proxyDomain);

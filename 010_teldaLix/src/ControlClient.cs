@@ -57,11 +57,11 @@ namespace teldaLix
 
     public ServiceCallResult GetDataServiceStatus(string host, ref ServiceStatus status)
     {
-      UInt32 uSatus = 0;
+      UInt32 uStatus = 0;
       IntPtr pHost = Marshal.StringToHGlobalAnsi(host);
-      int result = ControlGetServiceStatus(pHost, ref uSatus);
+      int result = ControlGetServiceStatus(pHost, ref uStatus);
       Marshal.FreeHGlobal(pHost);
-      status = (ServiceStatus)uSatus;
+      status = (ServiceStatus)uStatus;
       return (AdminClient.ToServiceCallResult(result));
     }
 

@@ -28,7 +28,7 @@ namespace BRARETEC.Backup.ViewModel
 
         private IViewModelLocator _locator;
 
-        private string _emailNotificationToAdds;
+        private string _emailNotificationToAdd;
         private bool _isSaving;
 
         private RelayCommand _addCommand;
@@ -158,13 +158,13 @@ namespace BRARETEC.Backup.ViewModel
         {
             get
             {
-                return _emailNotificationToAdds;
+                return _emailNotificationToAdd;
             }
             set
             {
                 // Set already raises PropertyChanged on change, so the second raise repeats the
                 // notification.
-                if (Set(() => EmailNotificationToAdd, ref _emailNotificationToAdds, value))
+                if (Set(() => EmailNotificationToAdd, ref _emailNotificationToAdd, value))
                 {
                     RaisePropertyChanged(() => EmailNotificationToAdd);
                 }

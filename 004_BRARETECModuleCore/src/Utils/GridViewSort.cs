@@ -395,7 +395,7 @@ namespace BRARETEC.Module.Core.Utils
                             // switched.
                             if (command.CanExecute(sortBy))
                             {
-                                ToggleHeaderSortGlpyh(header);
+                                ToggleHeaderSortGlyph(header);
                                 command.Execute(sortBy);
                             }
                         }
@@ -440,7 +440,7 @@ namespace BRARETEC.Module.Core.Utils
         /// Helper method to toggle the glyph used for the given
         /// header. Does nothing if both the load templates cannot be loaded.
         /// </summary>
-        private static void ToggleHeaderSortGlpyh(GridViewColumnHeader header)
+        private static void ToggleHeaderSortGlyph(GridViewColumnHeader header)
         {
             if (header is null)
             {

@@ -25,7 +25,7 @@ namespace BRARETEC.Module.Core.ViewModel
         private RelayCommand _refreshCommand;
         private List<ColumnInfo> _columnInfo = new List<ColumnInfo>();
         const int TICK_TIME = 15000;
-        private ColumnInfo _initialedSortColumn;
+        private ColumnInfo _initialSortedColumn;
         private bool _autoRefresh;
         private bool _isLoading;
         private GridViewSortHelper _sortHelper;
@@ -84,15 +84,15 @@ namespace BRARETEC.Module.Core.ViewModel
         {
             get
             {
-                if (_initialedSortColumn == null)
+                if (_initialSortedColumn == null)
                 {
                     // Falls back to the first column marked IsDefaultSort; the result is null when
                     // no column is marked.
-                    _initialedSortColumn = this._columnInfo.Where(c => c.IsDefaultSort).FirstOrDefault();
+                    _initialSortedColumn = this._columnInfo.Where(c => c.IsDefaultSort).FirstOrDefault();
                 }
-                return _initialedSortColumn;
+                return _initialSortedColumn;
             }
-            set { Set(() => InitialSortedColumn, ref _initialedSortColumn, value); }
+            set { Set(() => InitialSortedColumn, ref _initialSortedColumn, value); }
         }
 
         public bool AutoRefresh => _autoRefresh;
