@@ -278,7 +278,7 @@ namespace Sage.Expressions.Line50
         [ ComVisible (false) ]
         private double GetPriceUnrounded ( PricingMethod iType, double Value, double Cost, double Sales, int DP )
         {
-            switch ( (PricingMethod) iType )
+            switch ( iType )
             {
 			    case PricingMethod.PL_FIXED:
 				    return Value;

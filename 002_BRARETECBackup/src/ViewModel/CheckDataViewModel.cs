@@ -139,7 +139,7 @@ namespace BRARETEC.Backup.ViewModel
             _statusTemplateSelector = null;
             // The view must be a FrameworkElement holding a resource with this key; if the
             // resource is missing or of another type, the selector is null.
-            _statusTemplateSelector = ((FrameworkElement)(object)this.View).Resources["StatusToSmallIconTemplateSelector"] as StatusToIconTemplateSelector;
+            _statusTemplateSelector = ((FrameworkElement)this.View).Resources["StatusToSmallIconTemplateSelector"] as StatusToIconTemplateSelector;
         }
     }
 }

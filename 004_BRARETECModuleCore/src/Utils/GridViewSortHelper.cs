@@ -125,7 +125,7 @@ namespace BRARETEC.Module.Core.Utils
 
                 SortDescriptionCollection sortDescriptionCollection = new SortDescriptionCollection();
                 // A null direction sorts ascending.
-                ListSortDirection direction = (ListSortDirection)(sortColumn.SortDirection.HasValue ? sortColumn.SortDirection.Value : ListSortDirection.Ascending);
+                ListSortDirection direction = sortColumn.SortDirection.HasValue ? sortColumn.SortDirection.Value : ListSortDirection.Ascending;
                 // The description uses SortColumnName, which may differ from the PropertyName used
                 // for lookup and saving.
                 SortDescription sortDescription = new SortDescription(sortColumn.SortColumnName, direction);
@@ -137,7 +137,7 @@ namespace BRARETEC.Module.Core.Utils
                     ColumnInfo secondaryColumn = _list.ColumnInfo.Where(c => c.PropertyName == sortColumn.SecondarySort).FirstOrDefault();
                     if (secondaryColumn is not null)
                     {
-                        ListSortDirection secondarydirection = (ListSortDirection)(secondaryColumn.SortDirection.HasValue ? secondaryColumn.SortDirection.Value : ListSortDirection.Ascending);
+                        ListSortDirection secondarydirection = secondaryColumn.SortDirection.HasValue ? secondaryColumn.SortDirection.Value : ListSortDirection.Ascending;
                         SortDescription secondarySortDescription = new SortDescription(secondaryColumn.SortColumnName, secondarydirection);
                         sortDescriptionCollection.Add(secondarySortDescription);
                     }

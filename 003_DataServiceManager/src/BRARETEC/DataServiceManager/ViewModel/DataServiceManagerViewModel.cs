@@ -72,7 +72,7 @@ namespace BRARETEC.DataServiceManager.ViewModel
                 if (value && _timer == null)
                 {
                     _timer = new System.Windows.Threading.DispatcherTimer();
-                    _timer.Interval = TimeSpan.FromMilliseconds(1000);
+                    _timer.Interval = TimeSpan.FromMilliseconds(TICK_TIME);
                     // The ServiceStatus setter does not raise ToggleButtonText or CanStartStop, so
                     // each tick raises them here after polling.
                     _timer.Tick += (s, e) =>
