@@ -145,7 +145,6 @@ namespace Sage.Integration.Messaging
                         {
                             _eContentType = MediaTypeNames.GetMediaType(part.ContentType);
                             _oRequestStream = part.Content;
-                            isFirst = false;
                         }
                         else
                         {
