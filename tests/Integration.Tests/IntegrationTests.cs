@@ -8,6 +8,7 @@ using Sage.Integration.Adapter;
 using Sage.Integration.Messaging;
 using Sage.Integration.Messaging.Model;
 using Sage.Integration.Server;
+using Sage.Integration.Server.Model;
 using Xunit;
 
 namespace Integration.Tests
@@ -84,6 +85,24 @@ namespace Integration.Tests
         public System.Web.HttpBrowserCapabilities Capabilities { get { return null; } }
     }
 
+    /// <summary>A service that counts its starts and stops, for the service provider tests.</summary>
+    public class CountingService : IService
+    {
+        public int Starts, Stops;
+        public IServiceSite Site { get; set; }
+        public Type ServiceType { get { return typeof(CountingService); } }
+        public void Start(string[] args) { Starts++; }
+        public void Stop() { Stops++; }
+        public void Pause() { }
+        public void Continue() { }
+        public IService GetService(Type serviceType) { return null; }
+    }
+
+    public class SharedServiceProvider : ServiceProviderT<IService>
+    {
+        public SharedServiceProvider(ServiceDictionaryT<IService> services) : base(services) { }
+    }
+
     public class Counted { public int Count { get; set; } }
     public class CountedAsObject { public object Count { get; set; } }
 
@@ -110,6 +129,24 @@ namespace Integration.Tests
             _oFixture.Messaging.Process(request);
             body = Encoding.UTF8.GetString(stream.ToArray());
             return ((IProtocolResponse)request).StatusCode;
+        }
+
+        [Fact]
+        public void ReplacedOrUnregisteredRunningServiceIsStopped_AndTheNextOneStarts()
+        {
+            var services = new ServiceDictionary();
+            var provider = new SharedServiceProvider(services);
+            CountingService first = new CountingService(), second = new CountingService(), third = new CountingService();
+            provider.RegisterService(first);
+            services.Start((string[])null);
+            provider.RegisterService(second);
+            services.Start((string[])null);
+            Assert.Equal(new[] { 1, 1, 1, 0 }, new[] { first.Starts, first.Stops, second.Starts, second.Stops });
+            provider.UnregisterService(typeof(CountingService));
+            provider.RegisterService(third);
+            services.Start((string[])null);
+            services.Stop();
+            Assert.Equal(new[] { 1, 1, 1, 1 }, new[] { second.Starts, second.Stops, third.Starts, third.Stops });
         }
 
         [Fact]

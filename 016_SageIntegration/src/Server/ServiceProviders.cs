@@ -90,7 +90,10 @@ namespace Sage.Integration.Server
 		public void RegisterService(T service)
 		{
 			// Indexer assignment overwrites without complaint, so registering a second service
-			// with the same ServiceType replaces the first.
+			// with the same ServiceType replaces the first, which is stopped if it is running.
+			T current;
+			if (_oServices.TryGetValue(service.ServiceType, out current) && (object)current != (object)service && _oServices.IsRunning(current))
+				_oServices.Stop(current);
 			_oServices[service.ServiceType] = service;
 		}
 		/// <summary>
@@ -99,10 +102,12 @@ namespace Sage.Integration.Server
 		/// <param name="serviceType">The <see cref="Type"/> of service to unregister.</param>
 		public void UnregisterService(Type serviceType)
 		{
-			// Unlike a lookup, removing an unknown type throws ArgumentException. Removal only
-			// drops the dictionary entry; it does not stop a running service.
+			// Unlike a lookup, removing an unknown type throws ArgumentException. A service that
+			// was started through the dictionary is stopped before its entry is dropped.
 			if (!_oServices.ContainsKey(serviceType))
 				throw new ArgumentException(string.Format(Resources.ErrorServiceNotFound, serviceType.ToString()));
+			if (_oServices.IsRunning(_oServices[serviceType]))
+				_oServices.Stop(_oServices[serviceType]);
 			_oServices.Remove(serviceType);
 		}
 		#endregion
