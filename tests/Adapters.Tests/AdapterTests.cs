@@ -82,6 +82,26 @@ namespace Adapters.Tests
         }
 
         [Fact]
+        public void ObjectAdapterServesANonPublicTypeWithANumberIdentifier()
+        {
+            Assert.Contains("/sdata/lending/loans('7')</id>", _oService.Send("GET", "lending/loans").Body);
+        }
+
+        [Fact]
+        public void ObjectAdapterServiceMethodTakesAndReturnsANumber()
+        {
+            Assert.Equal(HttpStatusCode.Created, _oService.Send("POST", "lending/renewals/$service/Renew?days=14").Status);
+            Assert.Contains("<Days>14</Days>", _oService.Send("GET", "lending/renewals").Body);
+        }
+
+        [Fact]
+        public void ObjectAdapterResourceWhoseBuildFailedIsBuiltWholeOnTheNextRequest()
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, _oService.Send("GET", "lending/overdue").Status);
+            Assert.Contains("<Number>8</Number>", _oService.Send("GET", "lending/overdue").Body);
+        }
+
+        [Fact]
         public void ModelAdapterServesFeedEntryRelationshipAndSchema()
         {
             Assert.Contains("<name>Analytical Engines</name>", _oService.Send("GET", Contacts + "companies", credentials: ServiceFixture.Manager).Body);

@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Collections.Generic;
+using System.Xml;
+using System.Xml.Schema;
+using Sage.Integration.ObjectAdapter;
 using Sage.Integration.Messaging.Model;
 using Sage.Integration.Server;
 using Xunit;
@@ -30,6 +34,7 @@ namespace Adapters.Tests
             _oWeb.Start();
             Install(typeof(Examples.Adapters.Library.LibraryAdapter));
             Install(typeof(Examples.Adapters.Contacts.ContactsAdapter));
+            Install(typeof(LendingAdapter));
         }
 
         public static string AdapterXml(Type type)
@@ -72,6 +77,57 @@ namespace Adapters.Tests
         {
             _oWeb.Stop();
             Server.Stop();
+        }
+    }
+
+    /// <summary>
+    /// An object adapter whose loans are of a non-public type with a number for identifier, whose
+    /// overdue loans' schema fails to load the first time it is asked for, and whose renewals
+    /// have a service method that takes and returns a number.
+    /// </summary>
+    [RequestPath("lending")]
+    public class LendingAdapter : Sage.Integration.ObjectAdapter.ObjectAdapter
+    {
+        private bool _bSchemaFailed;
+
+        public LendingAdapter()
+        {
+            AddRootInstance("loans", new List<Loan> { new Loan { Number = 7 } });
+            AddRootInstance("overdue", new List<Overdue> { new Overdue { Number = 8 } });
+            AddRootInstance("renewals", new Renewals { new Overdue { Number = 9 } });
+        }
+
+        protected override XmlSchemaSet OnGetSchema(IRequestContext context, ref XmlQualifiedName name)
+        {
+            if (name.Name == "overdue" && !_bSchemaFailed)
+            {
+                _bSchemaFailed = true;
+                throw new IOException("The schema store is not ready.");
+            }
+            return base.OnGetSchema(context, ref name);
+        }
+    }
+
+    internal class Loan
+    {
+        [ObjectIdentifier]
+        public int Number { get; set; }
+    }
+
+    public class Overdue
+    {
+        [ObjectIdentifier]
+        public int Number { get; set; }
+
+        public int Days { get; set; }
+    }
+
+    public class Renewals : List<Overdue>
+    {
+        public int Renew(int days)
+        {
+            ForEach(overdue => overdue.Days += days);
+            return Count;
         }
     }
 

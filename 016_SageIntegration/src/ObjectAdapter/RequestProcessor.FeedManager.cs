@@ -247,18 +247,33 @@ namespace Sage.Integration.ObjectAdapter
                 // another one forever.
                 _oTypeToManager[type] = feedManager;
 
-                feedManager.CreateTypes(context);
-                // PostCreateTypes needs the final feed and feed entry types of every related
-                // manager, so it runs only once the whole nested graph has been created, and only
-                // from the root call.
-                if (bRecursionRoot)
+                try
                 {
-                    foreach (FeedManager oNestedFeedManager in _oNestedManagers)
-                        oNestedFeedManager.PostCreateTypes();
+                    feedManager.CreateTypes(context);
+                    // PostCreateTypes needs the final feed and feed entry types of every related
+                    // manager, so it runs only once the whole nested graph has been created, and only
+                    // from the root call.
+                    if (bRecursionRoot)
+                    {
+                        foreach (FeedManager oNestedFeedManager in _oNestedManagers)
+                            oNestedFeedManager.PostCreateTypes();
 
-                    // Clearing the stack marks the end of this build; the next top-level request
-                    // starts a fresh recursion root.
-                    _oNestedManagers = null;
+                        // Clearing the stack marks the end of this build; the next top-level request
+                        // starts a fresh recursion root.
+                        _oNestedManagers = null;
+                    }
+                }
+                catch
+                {
+                    // A failed build leaves none of its managers cached, and the root call ends it
+                    // so the next request starts a fresh build.
+                    if (bRecursionRoot)
+                    {
+                        foreach (FeedManager oNestedFeedManager in _oNestedManagers)
+                            _oTypeToManager.Remove(oNestedFeedManager._oType);
+                        _oNestedManagers = null;
+                    }
+                    throw;
                 }
             }
         }
@@ -565,6 +580,14 @@ namespace Sage.Integration.ObjectAdapter
                     oIL.Emit(OpCodes.Ldarg_1);
                     oIL.Emit(OpCodes.Ldstr, oParameterInfo.Name); // Push parameter name on the Evaluation stack
                     oIL.Emit(OpCodes.Callvirt, _oIRequestContext_GetArgument); // Push context.GetArgument(name) on the Evaluation stack
+                    if (oParameterInfo.ParameterType != typeof(string))
+                    {
+                        // The argument is text, so it is converted to the parameter's type.
+                        oIL.Emit(OpCodes.Ldtoken, oParameterInfo.ParameterType);
+                        oIL.Emit(OpCodes.Call, _oGetTypeFromHandle);
+                        oIL.Emit(OpCodes.Call, typeof(Sage.Integration.Adapter.Emit).GetMethod("ChangeType"));
+                        oIL.Emit(OpCodes.Unbox_Any, oParameterInfo.ParameterType);
+                    }
                 }
             }
 
@@ -574,6 +597,8 @@ namespace Sage.Integration.ObjectAdapter
             // return type.
             if (oInstanceMethod.ReturnType == typeof(void))
                 oIL.Emit(OpCodes.Ldnull); // Make sure the evaluation stack has an empty value since null gets returned from the method
+            else if (oInstanceMethod.ReturnType.IsValueType)
+                oIL.Emit(OpCodes.Box, oInstanceMethod.ReturnType); // A value-typed result is boxed for the object return type
 
             oIL.Emit(OpCodes.Ret);
 
@@ -1118,9 +1143,9 @@ namespace Sage.Integration.ObjectAdapter
                     oIL.Emit(OpCodes.Call, oIdentifierProperty.GetGetMethod()); // Load component.IdentifierProperty
                 }
 
-                // Value-typed identifiers must be boxed because the generated method returns
-                // object.
-                if (oIdentifierProperty.PropertyType.IsValueType)
+                // Value-typed identifiers read through the getter must be boxed because the
+                // generated method returns object; Invoke already returns object.
+                if (_oObjectType.IsPublic && oIdentifierProperty.PropertyType.IsValueType)
                     oIL.Emit(OpCodes.Box, oIdentifierProperty.PropertyType); // Load (object)component.IdentifierProperty
             }
             else if (typeof(IObjectOperations).IsAssignableFrom(_oFeedEntryType))
