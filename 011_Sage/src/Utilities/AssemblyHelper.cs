@@ -191,6 +191,9 @@ namespace Sage.Utilities
                             oAppDomainAssemblies.FullNameToAssembly[oAssembly.FullName] = oAssembly;
                             oAppDomainAssemblies.FilenameToAssembly[sPath] = oAssembly;
 
+                            // The resolver stays registered, so dependencies in the same folder
+                            // still resolve when the assembly's types are loaded later.
+                            assemblyResolver = null;
                             return oAssembly;
                         }
                         catch
