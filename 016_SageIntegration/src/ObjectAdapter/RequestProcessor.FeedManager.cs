@@ -62,6 +62,7 @@ namespace Sage.Integration.ObjectAdapter
         private static MethodInfo _oMethodInfo_Invoke;
 
         private static MethodInfo _oGetTypeFromHandle;
+        private static MethodInfo _oEmit_ChangeType;
 
         private static Stack<FeedManager> _oNestedManagers;
 
@@ -168,6 +169,7 @@ namespace Sage.Integration.ObjectAdapter
             _oMethodInfo_Invoke = typeof(MethodInfo).GetMethod("Invoke", new Type[] { typeof(object), typeof(object[]) });
 
             _oGetTypeFromHandle = oType.GetMethod("GetTypeFromHandle", new Type[] { typeof(RuntimeTypeHandle) });
+            _oEmit_ChangeType = typeof(Sage.Integration.Adapter.Emit).GetMethod("ChangeType", new Type[] { typeof(object), typeof(Type) });
 
             _oXmlTypeAttribute_Constructor = typeof(XmlTypeAttribute).GetConstructor(new Type[] { typeof(string) });
 
@@ -585,7 +587,7 @@ namespace Sage.Integration.ObjectAdapter
                         // The argument is text, so it is converted to the parameter's type.
                         oIL.Emit(OpCodes.Ldtoken, oParameterInfo.ParameterType);
                         oIL.Emit(OpCodes.Call, _oGetTypeFromHandle);
-                        oIL.Emit(OpCodes.Call, typeof(Sage.Integration.Adapter.Emit).GetMethod("ChangeType"));
+                        oIL.Emit(OpCodes.Call, _oEmit_ChangeType);
                         oIL.Emit(OpCodes.Unbox_Any, oParameterInfo.ParameterType);
                     }
                 }
